@@ -1,0 +1,51 @@
+#pragma warning disable CS1591
+
+namespace GltfPluginsData.GltfExporterAPI2.GltfPluginsData.GltfExporterAPI.Properties
+{
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.8.1.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    {
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+        public static Settings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LegalUserId
+        {
+            get
+            {
+                return ((string)(this["LegalUserId"]));
+            }
+            set
+            {
+                this["LegalUserId"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SecretPath
+        {
+            get
+            {
+                return ((string)(this["SecretPath"]));
+            }
+            set
+            {
+                this["SecretPath"] = value;
+            }
+        }
+    }
+}
+
+#pragma warning restore CS1591
