@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GltfPluginsData.GltfExporterAPI.Schema;
+using Buffer = System.Buffer;
 
 namespace GltfPluginsData.GltfExporterAPI;
 

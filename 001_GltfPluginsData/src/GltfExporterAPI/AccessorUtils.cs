@@ -4,7 +4,7 @@ namespace GltfPluginsData.GltfExporterAPI;
 
     internal static class AccessorUtils
 {
-    public static float[] MaxValueForVec3(List<float> list)
+    public static float[] MaxValueForVec3(this List<float> list)
     {
         var max = new[] { list[0], list[1], list[2] };
         for (int i = 3; i < list.Count; i += 3)
@@ -27,7 +27,7 @@ namespace GltfPluginsData.GltfExporterAPI;
         return max;
     }
 
-    public static float[] MinValueForVec3(List<float> list)
+    public static float[] MinValueForVec3(this List<float> list)
     {
         var min = new[] { list[0], list[1], list[2] };
         for (int i = 3; i < list.Count; i += 3)

@@ -10,6 +10,7 @@ namespace GltfPluginsData.GltfExporterAPI
     using Autodesk.Revit.DB.Visual;
     using GltfPluginsData.GltfExporterAPI.Schema;
     using GltfPluginsData.GltfExporterAPI.Utilities;
+    using Material = Autodesk.Revit.DB.Material;
 
     using Newtonsoft.Json;
 

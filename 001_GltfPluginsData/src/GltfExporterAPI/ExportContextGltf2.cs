@@ -357,7 +357,7 @@ namespace GltfPluginsData.GltfExporterAPI
                 case DistributionOfNormals.AtEachPoint:
                     normals = node.GetNormals();
                     break;
-                case DistributionOfNormals.OnEachFacet:
+                case DistributionOfNormals.OnePerFace:
                     // Assumes NumberOfPoints is a multiple of NumberOfNormals; for example 12
                     // points and 4 normals give 3 points per normal, so point 7 takes normal 2.
                     var numberOfPointsPerNormal = node.NumberOfPoints / node.NumberOfNormals;
@@ -366,9 +366,10 @@ namespace GltfPluginsData.GltfExporterAPI
                         normals.Add(node.GetNormal(i / numberOfPointsPerNormal));
                     }
                     break;
-                case DistributionOfNormals.OnEachVertex:
-                    // Index values are narrowed to ushort here. If the calculation throws, the
-                    // normals list stays empty and an empty NORMAL set is stored.
+                case DistributionOfNormals.OnEachFacet:
+                    // Per-facet normals are turned into vertex normals. Index values are narrowed
+                    // to ushort here. If the calculation throws, the normals list stays empty and
+                    // an empty NORMAL set is stored.
                     try
                     {
                         normals = new NormalsCalculator(node.NumberOfPoints).CalculateVertexNormals(

@@ -5,6 +5,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using Asset = Autodesk.Revit.DB.Visual.Asset;
 
 namespace GltfPluginsData.GltfExporterAPI {
 

@@ -1,0 +1,97 @@
+// Stand-in for Revit's API (Autodesk.Revit.UI, RevitAPIUI.dll): Revit is the host and is not on these machines.
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public class ExternalCommandData
+    {
+        public UIApplication Application { get; set; }
+    }
+
+    public class UIApplication
+    {
+        public UIApplication(ApplicationServices.Application application) { Application = application; }
+        public ApplicationServices.Application Application { get; }
+        /// <summary>Stand-in: the document the user has open, if any (settable here in place of Revit's UI).</summary>
+        public UIDocument ActiveUIDocument { get; set; }
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public Selection.Selection Selection { get; } = new Selection.Selection();
+    }
+
+    public class TaskDialog
+    {
+        /// <summary>Prints the dialog's title and text, and answers Close.</summary>
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            Console.WriteLine("[TaskDialog] " + title + ": " + mainInstruction);
+            return TaskDialogResult.Close;
+        }
+    }
+
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Yes = 6, No = 7, Close = 8 }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public class Selection
+    {
+        private List<ElementId> _ids = new List<ElementId>();
+        public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
+        public void SetElementIds(ICollection<ElementId> ids) { _ids = new List<ElementId>(ids); }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementSet : System.Collections.IEnumerable
+    {
+        private readonly List<Element> _items = new List<Element>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public Element Insert(Element e) { _items.Add(e); return e; }
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class Application
+    {
+        public string VersionNumber { get; set; } = "2020";
+    }
+}
+
+namespace Autodesk.Revit.Attributes
+{
+    public enum TransactionMode { Manual = 1, ReadOnly = 2 }
+    public enum RegenerationOption { Manual = 1 }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class TransactionAttribute : Attribute
+    {
+        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
+        public TransactionMode Mode { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class RegenerationAttribute : Attribute
+    {
+        public RegenerationAttribute(RegenerationOption option) { Option = option; }
+        public RegenerationOption Option { get; }
+    }
+}
