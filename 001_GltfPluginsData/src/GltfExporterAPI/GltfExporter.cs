@@ -99,6 +99,8 @@ namespace GltfPluginsData.GltfExporterAPI
                         {
                             // definitely shouldn't swallow this, but also shouldn't fail to export altogether.
                             Settings.ApplyMicrosoftLodExtension = false;
+                            if (medQualityFile.Length > 0) { Directory.Delete(Path.GetDirectoryName(medQualityFile), true); }
+                            medQualityFile = string.Empty;
                         }
                     }
 
@@ -108,6 +110,10 @@ namespace GltfPluginsData.GltfExporterAPI
                         Settings.ApplyDracoCompression,
                         medQualityFile,
                         lowQualityFile);
+
+                    // Each LOD pass keeps its .gltf and .bin files in its own temporary folder until now.
+                    foreach (string lodFile in new[] { medQualityFile, lowQualityFile }.Where(f => f.Length > 0))
+                    { Directory.Delete(Path.GetDirectoryName(lodFile), true); }
                 }
             }
 
