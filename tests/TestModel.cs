@@ -1,10 +1,26 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Autodesk.Revit.DB;
+using GltfPluginsData.GltfExporterAPI.MsToolkit;
 
 /// <summary>Builds stand-in Revit documents for the tests.</summary>
 static class TestModel
 {
+    /// <summary>The repository's root folder, found from the test assembly's own place.</summary>
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(TestModel).Assembly.CodeBase).LocalPath));
+        while (!File.Exists(Path.Combine(dir.FullName, "RevitToGltf.sln"))) { dir = dir.Parent; }
+        return dir.FullName;
+    }
+
+    /// <summary>Points the toolkit at the converter stand-in in stubs/.</summary>
+    public static void UseConverterStandIn()
+    {
+        MicrosoftGltfToolkit.ConverterPath = Path.Combine(RepoRoot(), "stubs", "WindowsMRAssetConverter", "WindowsMRAssetConverter.exe");
+    }
+
     public static string NewFolder()
     {
         var path = Path.Combine(Path.GetTempPath(), "gltf-tests", Path.GetRandomFileName());

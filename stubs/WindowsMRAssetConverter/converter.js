@@ -15,14 +15,15 @@ function parseArgs(argv) {
     const a = argv[i];
     const value = () => {
       if (i + 1 >= argv.length) { throw new Error(a + " needs a value"); }
-      return argv[++i];
+      // The converter is a Windows program: a backslash in a path is a separator.
+      return argv[++i].replace(/\\/g, "/");
     };
     if (a === "-o") { args.output = value(); }
     else if (a === "-temp-directory") { args.temp = value(); }
     else if (a === "-lod") { args.lods = value().split(",").filter(p => p.length > 0); }
     else if (a === "-compress-meshes") { args.compress = true; }
     else if (a.startsWith("-") || args.input) { throw new Error("unknown argument: " + a); }
-    else { args.input = a; }
+    else { args.input = a.replace(/\\/g, "/"); }
   }
   if (!args.input || !args.output) {
     throw new Error("usage: WindowsMRAssetConverter <in.gltf> -o <out.glb> [-temp-directory <dir>] " +

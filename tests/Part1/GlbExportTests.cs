@@ -3,19 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using GltfPluginsData.GltfExporterAPI;
-using GltfPluginsData.GltfExporterAPI.MsToolkit;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>.glb output: packed directly, or built by the converter stand-in with Draco and MSFT_lod.</summary>
 public class GlbExportTests
 {
-    static GlbExportTests()
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(GlbExportTests).Assembly.CodeBase).LocalPath));
-        while (!File.Exists(Path.Combine(dir.FullName, "RevitToGltf.sln"))) { dir = dir.Parent; }
-        MicrosoftGltfToolkit.ConverterPath = Path.Combine(dir.FullName, "stubs", "WindowsMRAssetConverter", "WindowsMRAssetConverter.exe");
-    }
+    static GlbExportTests() { TestModel.UseConverterStandIn(); }
 
     /// <summary>Exports the test house, checks the GLB header and that the temporary folder is gone, and returns the JSON chunk.</summary>
     static JObject Export(GltfExportSettings settings, out byte[] glb)
