@@ -1,4 +1,5 @@
-using TELSALIA.Revit.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI.Schema;
+using Buffer = System.Buffer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,11 +6,14 @@ using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using Newtonsoft.Json;
-using TELSALIA.Revit.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI;
+using GltfPluginsData.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI.Utilities;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using Material = TELSALIA.Revit.GltfExporterAPI.Schema.Material;
+using Material = GltfPluginsData.GltfExporterAPI.Schema.Material;
+using Asset = Autodesk.Revit.DB.Visual.Asset;
 
 namespace TELSALIA.Revit.GltfExporterAPI
 {
@@ -146,7 +149,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // The buffer name uses the count before adding, so the first buffer is named
             // "<output>_0.bin".
             GltfExt.AddBuffer(_gltfJson, Path.GetFileNameWithoutExtension(Settings.OutputFilePath) + "_" + _gltfJson.Buffers.Count.ToString() + ".bin");
-            GltfExt.AddNodes(_gltfJson, drawPrimitives: true);
+            GltfExt.AddNodes(_gltfJson, scaleToMeters: true);
             GltfExt.AddScene(_gltfJson);
 
             // Pops the identity transform pushed in OnViewBegin.
@@ -171,8 +174,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // Handle mode
             switch (Settings.MeshGrouping)
             {
-                case GroupMeshes.Material:
-                case GroupMeshes.Element:
+                case GroupMeshes.ByMaterial:
+                case GroupMeshes.ByElement:
                     // In Material mode this name is only a fallback, because OnMaterial overwrites
                     // it with the material name.
                     _currentGroupName = elem?.UniqueId ?? "INVALID_ELEMENTS";
@@ -223,7 +226,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // stay separate entries.
             _currentMaterialName = string.IsNullOrEmpty(_currentLinkTitle) ? materialName : materialName + " from " + _currentLinkTitle;
 
-            if (Settings.MeshGrouping == GroupMeshes.Material)
+            if (Settings.MeshGrouping == GroupMeshes.ByMaterial)
                 _currentGroupName = _currentMaterialName;
 
             //Export material if settings allow

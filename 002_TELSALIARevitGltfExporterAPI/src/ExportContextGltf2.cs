@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
-using TELSALIA.Revit.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI;
+using GltfPluginsData.GltfExporterAPI.Schema;
+using Schema = GltfPluginsData.GltfExporterAPI.Schema;
 using Newtonsoft.Json;
 
 namespace TELSALIA.Revit.GltfExporterAPI

@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
-using TELSALIA.Revit.Shared;
+using GltfPluginsData.GltfExporterAPI;
+using GltfPluginsData.Shared;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,10 +91,9 @@ namespace TELSALIA.Revit.GltfExporterAPI
             set
             {
                 applyDracoCompression = value;
-                // Path.ChangeExtension returns a new string and OutputFilePath is get-only, so the
-                // output path and ExportAsGlb are unchanged here.
+                // The toolkit writes GLB, so the output path takes the .glb extension.
                 if (value && !string.IsNullOrEmpty(OutputFilePath))
-                    Path.ChangeExtension(OutputFilePath, "glb");
+                    OutputFilePath = Path.ChangeExtension(OutputFilePath, "glb");
             }
         }
         public bool ApplyMicrosoftLodExtension
@@ -105,7 +105,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 if (value)
                 {
                     if (!string.IsNullOrEmpty(OutputFilePath))
-                        Path.ChangeExtension(OutputFilePath, "glb");
+                        OutputFilePath = Path.ChangeExtension(OutputFilePath, "glb");
 
                     // Goes through the LevelOfDetail setter, which is already clamped to at least
                     // 3 at this point.
@@ -132,7 +132,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// <summary>
         /// Physical i/o file.
         /// </summary>
-        public string OutputFilePath { get; }
+        public string OutputFilePath { get; private set; }
 
         /// <summary>
         /// Output folder.

@@ -2,7 +2,8 @@ using System;
 using Autodesk.Revit.DB;
 using System.Collections.Generic;
 using System.IO;
-using TELSALIA.Revit.GltfExporterAPI.MsToolkit;
+using GltfPluginsData.GltfExporterAPI;
+using GltfPluginsData.GltfExporterAPI.MsToolkit;
 
 namespace TELSALIA.Revit.GltfExporterAPI
 {
@@ -77,9 +78,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 }
             }
 
-            // Also runs after the toolkit step, so a .glb output can be written twice, the second
-            // time by Pack.
-            if (Settings.ExportAsGlb)
+            // Packs only when the toolkit step did not run, so its output is not overwritten.
+            else if (Settings.ExportAsGlb)
             {
                 glTFLoader.Interface.Pack(Settings.TemporaryGltfFilePath, Settings.OutputFilePath);
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using TELSALIA.Revit.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI.Schema;
 namespace TELSALIA.Revit.GltfExporterAPI
 {
   /// <summary>

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Schema = GltfPluginsData.GltfExporterAPI.Schema;
 namespace TELSALIA.Revit.GltfExporterAPI
 {
   /// <summary>

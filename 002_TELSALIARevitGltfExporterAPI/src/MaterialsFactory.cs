@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Drawing;
 using Autodesk.Revit.DB;
-using TELSALIA.Revit.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI;
+using GltfPluginsData.GltfExporterAPI.Schema;
 using System.Linq;
 using Autodesk.Revit.DB.Visual;
 using Color = System.Drawing.Color;
+using Asset = Autodesk.Revit.DB.Visual.Asset;
 
 namespace TELSALIA.Revit.GltfExporterAPI
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using GltfPluginsData.GltfExporterAPI;
 
 namespace TELSALIA.Revit.GltfExporterAPI
 {

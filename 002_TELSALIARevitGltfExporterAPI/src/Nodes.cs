@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using GltfPluginsData.GltfExporterAPI;
 
 namespace TELSALIA.Revit.GltfExporterAPI
 {

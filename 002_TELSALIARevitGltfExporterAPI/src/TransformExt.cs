@@ -1,5 +1,5 @@
 using Autodesk.Revit.DB;
-using TELSALIA.Revit.GltfExporterAPI.Schema;
+using GltfPluginsData.GltfExporterAPI.Schema;
 
 namespace TELSALIA.Revit.GltfExporterAPI
 {

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autodesk.Revit.DB;
+using Newtonsoft.Json.Linq;
+using TELSALIA.Revit.GltfExporterAPI;
+using Xunit;
+using GroupMeshes = GltfPluginsData.GltfExporterAPI.GroupMeshes;
+
+public class Part2GltfExporterTests
+{
+    /// <summary>The glTF JSON of a .gltf, or of a .glb's first chunk.</summary>
+    static JObject Read(string path)
+    {
+        if (Path.GetExtension(path) == ".gltf") { return JObject.Parse(File.ReadAllText(path)); }
+        var bytes = File.ReadAllBytes(path);
+        Assert.Equal("glTF", Encoding.ASCII.GetString(bytes, 0, 4));
+        return JObject.Parse(Encoding.UTF8.GetString(bytes, 20, BitConverter.ToInt32(bytes, 12)));
+    }
+
+    static List<string> MeshNodeNames(JObject gltf) => gltf["nodes"].Where(n => n["mesh"] != null).Select(n => (string)n["name"]).ToList();
+
+    [Theory]
+    [InlineData("house.gltf")]
+    [InlineData("house.glb")]
+    public void Export_WritesEveryElementOfTheView(string fileName)
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), fileName));
+
+        new GltfExporter(settings).Export(doc, view);
+
+        // A .gltf result is left in the public TemporaryFolder; a .glb is packed to the output path.
+        var gltf = Read(settings.OutputFilePath.EndsWith(".glb") ? settings.OutputFilePath : Path.Combine(settings.TemporaryFolder, fileName));
+        Assert.Equal(3, MeshNodeNames(gltf).Count);
+        Assert.All(gltf["meshes"], m => Assert.Equal(36, (int)gltf["accessors"][(int)m["primitives"][0]["indices"]]["count"]));
+        Assert.Equal(new[] { "Concrete", "Wood" }, gltf["materials"].Select(m => (string)m["name"]));
+    }
+
+    [Theory]
+    [InlineData(3, true)]
+    [InlineData(4, false)]
+    [InlineData(5, true)]
+    public void ExportOfChosenElements_WritesOnlyTheirNodes(int variant, bool inOutputFolder)
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var steel = TestModel.AddMaterial(doc, "Steel", 90, 90, 100);
+        var chosen = TestModel.AddElement(doc, BuiltInCategory.OST_Walls, "Walls", "Wall 3", TestModel.Box(new XYZ(0, 9, 0), new XYZ(10, 10, 3), steel.Id));
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "chosen.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+        var exporter = new GltfExporter(settings);
+        var ids = new List<ElementId> { chosen.Id };
+
+        if (variant == 3) { exporter.Export3(doc, view, ids); }
+        else if (variant == 4) { exporter.Export4(doc, view, ids); }
+        else { exporter.Export5(doc, view, ids, copyFiles: true); }
+
+        var folder = inOutputFolder ? settings.OutputDirectoryPath : settings.TemporaryFolder;
+        var gltf = Read(Path.Combine(folder, "chosen.gltf"));
+        Assert.Equal(new[] { chosen.Id.IntegerValue.ToString() }, MeshNodeNames(gltf));
+        Assert.Equal("Steel", (string)gltf["materials"].Single()["name"]);
+        Assert.True(File.Exists(Path.Combine(folder, (string)gltf["buffers"][0]["uri"])));
+    }
+
+    [Theory]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public void Exports_ThrowOnANullDocumentOrView(bool nullDoc, bool nullView)
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var d = nullDoc ? null : doc;
+        var v = nullView ? null : view;
+        var exporter = new GltfExporter(new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "x.gltf")));
+
+        Assert.Throws<ArgumentNullException>(() => exporter.Export(d, v));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export3(d, v));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export4(d, v));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export5(d, v));
+    }
+
+    [Fact]
+    public void Settings_RejectAnExtensionOtherThanGltfOrGlb()
+    {
+        Assert.Throws<ArgumentException>(() => new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.obj")));
+    }
+
+    [Theory]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public void DracoOrLod_SwitchTheOutputToGlb(bool draco, bool lod)
+    {
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf"))
+        { ApplyDracoCompression = draco, ApplyMicrosoftLodExtension = lod };
+
+        Assert.Equal(".glb", Path.GetExtension(settings.OutputFilePath));
+    }
+}
