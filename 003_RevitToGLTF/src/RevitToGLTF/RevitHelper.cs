@@ -470,17 +470,7 @@ namespace RevitToGLTF
         {
             List<Element> docElements = new List<Element>();
 
-            FilteredElementCollector collector = null;
-            if (viewToExport != null)
-            {
-                collector = new FilteredElementCollector(revitDocument, viewToExport.Id).WhereElementIsNotElementType();
-            }
-            else
-            {
-                collector = new FilteredElementCollector(revitDocument).WhereElementIsNotElementType();
-            }
-            IList<Element> docModelElements = collector.ToElements();
-            docElements.AddRange(GetExportElementInList(docModelElements));
+            docElements.AddRange(ElementJudgment.GetModelElementInDocument(revitDocument, viewToExport));
 
             // Linked documents are searched with the host view's id, and their own links are not
             // followed because coordinateWithLink is not passed on.
@@ -518,15 +508,7 @@ namespace RevitToGLTF
         public static List<Element> FilterType(Document revitDoc, System.Type filterType, Autodesk.Revit.DB.View viewToExport = null, bool coordinateWithLink = false)
         {
             List<Element> retList = new List<Element>();
-            FilteredElementCollector fileElements = null;
-            if (viewToExport == null)
-                fileElements = new FilteredElementCollector(revitDoc);
-            else
-                fileElements = new FilteredElementCollector(revitDoc,viewToExport.Id);
-            fileElements.OfClass(filterType);
-            // OfClass is applied twice to the same collector; the result is the same as applying
-            // it once.
-            retList.AddRange(fileElements.OfClass(filterType).ToElements());
+            retList.AddRange(FilterUtil.FilterType(revitDoc, filterType, viewToExport));
 
             if (coordinateWithLink)
             {

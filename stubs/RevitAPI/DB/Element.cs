@@ -13,6 +13,9 @@ namespace Autodesk.Revit.DB
         public virtual string Name { get; set; } = string.Empty;
         public Category Category { get; set; }
 
+        /// <summary>The id of the element's type; the stand-in's plain elements have none.</summary>
+        public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
+
         /// <summary>Stand-in only: the element's own geometry (meshes, instances), in its own coordinates.</summary>
         public IList<GeometryObject> Geometry { get; } = new List<GeometryObject>();
 
@@ -22,7 +25,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementType : Element { }
+    public class ElementType : Element
+    {
+        public string FamilyName { get; set; } = string.Empty;
+    }
 
     public class Material : Element
     {
@@ -71,6 +77,8 @@ namespace Autodesk.Revit.DB
         internal Transform Transform { get; }
 
         public Transform GetTransform() => Transform;
+
+        public override ElementId GetTypeId() => Symbol.Id;
 
         public override GeometryElement get_Geometry(Options options)
         {
