@@ -1,5 +1,6 @@
 // Does Revit's part for an add-in command and no more: reads the .addin manifest, loads the assembly
 // it names, creates the command and runs it on a stand-in document whose active view is a 3D view.
+// Then it exports the walls through part 2's library (Export5).
 using System;
 using System.IO;
 using System.Linq;
@@ -26,6 +27,12 @@ static class Program
 
         Console.WriteLine("Result: " + result);
         Console.WriteLine("Message: " + message);
+        // Part 2's library: the walls alone, exported beside the command's output.
+        Document doc = data.Application.ActiveUIDocument.Document;
+        var walls = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements().Where(e => e.Name.StartsWith("Wall")).Select(e => e.Id).ToList();
+        var settings = new TELSALIA.Revit.GltfExporterAPI.GltfExportSettings(Path.GetFullPath("walls.gltf")) { MeshGrouping = GltfPluginsData.GltfExporterAPI.GroupMeshes.ByMaterial };
+        new TELSALIA.Revit.GltfExporterAPI.GltfExporter(settings).Export5(doc, (View3D)doc.ActiveView, walls, copyFiles: true);
+
         foreach (var file in Directory.EnumerateFiles(Environment.CurrentDirectory, "*", SearchOption.AllDirectories).Where(f => File.GetLastWriteTime(f) >= start))
         { Console.WriteLine("Written: " + file + " (" + new FileInfo(file).Length + " bytes)"); }
         return result == Result.Succeeded ? 0 : 1;

@@ -39,6 +39,18 @@ public class Part2GltfExporterTests
         Assert.Equal(new[] { "Concrete", "Wood" }, gltf["materials"].Select(m => (string)m["name"]));
     }
 
+    [Fact]
+    public void Export_WithDraco_BuildsTheGlbThroughTheToolkit()
+    {
+        TestModel.UseConverterStandIn();
+        var doc = TestModel.WallsAndFloor(out var view);
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { ApplyDracoCompression = true };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        Assert.Contains("KHR_draco_mesh_compression", Read(settings.OutputFilePath)["extensionsUsed"].Select(e => (string)e));
+    }
+
     [Theory]
     [InlineData(3, true)]
     [InlineData(4, false)]
