@@ -184,6 +184,15 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
             new CustomExporter(doc, context) { IncludeGeometricObjects = false, ShouldStopOnError = true  }.Export(view);
 
+            WriteOutput(doc, view, elementIds);
+        }
+
+        /// <summary>
+        /// After a pass into the temporary folder: builds the .glb through the toolkit for Draco or LOD,
+        /// copies a .gltf result with its folder next to OutputFilePath, then removes the temporary folder.
+        /// </summary>
+        internal void WriteOutput(Document doc, View3D view, List<string> elementIds)
+        {
             if (Settings.ApplyMicrosoftLodExtension || Settings.ApplyDracoCompression)
             {
                 using (MicrosoftGltfToolkit tookit = new MicrosoftGltfToolkit())

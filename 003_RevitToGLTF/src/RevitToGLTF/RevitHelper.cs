@@ -184,7 +184,7 @@ namespace RevitToGLTF
                 // categories; a user category id prints as a plain number.
                 typeProperty.category = ((BuiltInCategory)e.Category.Id.IntegerValue).ToString();
             }
-            typeProperty.properties = RevitExportV3.ExportGLTF.glTFExportContextV3.GetGLTFProperties(e, true, view, null);
+            typeProperty.properties = GetGLTFProperties(e, true, view);
             return typeProperty;
         }
 

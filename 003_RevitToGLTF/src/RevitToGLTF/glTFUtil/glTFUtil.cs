@@ -7,6 +7,9 @@ using SharpGLTF.Schema2;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using glTFAccessor = GltfPluginsData.GltfExporterAPI.Schema.Accessor;
+using glTFBufferView = GltfPluginsData.GltfExporterAPI.Schema.BufferView;
+using glTFMaterial = GltfPluginsData.GltfExporterAPI.Schema.Material;
 
 #region 生成Gltf文件结构体
 
@@ -107,6 +110,12 @@ namespace RevitToGLTF.glTFUtil
     {
         public string uri { get; set; }
     }
+    /// <summary>
+    /// A glTF sampler left at glTF's default filters and wrapping.
+    /// </summary>
+    public class glTFSampler
+    {
+    }
     public enum ComponentType
     {
         /// <summary>
@@ -137,6 +146,12 @@ namespace RevitToGLTF.glTFUtil
         public List<double> normals = new List<double>();
         public List<string> uvs = new List<string>();
         public List<int> index = new List<int>();
+    }
+    /// <summary>
+    /// Imported statically by App, which takes nothing from it.
+    /// </summary>
+    public static class Exporter
+    {
     }
     public struct MainJson
     {
