@@ -165,7 +165,7 @@ namespace RevitToGLTF
             WriteHelper.Log("主进程ID为：" + System.Diagnostics.Process.GetCurrentProcess().Id, "info");
             List<JsonComponents> jcs = new List<JsonComponents>();
             List<ExportedElement> instancesToExport = new List<ExportedElement>();
-            IList<Element> modelElementInDocument = RvtToObj.RevitUtil.ElementJudgment.GetModelElementInDocument(doc2, view3D).ToList();
+            List<Element> modelElementInDocument = RvtToObj.RevitUtil.ElementJudgment.GetModelElementInDocument(doc2, view3D).ToList();
             //筛选出FamilySymbol和modelElementInDocument的交集
             RevitHelper.GetFamilyInstances(doc2, modelElementInDocument, idsToExport).ForEach(e =>
             {

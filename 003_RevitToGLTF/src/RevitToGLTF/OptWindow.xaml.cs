@@ -33,7 +33,7 @@ using RevitExportV3.ExportGLTF;
 using RevitExportV3.Export3Dtiles.Tileset;
 
 using RevitToGLTF;
-using static RevitToGLTF.glTFUtil;
+using RevitToGLTF.glTFUtil;
 
 using RevitToSbmx;
 
@@ -1019,7 +1019,7 @@ namespace RevitToGLTF
                             var batFile = Path.Combine(appDirectory, "cmd.bat");
                             // The Draco checkbox value fills both fields. The JSON is escaped so
                             // it can be passed as one quoted batch argument.
-                            b<bool, bool> cbbb = new b<bool, bool>(cb_Draco.IsChecked.Value, cb_Draco.IsChecked.Value);
+                            var cbbb = new { A = cb_Draco.IsChecked.Value, B = cb_Draco.IsChecked.Value };
                             string strcbbb = JsonConvert.SerializeObject(cbbb).Replace("\"", "\\\""); ;
                             // The script receives three quoted arguments: the temp zip, the output
                             // path as .sbmz, and the option JSON.

@@ -10,7 +10,7 @@ using System.Linq;
 using static RevitExportV3.ExportUtils.Utils;
 using CommomHelper;
 using RvtToObj.RevitUtil;
-using static RevitToGLTF.glTFUtil;
+using RevitToGLTF.glTFUtil;
 
 namespace RevitToGLTF
 {
@@ -80,7 +80,7 @@ namespace RevitToGLTF
                 }
             }
         }
-        public static void ExportElemPropertiesJson(string filepath, List<glTFUtil.JsonComponents> bimProperties, string fileExtension="")
+        public static void ExportElemPropertiesJson(string filepath, List<JsonComponents> bimProperties, string fileExtension="")
         {
             glTFUtil.MainJson mainJson = new glTFUtil.MainJson();
             glTFUtil.JsonObjects jsonObjects = new glTFUtil.JsonObjects();
@@ -143,9 +143,9 @@ namespace RevitToGLTF
         
         //Json
         public static Dictionary<int, List<int>> hostIds = new Dictionary<int, List<int>>();
-        public static glTFUtil.JsonComponents Convert2GLTFProperties(Element e, bool includeType, View view)
+        public static JsonComponents Convert2GLTFProperties(Element e, bool includeType, View view)
         {
-            glTFUtil.JsonComponents typeProperty = new glTFUtil.JsonComponents();
+            JsonComponents typeProperty = new JsonComponents();
             if (e == null) return typeProperty;
             var name = e.Name;
             var catName = e.Category?.Name;
@@ -184,7 +184,7 @@ namespace RevitToGLTF
                 // categories; a user category id prints as a plain number.
                 typeProperty.category = ((BuiltInCategory)e.Category.Id.IntegerValue).ToString();
             }
-            typeProperty.properties = RevitExportV3.ExportGLTF.glTFExportContextV3.GetGLTFProperties(e, true, view, null);
+            typeProperty.properties = GetGLTFProperties(e, true, view);
             return typeProperty;
         }
 

@@ -14,6 +14,9 @@ namespace Autodesk.Revit.DB
         OST_GenericModel = -2000151,
         OST_Levels = -2000240,
         OST_Materials = -2000700,
+        OST_Rooms = -2000160,
+        OST_ProjectBasePoint = -2001271,
+        OST_SharedBasePoint = -2001272,
         OST_Truss = -2001336,
         OST_IOSModelGroups = -2000095,
     }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FilteredElementCollector
+    public partial class FilteredElementCollector
     {
         private IEnumerable<Element> _elements;
 

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
         private int _nextId = 100000;
@@ -18,8 +18,8 @@ namespace Autodesk.Revit.DB
             PathName = pathName;
         }
 
-        public string Title { get; }
-        public string PathName { get; }
+        public string Title { get; private set; }
+        public string PathName { get; private set; }
         public bool IsFamilyDocument => false;
         public View ActiveView { get; set; }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public class Element
+    public partial class Element
     {
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; }
@@ -62,9 +62,9 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetMemberIds() => new List<ElementId>(MemberIds);
     }
 
-    public class FamilySymbol : ElementType { }
+    public partial class FamilySymbol : ElementType { }
 
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         /// <summary>Stand-in only: an instance of symbol placed with transform.</summary>
         public FamilyInstance(FamilySymbol symbol, Transform transform)

@@ -3,13 +3,13 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType { Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6, Section = 117 }
 
-    public class View : Element
+    public partial class View : Element
     {
         public virtual ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         public override ViewType ViewType { get; set; } = ViewType.ThreeD;
     }

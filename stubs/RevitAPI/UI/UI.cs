@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
+    public partial class Application
     {
         public string VersionNumber { get; set; } = "2020";
     }
