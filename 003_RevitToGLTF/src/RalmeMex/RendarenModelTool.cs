@@ -356,7 +356,7 @@ public class RendarenModelTool : IDisposable
             }
             catch (Exception e)
             {
-                WriteHelper.Log("Await()", e.Message);
+                WriteHelper.Log("Await(): " + e.Message, "error");
             }
             
         };

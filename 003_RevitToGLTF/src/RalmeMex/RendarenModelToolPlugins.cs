@@ -274,7 +274,7 @@ namespace RalmeMex
                 }
                 catch (Exception e)
                 {
-                    WriteHelper.Log("Await()", e.Message);
+                    WriteHelper.Log("Await(): " + e.Message, "error");
                 }
             };
             timer.Start();

@@ -162,7 +162,7 @@ namespace RevitToGLTF
         private void InitRevitPathTxt()
         {
             List<string> vers = RevitEngine.GetAllIntallPath();
-            var ver = vers.FirstOrDefault(s => s.Contains("Revit " + AppRvtVersion));
+            var ver = vers?.FirstOrDefault(s => s.Contains("Revit " + AppRvtVersion));
             if (ver != null)
             {
                 ver= ver.EndsWith(@"\") ? ver: ver+ @"\";

@@ -1056,7 +1056,7 @@ namespace RevitToGLTF
                 // Otherwise it only logs the problem.
                 if (!File.Exists(tb_rvtFilePath.Text) || this.RvtMains.Count == 0)
                 {
-                    WriteHelper.Log("tb_rvtFilePath文件不存在或this.RvtMains数量为0：", tb_rvtFilePath.Text);
+                    WriteHelper.Log("tb_rvtFilePath文件不存在或this.RvtMains数量为0：" + tb_rvtFilePath.Text, "error");
                     return;
                 }
 
@@ -1143,7 +1143,10 @@ namespace RevitToGLTF
             #region 老代码
             try
             {
+                string outputPath = tb_OutFilePath.Text;
                 ReadRvt2(startupParam.InputRvtPath, startupParam.ExportFamilyTreeInfo, avi);
+                // ReadRvt2 fills the boxes from the model; the output argument stays the export's path.
+                tb_OutFilePath.Text = outputPath;
 
                 string logpath = Path.Combine(appDirectory, "runLog.txt");
                 if (File.Exists(logpath))
@@ -1533,8 +1536,6 @@ namespace RevitToGLTF
         {
             try
             {
-                Process p = Process.GetCurrentProcess();
-                p.Kill();
                 Process[] ps = Process.GetProcesses();
                 foreach (Process proc in ps)
                 {
@@ -1542,6 +1543,8 @@ namespace RevitToGLTF
                         if (proc.ProcessName.Contains("Autodesk Revit"))
                             proc.Kill();
                 }
+                Process p = Process.GetCurrentProcess();
+                p.Kill();
             }
             catch
             {
@@ -1631,7 +1634,7 @@ namespace RevitToGLTF
                 catch (Exception ex)
                 {
                     this.SetPreviewStatus("出错了:" + ex.Message);
-                    WriteHelper.Log("无法预览：", ex.Message);
+                    WriteHelper.Log("无法预览：" + ex.Message, "error");
                 }
             });
         }
@@ -1672,7 +1675,7 @@ namespace RevitToGLTF
                 Process[] ps = Process.GetProcesses();
                 foreach (Process proc in ps)
                 {
-                    if (proc.ProcessName.Contains("CPS模型优化工具"))
+                    if (proc.ProcessName.Contains("rendaren-model-tool"))
                     {
                         proc.Kill();
                         break;

@@ -760,7 +760,7 @@ namespace RevitToGLTF
                 return;
             CommomHelper.UMsgBox msgBox = new CommomHelper.UMsgBox();
             msgBox.Show("确定退出程序？", "提示", true);
-            if ((bool)msgBox.DialogResult)
+            if (!(bool)msgBox.DialogResult)
             {
                 e.Cancel = true;
             }
@@ -1037,7 +1037,7 @@ namespace RevitToGLTF
                 // model.
                 if (!File.Exists(tb_rvtFilePath.Text)||RvtMains.Count==0)
                 {
-                    Log("tb_rvtFilePath文件不存在或this.RvtMains数量为0：", tb_rvtFilePath.Text);
+                    Log("tb_rvtFilePath文件不存在或this.RvtMains数量为0：" + tb_rvtFilePath.Text, "error");
                     return;
                 }
                 if (showModelView)
@@ -1137,7 +1137,10 @@ namespace RevitToGLTF
 
             try
             {
+                string outputPath = tb_OutFilePath.Text;
                 ReadRvt2(startupParam.InputRvtPath, startupParam.ExportFamilyTreeInfo, revitVersion);
+                // ReadRvt2 fills the boxes from the model; the output argument stays the export's path.
+                tb_OutFilePath.Text = outputPath;
 
                 string logPath = Path.Combine(appDirectory, "runLog.txt");
                 if (File.Exists(logPath)) File.Delete(logPath);
@@ -1616,7 +1619,7 @@ namespace RevitToGLTF
                 catch (Exception e)
                 {
                     SetPreviewStatus("出错了:" + e.Message);
-                    Log("无法预览：", e.Message);
+                    Log("无法预览：" + e.Message, "error");
                 }
             });
         }
@@ -1658,7 +1661,7 @@ namespace RevitToGLTF
                 {
                     // Kills only the first process whose name contains that text. Access errors
                     // are swallowed.
-                    if (p.ProcessName.Contains("CPS模型优化工具"))//进程名
+                    if (p.ProcessName.Contains("rendaren-model-tool"))//进程名
                     {
                         p.Kill();
                         break;

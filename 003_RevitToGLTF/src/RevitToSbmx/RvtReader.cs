@@ -79,9 +79,9 @@ namespace RevitToSbmx
                 catch (Exception ex)
                 {
                     CommomHelper.WriteHelper.Log(revitProgram.VersionNumber + "版本不能打开这个文件：" + ex.Message, "error");
-                    // A failed open closes the engine but leaves AppStart false. A later call
-                    // therefore reuses this closed engine instead of creating a new one.
+                    // A failed open closes the engine, so the next call creates a new one.
                     REngine.Close();
+                    AppStart = true;
                 }
             }
             return false;
