@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RalmeMex;
+using RevitExportV3.ExportGLTF;
 using RevitExportV3.ExportUtils;
 using RevitToGLTF;
 using Xunit;
@@ -130,62 +132,108 @@ public class ProgramTests
         Assert.False(doc.IsModifiable);
     }
 
-    [Fact]
-    public async Task RendarenModelTool_OptimizesAwaitsProgressAndGetsThePreview_OverLoopbackLines()
+    /// <summary>The house's glTF (with its .bin) and a SymbolProperties file, zipped as the export zips its folder.</summary>
+    private static string HouseZip()
     {
-        // Start launches ../rendaren-model-tool.exe with "--mode server --port N". A script stands in for it
-        // and writes its arguments down; the test then connects to that port as the tool would.
-        var exe = Path.Combine(Path.GetDirectoryName(typeof(RendarenModelTool).Assembly.Location), "..", "rendaren-model-tool.exe");
-        var argsFile = Path.Combine(TestModel.NewFolder(), "args.txt");
-        File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" > '" + argsFile + "'\n");
-        Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+        var doc = TestModel.WallsAndFloor(out var view);
+        var folder = TestModel.NewFolder();
+        var setting = new ExportGLTFSettingV3 { ModelLevelOfDetail = 8 };
+        new CustomExporter(doc, new glTFExportContextV3(doc, view, Path.Combine(folder, "house.gltf"), null, setting, null)).Export(view);
+        File.WriteAllText(Path.Combine(folder, "house-SymbolProperties.json"), "{\"objects\":{\"components\":[]}}");
+        var zip = Path.Combine(TestModel.NewFolder(), "house.zip");
+        ZipFloClass.ZipGltFloder(folder, zip);
+        return zip;
+    }
 
-        var tool = new RendarenModelTool();
-        var started = tool.Start();
-        var watch = Stopwatch.StartNew();
-        while (!File.Exists(argsFile) || File.ReadAllText(argsFile).Length == 0) { Assert.True(watch.Elapsed.TotalSeconds < 20); await Task.Delay(50); }
-        var args = File.ReadAllText(argsFile).Trim();
-        Assert.Matches(@"^--mode server --port \d+$", args);
-        using (var client = new TcpClient())
-        {
-            client.Connect(IPAddress.Loopback, int.Parse(args.Split(' ').Last()));
-            await started;
-            var reader = new StreamReader(client.GetStream());
-            var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-            async Task<JObject> Next(string op)
-            {
-                while (true)
-                {
-                    var line = reader.ReadLineAsync();
-                    Assert.Same(line, await Task.WhenAny(line, Task.Delay(20000)));
-                    var m = JObject.Parse(line.Result);
-                    if ((string)m["op"] == op) { return m; }
-                }
-            }
-            void Answer(JObject request, object payload) =>
-                writer.WriteLine(new JObject { ["type"] = 1, ["op"] = request["op"], ["seq"] = request["seq"], ["payload"] = JToken.FromObject(payload).ToString() }.ToString(Newtonsoft.Json.Formatting.None));
+    private static async Task<T> Within<T>(Task<T> task)
+    {
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(30000)));
+        return await task;
+    }
 
-            var optimizing = tool.Optimize(new[] { new RendarenModelTool.OptimizeParam { Input = "a.zip", Options = new RendarenModelTool.OptimizeOptions(false, false) } });
-            var optimize = await Next("optimize");
-            Assert.Equal((0, 1), ((int)optimize["type"], (int)optimize["seq"]));
-            var input = JArray.Parse((string)optimize["payload"]).Single();
-            Assert.Equal(("a.zip", false, false), ((string)input["input"], (bool)input["options"]["join"], (bool)input["options"]["instance"]));
-            writer.WriteLine("not a message");
-            writer.WriteLine("{\"type\":1,\"seq\":99}");
-            Answer(optimize, new[] { new { uid = "u1", status = "queued", done = false } });
-            Assert.Equal("u1", (await optimizing).Single().Uid);
+    [Fact]
+    public async Task RendarenModelTool_StartsTheTool_OptimizesAZip_AndGetsAPageListingTheOutput()
+    {
+        // Start runs ../rendaren-model-tool.exe (the stand-in, placed there by the build), which connects back.
+        var tool = await Within(new RendarenModelTool().Start());
+        var input = new RendarenModelTool.OptimizeParam { Input = HouseZip(), Options = new RendarenModelTool.OptimizeOptions(false, false) };
+        Assert.Single(await Within(tool.Optimize(new[] { input })));
+        Assert.True(await Within(tool.Await()));
+        Assert.Equal("done", (await Within(tool.Progress())).Items.Single().Status);
 
-            var awaiting = tool.Await();
-            Answer(await Next("progress"), new { done = false, items = new object[0] });
-            Assert.False(awaiting.IsCompleted);
-            Answer(await Next("progress"), new { done = true, items = new object[0] });
-            Assert.True(await awaiting);
-
-            var previewing = tool.GetPreview();
-            Answer(await Next("getPreview"), new { url = "http://127.0.0.1:5173/preview" });
-            Assert.Equal("http://127.0.0.1:5173/preview", await previewing);
-        }
+        var page = File.ReadAllText(new Uri(await Within(tool.GetPreview())).LocalPath);
+        var listed = Regex.Matches(page, "href=\"([^\"]+)\"").Cast<Match>().Select(m => new Uri(m.Groups[1].Value).LocalPath).ToList();
+        Assert.Equal(new[] { "house-SymbolProperties.json", "house.bin", "house.gltf" }, listed.Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        Assert.All(listed, f => Assert.True(File.Exists(f)));
         tool.Dispose();
-        File.Delete(exe);
+        Assert.True(tool._process.WaitForExit(10000));
+    }
+
+    [Fact]
+    public async Task RendarenModelToolPlugins_WhenTheToolFailsTheItem_AwaitEnds_AndThereIsNoPreview()
+    {
+        var tool = await Within(new RendarenModelToolPlugins().Start());
+        var missing = new RendarenModelToolPlugins.OptimizeParam { Input = Path.Combine(TestModel.NewFolder(), "missing.zip"), Options = new RendarenModelToolPlugins.OptimizeOptions(false, false) };
+        await Within(tool.Optimize(new[] { missing }));
+        Assert.True(await Within(tool.Await()));
+        Assert.Equal("failed", (await Within(tool.Progress())).Items.Single().Status);
+        Assert.Null(await Within(tool.GetPreview()));
+        tool.Dispose();
+    }
+
+    /// <summary>Runs cmd.bat's program, beside the program, with the arguments the export gives cmd.bat.</summary>
+    private static void RunCmdBat(string zip, string sbmz, bool draco)
+    {
+        string options = JsonConvert.SerializeObject(new { A = draco, B = draco }).Replace("\"", "\\\"");
+        var start = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(RevitHelper).Assembly.Location), "SbmzWriter.exe"),
+            string.Format("\"{0}\" \"{1}\" \"{2}\"", zip, sbmz, options)) { UseShellExecute = false };
+        start.EnvironmentVariables["GLTF_TOOLKIT_CONVERTER"] = Path.Combine(TestModel.RepoRoot(), "stubs", "WindowsMRAssetConverter", "WindowsMRAssetConverter.exe");
+        using (var process = Process.Start(start))
+        {
+            Assert.True(process.WaitForExit(60000));
+            Assert.Equal(0, process.ExitCode);
+        }
+    }
+
+    /// <summary>The windows' .sbmz decoding (inline in their click handlers, so repeated here): each byte's 4-bit halves swapped.</summary>
+    private static byte[] ReadSbmz(string sbmz)
+    {
+        byte[] apbytes = File.ReadAllBytes(sbmz);
+        byte[] antiBytes = new byte[apbytes.Length];
+        for (int i = 0; i < apbytes.Length; i++)
+        {
+            byte btmp = apbytes[i];
+            btmp = (byte)(((btmp >> 4) & 0x0F) + ((btmp << 4) & 0xF0));
+            antiBytes[i] = btmp;
+        }
+        return antiBytes;
+    }
+
+    private static List<string> EntryNames(ZipFile zip) => zip.Cast<ZipEntry>().Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal).ToList();
+
+    [Fact]
+    public void CmdBat_WritesTheZipAsAnSbmz_ThatTheWindowsReadBackIntoTheZipsEntries()
+    {
+        var zip = HouseZip();
+        var sbmz = Path.Combine(TestModel.NewFolder(), "out", "house-3D.sbmz");
+        RunCmdBat(zip, sbmz, false);
+
+        var read = ReadSbmz(sbmz);
+        Assert.Equal(File.ReadAllBytes(zip), read);
+        using (var zipFile = new ZipFile(new MemoryStream(read)))
+            Assert.Equal(new[] { "house-SymbolProperties.json", "house.bin", "house.gltf" }, EntryNames(zipFile));
+    }
+
+    [Fact]
+    public void CmdBat_WithDraco_PutsADracoGlbInPlaceOfTheGltfAndItsBin()
+    {
+        var sbmz = Path.Combine(TestModel.NewFolder(), "house.sbmz");
+        RunCmdBat(HouseZip(), sbmz, true);
+
+        using (var zipFile = new ZipFile(new MemoryStream(ReadSbmz(sbmz))))
+        {
+            Assert.Equal(new[] { "house-SymbolProperties.json", "house.glb" }, EntryNames(zipFile));
+            Assert.Contains("\"KHR_draco_mesh_compression\"", new StreamReader(zipFile.GetInputStream(zipFile.GetEntry("house.glb"))).ReadToEnd());
+        }
     }
 }
