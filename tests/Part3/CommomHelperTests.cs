@@ -7,6 +7,7 @@ using CommomHelper;
 using OpenMcdf;
 using Xunit;
 
+[Collection("runLog.txt")]
 public class CommomHelperTests
 {
     private static string InAppFolder(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);

@@ -16,6 +16,7 @@ using RevitExportV3.ExportUtils;
 using RevitToGLTF;
 using Xunit;
 
+[Collection("runLog.txt")] // the program's log, which CommomHelperTests reads
 public class ProgramTests
 {
     private static readonly Category Furniture = new Category(BuiltInCategory.OST_Furniture, "家具");
@@ -179,6 +180,28 @@ public class ProgramTests
         Assert.Equal("failed", (await Within(tool.Progress())).Items.Single().Status);
         Assert.Null(await Within(tool.GetPreview()));
         tool.Dispose();
+    }
+
+    [Fact]
+    public void RendarenModelTool_WhenTheToolIsGone_AwaitLogsItsErrorAtErrorLevel()
+    {
+        File.Delete(RunLog);
+        // Await's timer polls on for good, so it runs in a domain of its own whose unloading stops it.
+        var domain = AppDomain.CreateDomain("gone tool", null, AppDomain.CurrentDomain.SetupInformation);
+        try { domain.DoCallBack(AwaitOnAGoneTool); }
+        finally { AppDomain.Unload(domain); }
+        Assert.Contains(File.ReadLines(RunLog), l => l.Contains(" [error] Await(): "));
+    }
+
+    private static string RunLog => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runLog.txt");
+
+    private static void AwaitOnAGoneTool()
+    {
+        var tool = new RendarenModelTool().Start().Result;
+        tool._process.Kill();
+        tool._process.WaitForExit();
+        _ = tool.Await();
+        for (int i = 0; i < 100 && !(File.Exists(RunLog) && File.ReadAllText(RunLog).Contains("Await()")); i++) { System.Threading.Thread.Sleep(100); }
     }
 
     /// <summary>Runs cmd.bat's program, beside the program, with the arguments the export gives cmd.bat.</summary>
