@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
 
         public string Title { get; private set; }
         public string PathName { get; private set; }
-        public bool IsFamilyDocument => false;
         public View ActiveView { get; set; }
 
         /// <summary>Stand-in only: adds the element, giving it its id and unique id.</summary>

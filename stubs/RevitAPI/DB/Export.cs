@@ -88,8 +88,6 @@ namespace Autodesk.Revit.DB
         /// <summary>0 (opaque) to 1.</summary>
         public double Transparency { get; }
         public int Glossiness => 0;
-        public int Smoothness => 0;
-        public bool HasOverriddenAppearance => false;
         public Visual.Asset GetAppearance() => _appearance;
     }
 
@@ -138,8 +136,6 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> GetNormals() => new List<XYZ>(_normals);
         public XYZ GetNormal(int index) => _normals[index];
         public IList<UV> GetUVs() => new List<UV>();
-        public XYZ GetPoint(int index) => _points[index];
-        public PolymeshFacet GetFacet(int index) => _facets[index];
     }
 
     public class CustomExporter : IDisposable

@@ -116,7 +116,6 @@ namespace Autodesk.Revit.DB
 
         public string AsString() => _value as string;
         public double AsDouble() => _value is double d ? d : 0;
-        public int AsInteger() => _value is int i ? i : 0;
         public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
 
         /// <summary>The value as Revit shows it: numbers in the parameter's display unit, an id as its element's name.</summary>

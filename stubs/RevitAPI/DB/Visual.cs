@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB.Visual
         public string Name { get; }
         public int NumberOfConnectedProperties => _connected.Count;
         public AssetProperty GetConnectedProperty(int index) => _connected[index];
-        public IList<AssetProperty> GetAllConnectedProperties() => new List<AssetProperty>(_connected);
         public Asset GetSingleConnectedAsset() => _connected.OfType<Asset>().FirstOrDefault();
 
         /// <summary>Stand-in only: connects an asset (such as a bitmap) to this property.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (RevitNET.dll and Autodesk.Revit.ApplicationServices): Revit is the host and is not on
 // these machines. An embedded, UI-less Revit: the product starts an application that opens the documents the
-// stand-in holds for their paths (Document.SaveAs, or Application.AddDocumentFile for a file made elsewhere).
+// stand-in holds for their paths (saved with Document.SaveAs or Save).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,8 +40,6 @@ namespace Autodesk.Revit
             Autodesk.Revit.DB.LabelUtils.Language = _language;
         }
 
-        public void Exit() { Dispose(); }
-
         public void Dispose()
         {
             Application?.Dispose();
@@ -56,16 +54,7 @@ namespace Autodesk.Revit.ApplicationServices
     /// <summary>Identifies the client that starts the UI-less product.</summary>
     public class ClientApplicationId : IDisposable
     {
-        public ClientApplicationId(Guid guid, string clientName, string vendorId)
-        {
-            Guid = guid;
-            ClientName = clientName;
-            VendorId = vendorId;
-        }
-
-        public Guid Guid { get; }
-        public string ClientName { get; }
-        public string VendorId { get; }
+        public ClientApplicationId(Guid guid, string clientName, string vendorId) { }
         public void Dispose() { }
     }
 
@@ -76,7 +65,7 @@ namespace Autodesk.Revit.ApplicationServices
         public LanguageType Language { get; internal set; } = LanguageType.English_USA;
 
         /// <summary>
-        /// Opens the document the stand-in holds for the path (saved or added under it); throws as Revit
+        /// Opens the document the stand-in holds for the path (saved under it); throws as Revit
         /// does for a file it can't open: no such file, or one the stand-in holds no document for.
         /// </summary>
         public Autodesk.Revit.DB.Document OpenDocumentFile(string modelPathName)
@@ -86,12 +75,6 @@ namespace Autodesk.Revit.ApplicationServices
             if (document != null) { return document; }
             if (!File.Exists(modelPathName)) { throw new Exceptions.FileNotFoundException("The file does not exist: " + modelPathName); }
             throw new Exceptions.CorruptModelException("The file can't be opened: " + modelPathName);
-        }
-
-        /// <summary>Stand-in only: the document that a .rvt file made elsewhere holds, to open from path.</summary>
-        public static void AddDocumentFile(string path, Autodesk.Revit.DB.Document document)
-        {
-            Autodesk.Revit.DB.Document.StoreFile(path, document);
         }
 
         public void Dispose() { _disposed = true; }

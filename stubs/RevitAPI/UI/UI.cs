@@ -30,7 +30,6 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
-        public Selection.Selection Selection { get; } = new Selection.Selection();
     }
 
     public class TaskDialog
@@ -48,12 +47,8 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public class Selection
-    {
-        private List<ElementId> _ids = new List<ElementId>();
-        public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
-        public void SetElementIds(ICollection<ElementId> ids) { _ids = new List<ElementId>(ids); }
-    }
+    /// <summary>Only the namespace is imported (Nodes.cs).</summary>
+    public class Selection { }
 }
 
 namespace Autodesk.Revit.DB
