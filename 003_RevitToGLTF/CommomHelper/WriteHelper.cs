@@ -6,12 +6,12 @@ using System.Linq;
 namespace CommomHelper
 {
     /// <summary>
-    /// The program's text files, all in its own folder: runLog.txt (the log), args.txt (models
+    /// The program's text files, all in its own folder (the one this assembly ships in, also inside Revit): runLog.txt (the log), args.txt (models
     /// handed over by a launcher) and RevitPaths.txt (Revit install folders).
     /// </summary>
     public static class WriteHelper
     {
-        private static string InAppFolder(string fileName) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
+        private static string InAppFolder(string fileName) => Path.Combine(Path.GetDirectoryName(typeof(WriteHelper).Assembly.Location), fileName);
 
         /// <summary>
         /// Appends "time [level] message" to runLog.txt, which callers delete before a run.

@@ -133,6 +133,27 @@ public class ProgramTests
         Assert.False(doc.IsModifiable);
     }
 
+    [Fact]
+    public void ProjectProperties_OfTheBasePoint_NameItsFamily()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        doc.Add(new BasePoint { Category = new Category(BuiltInCategory.OST_ProjectBasePoint, "项目基点") });
+        var jc = RevitHelper.Convert2GLTFProperties(RevitHelper.GetBasePointDocument(doc), true, view);
+        Assert.Equal(("项目基点", "BasePoint"), (jc.familyName, jc.type));
+    }
+
+    [Fact]
+    public void ExportPreview_SavesTheTypesPreviewAsJpeg()
+    {
+        var doc = TestModel.WallsAndFloor(out _);
+        var desk = doc.Add(new FamilySymbol { Name = "1200", FamilyName = "Desk", Category = Furniture });
+        var d1 = doc.Add(new FamilyInstance(desk, null) { Name = "D1", Category = Furniture });
+        var path = Path.Combine(TestModel.NewFolder(), "PreviewImage", "1200.jpeg");
+        new ConvertorMain().ExportPreview(doc, d1, path);
+        using (var image = System.Drawing.Image.FromFile(path))
+            Assert.Equal((System.Drawing.Imaging.ImageFormat.Jpeg.Guid, 500, 500), (image.RawFormat.Guid, image.Width, image.Height));
+    }
+
     /// <summary>The house's glTF (with its .bin) and a SymbolProperties file, zipped as the export zips its folder.</summary>
     private static string HouseZip()
     {

@@ -1413,7 +1413,7 @@ namespace RevitToGLTF
                     Formatting = Formatting.Indented,
                     NullValueHandling = NullValueHandling.Ignore,
                 });
-                var fPath = Path.Combine(Path.GetDirectoryName(tb_rvtFilePath.Text), Path.GetFileNameWithoutExtension(tb_rvtFilePath.Text) + "-familyTree.json");
+                var fPath = Path.Combine(Path.GetDirectoryName(rvtMain.Rvtfile), Path.GetFileNameWithoutExtension(rvtMain.Rvtfile) + "-familyTree.json");
                 if (File.Exists(fPath))
                     File.Delete(fPath);
                 File.WriteAllText(fPath, s);

@@ -701,7 +701,7 @@ namespace RevitToGLTF
                                         continue;
 
                                     foreach (var node in
-                                        RvtMains[0].ViewElementTreeNodes.Where(d => d.DataType == RvtToObj.RevitUtil.ECosTreeNodeType.DirectoryType))
+                                        RvtMains[0].ViewElementTreeNodes.Where(d => d.DataType == RvtToObj.RevitUtil.ECosTreeNodeType.FamilySymbol))
                                     {
                                         foreach (var cItem in node.Children)
                                         {
@@ -1414,7 +1414,7 @@ namespace RevitToGLTF
                                 NullValueHandling = NullValueHandling.Ignore
                             });
                 // Built from tb_rvtFilePath, which was set above only in single mode.
-                var outPath = Path.Combine(Path.GetDirectoryName(tb_rvtFilePath.Text), Path.GetFileNameWithoutExtension(tb_rvtFilePath.Text) + "-familyTree.json");
+                var outPath = Path.Combine(Path.GetDirectoryName(rvtMain.Rvtfile), Path.GetFileNameWithoutExtension(rvtMain.Rvtfile) + "-familyTree.json");
                 if (File.Exists(outPath)) File.Delete(outPath);
                 File.WriteAllText(outPath, familyTree);
 

@@ -14,7 +14,7 @@ namespace RevitToGLTF
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            var window = new OptWindowPlugin2();
+            var window = new OptWindowPlugin2 { CloseFormNormal = true };
             window.PluginMode(commandData.Application.ActiveUIDocument.Document);
             window.ShowDialog();
             return Result.Succeeded;

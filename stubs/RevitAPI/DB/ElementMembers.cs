@@ -35,13 +35,14 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
-        /// <summary>The built-in parameter, or null when the element has none: ELEM_FAMILY_PARAM for an element with a type.</summary>
+        /// <summary>The built-in parameter, or null when the element has none: ELEM_FAMILY_PARAM for an element with a type, and for a base point (its category's name).</summary>
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {
             var own = _parameters.FirstOrDefault(p => parameterId != BuiltInParameter.INVALID && ((InternalDefinition)p.Definition).BuiltInParameter == parameterId);
             if (own != null || parameterId != BuiltInParameter.ELEM_FAMILY_PARAM) { return own; }
             var type = Document?.GetElement(GetTypeId()) as ElementType;
-            return type == null ? null : new Parameter(this, new InternalDefinition("族", BuiltInParameterGroup.PG_IDENTITY_DATA, parameterId), type.Id, DisplayUnitType.DUT_UNDEFINED, type.FamilyName);
+            var family = type?.FamilyName ?? (this is BasePoint ? Category?.Name : null);
+            return family == null ? null : new Parameter(this, new InternalDefinition("族", BuiltInParameterGroup.PG_IDENTITY_DATA, parameterId), type?.Id ?? ElementId.InvalidElementId, DisplayUnitType.DUT_UNDEFINED, family);
         }
 
         /// <summary>The box around the element's geometry (the same in every view), or null when it has none.</summary>
@@ -101,8 +102,8 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilySymbol
     {
-        /// <summary>The symbol's preview image; the stand-in's symbols have none (null), as a family saved without one.</summary>
-        public System.Drawing.Bitmap GetPreviewImage(System.Drawing.Size size) => null;
+        /// <summary>The symbol's preview image; the stand-in renders nothing, so a blank bitmap of the size asked.</summary>
+        public System.Drawing.Bitmap GetPreviewImage(System.Drawing.Size size) => new System.Drawing.Bitmap(size.Width, size.Height);
     }
 
     public partial class XYZ
