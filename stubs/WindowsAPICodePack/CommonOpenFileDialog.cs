@@ -1,7 +1,6 @@
 // Stand-in for the Windows API Code Pack's CommonOpenFileDialog (package Microsoft.WindowsAPICodePack-Shell,
-// not served here): only the members part 3's windows call, done with the framework's own dialogs
-// (System.Windows.Forms' FolderBrowserDialog and OpenFileDialog).
-using System.Linq;
+// not served here): only the members part 3's windows call, done with the framework's own
+// System.Windows.Forms.FolderBrowserDialog. Every caller picks one folder, so that is all it picks.
 using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
@@ -11,31 +10,18 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
     public class CommonOpenFileDialog
     {
         public string Title { get; set; }
-        /// <summary>Picks a folder rather than files.</summary>
         public bool IsFolderPicker { get; set; }
         public bool Multiselect { get; set; }
-        /// <summary>The picked folder or (first) file.</summary>
-        public string FileName => FileNames.FirstOrDefault();
-        public string[] FileNames { get; private set; } = new string[0];
+        /// <summary>The picked folder.</summary>
+        public string FileName { get; private set; }
 
-        /// <summary>Shows the dialog modally; Ok when the user picked something.</summary>
+        /// <summary>Shows the dialog modally; Ok when the user picked a folder.</summary>
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
+            using (var dialog = new FolderBrowserDialog { Description = Title, ShowNewFolderButton = true })
             {
-                using (var dialog = new FolderBrowserDialog { Description = Title, ShowNewFolderButton = true })
-                {
-                    if (dialog.ShowDialog() != DialogResult.OK) { return CommonFileDialogResult.Cancel; }
-                    FileNames = new[] { dialog.SelectedPath };
-                }
-            }
-            else
-            {
-                using (var dialog = new OpenFileDialog { Title = Title, Multiselect = Multiselect })
-                {
-                    if (dialog.ShowDialog() != DialogResult.OK) { return CommonFileDialogResult.Cancel; }
-                    FileNames = dialog.FileNames;
-                }
+                if (dialog.ShowDialog() != DialogResult.OK) { return CommonFileDialogResult.Cancel; }
+                FileName = dialog.SelectedPath;
             }
             return CommonFileDialogResult.Ok;
         }

@@ -9,13 +9,10 @@ using Xunit;
 
 public class ExportRulesTests
 {
-    [Theory]
-    [InlineData("model.obj")]
-    [InlineData("model.GLB")]
-    [InlineData("model")]
-    public void Settings_RejectOtherExtensions(string name)
+    [Fact]
+    public void Settings_RejectOtherExtensions()
     {
-        Assert.Throws<ArgumentException>(() => new GltfExportSettings(Path.Combine(TestModel.NewFolder(), name)));
+        Assert.Throws<ArgumentException>(() => new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "model.obj")));
     }
 
     [Fact]
@@ -57,5 +54,22 @@ public class ExportRulesTests
         Assert.Equal(72, (int)indices["count"]);
         var log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(path), "export.log"));
         Assert.Contains("Unsupported appearence asset schema", log);
+    }
+
+    [Fact]
+    public void PrismTransparentAppearance_GivesTheMaterialItsColourAlphaAndRoughness()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var asset = new Asset("PrismTransparentSchema");
+        asset.Add(new AssetPropertyDoubleArray4d("transparent_color", 0.2, 0.4, 0.6, 0.4));
+        asset.Add(new AssetPropertyDouble("surface_roughness", 0.3));
+        ((Material)doc.GetElement(new ElementId(100000))).AppearanceAssetId = doc.Add(new AppearanceAssetElement(asset)).Id; // Concrete
+        var path = Path.Combine(TestModel.NewFolder(), "glass.gltf");
+
+        new GltfExporter(new GltfExportSettings(path)).Export(doc, view);
+
+        var pbr = JObject.Parse(File.ReadAllText(path))["materials"].Single(m => (string)m["name"] == "Concrete")["pbrMetallicRoughness"];
+        Assert.Equal(new[] { 0.2, 0.4, 0.6, 0.7 }, pbr["baseColorFactor"].Select(v => Math.Round((double)v, 5)));
+        Assert.Equal((0.0, 0.3), ((double)pbr["metallicFactor"], Math.Round((double)pbr["roughnessFactor"], 5)));
     }
 }

@@ -6,7 +6,7 @@ using GltfPluginsData.GltfExporterAPI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>.glb output: packed directly, or built by the converter stand-in with Draco and MSFT_lod.</summary>
+/// <summary>.glb output: packed directly, or built by the converter stand-in with MSFT_lod (Draco: TestCommandTests).</summary>
 public class GlbExportTests
 {
     static GlbExportTests() { TestModel.UseConverterStandIn(); }
@@ -41,18 +41,6 @@ public class GlbExportTests
         int binStart = 20 + BitConverter.ToInt32(glb, 12);
         Assert.Equal(0x004E4942u, BitConverter.ToUInt32(glb, binStart + 4)); // "BIN"
         Assert.True(BitConverter.ToInt32(glb, binStart) >= (int)buffer["byteLength"]);
-    }
-
-    [Fact]
-    public void Draco_CompressesEveryPrimitive_AndForcesGlb()
-    {
-        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { ApplyDracoCompression = true };
-        Assert.EndsWith("house.glb", settings.OutputFilePath);
-
-        var gltf = Export(settings, out _);
-
-        Assert.Contains("KHR_draco_mesh_compression", Used(gltf));
-        Assert.All(gltf["meshes"].SelectMany(m => m["primitives"]), p => Assert.NotNull(p["extensions"]["KHR_draco_mesh_compression"]));
     }
 
     [Fact]

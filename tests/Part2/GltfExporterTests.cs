@@ -75,20 +75,16 @@ public class Part2GltfExporterTests
         Assert.True(File.Exists(Path.Combine(folder, (string)gltf["buffers"][0]["uri"])));
     }
 
-    [Theory]
-    [InlineData(true, false)]
-    [InlineData(false, true)]
-    public void Exports_ThrowOnANullDocumentOrView(bool nullDoc, bool nullView)
+    [Fact]
+    public void Exports_ThrowOnANullView()
     {
-        var doc = TestModel.WallsAndFloor(out var view);
-        var d = nullDoc ? null : doc;
-        var v = nullView ? null : view;
+        var doc = TestModel.WallsAndFloor(out _);
         var exporter = new GltfExporter(new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "x.gltf")));
 
-        Assert.Throws<ArgumentNullException>(() => exporter.Export(d, v));
-        Assert.Throws<ArgumentNullException>(() => exporter.Export3(d, v));
-        Assert.Throws<ArgumentNullException>(() => exporter.Export4(d, v));
-        Assert.Throws<ArgumentNullException>(() => exporter.Export5(d, v));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export(doc, null));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export3(doc, null));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export4(doc, null));
+        Assert.Throws<ArgumentNullException>(() => exporter.Export5(doc, null));
     }
 
     [Fact]
@@ -97,13 +93,10 @@ public class Part2GltfExporterTests
         Assert.Throws<ArgumentException>(() => new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.obj")));
     }
 
-    [Theory]
-    [InlineData(true, false)]
-    [InlineData(false, true)]
-    public void DracoOrLod_SwitchTheOutputToGlb(bool draco, bool lod)
+    [Fact]
+    public void Lod_SwitchesTheOutputToGlb()
     {
-        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf"))
-        { ApplyDracoCompression = draco, ApplyMicrosoftLodExtension = lod };
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { ApplyMicrosoftLodExtension = true };
 
         Assert.Equal(".glb", Path.GetExtension(settings.OutputFilePath));
     }

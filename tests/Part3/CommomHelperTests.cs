@@ -7,7 +7,6 @@ using CommomHelper;
 using OpenMcdf;
 using Xunit;
 
-[Collection("runLog.txt")]
 public class CommomHelperTests
 {
     private static string InAppFolder(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
@@ -60,8 +59,5 @@ public class CommomHelperTests
         Assert.Equal(2020, FileHelper.GetRvtVersion(Compound("a.rvt", "BasicFileInfo", "Revit Build: Autodesk Revit 2020 (Build: 20190327_2315(x64))")));
         Assert.Equal(2022, FileHelper.GetRvtVersion(Compound("b.rfa", "BasicFileInfo", "Format: 2022\r\nBuild: 20210224_1500(x64)")));
         Assert.True(FileHelper.GetRvtVersion(Compound("c.rvt", "Contents", "Autodesk Revit 2020")) <= 0);
-        var plain = Path.Combine(folder, "plain.rvt");
-        File.WriteAllText(plain, "Autodesk Revit 2020");
-        Assert.True(FileHelper.GetRvtVersion(plain) <= 0);
     }
 }

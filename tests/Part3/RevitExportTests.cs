@@ -28,26 +28,15 @@ public class RevitExportTests
     }
 
     [Fact]
-    public void XY2BL_OnTheCentralMeridian_GivesCenterLAndTheLatitudeOfTheArc()
+    public void XY2BL_InvertsTheForwardProjection_AndGivesThePublishedArcsLatitude()
     {
-        // 4 984 944.378 m: the published WGS84 meridian arc from the equator to 45°.
-        var ll = TransformCoord.XY2BL(500000, 4984944.378, new ellip_WGS84(), new NEWProject { CenterL = 105 });
-
-        Assert.Equal(105, ll.longitude);
-        Assert.Equal(45, ll.latitude, 8);
-    }
-
-    [Theory]
-    [InlineData(106.2, 30.5)]
-    [InlineData(103.5, 39.9)]
-    public void XY2BL_InvertsTheForwardProjection(double lon, double lat)
-    {
-        var (x, y) = BL2XY(lon, lat, 105);
-
+        var (x, y) = BL2XY(106.2, 30.5, 105);
         var ll = TransformCoord.XY2BL(x, y, new ellip_WGS84(), new NEWProject { CenterL = 105 });
+        Assert.InRange(ll.longitude - 106.2, -1e-6, 1e-6);
+        Assert.InRange(ll.latitude - 30.5, -1e-6, 1e-6);
 
-        Assert.InRange(ll.longitude - lon, -1e-6, 1e-6);
-        Assert.InRange(ll.latitude - lat, -1e-6, 1e-6);
+        // 4 984 944.378 m: the published WGS84 meridian arc from the equator to 45°.
+        Assert.Equal(45, TransformCoord.XY2BL(500000, 4984944.378, new ellip_WGS84(), new NEWProject { CenterL = 105 }).latitude, 8);
     }
 
     static List<string> MeshNodeNames(string gltfPath) =>

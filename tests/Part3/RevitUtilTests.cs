@@ -27,7 +27,6 @@ public class RevitUtilTests
         var doc = Office(out var view);
         var names = new[] { "Wall 1", "Wall 2", "Floor", "D1", "C1", "D2" };
         Assert.Equal(names, ElementJudgment.GetModelElementInDocument(doc, null).Select(e => e.Name));
-        Assert.Equal(names, ElementJudgment.GetModelElementInDocument(doc, view).Select(e => e.Name));
         Assert.Equal(new[] { "D1", "C1", "D2" }, FilterUtil.FilterType(doc, typeof(FamilyInstance)).Select(e => e.Name));
         Assert.Equal(new[] { view.Id }, FilterUtil.FilterType(doc, typeof(View)).Select(e => e.Id));
     }

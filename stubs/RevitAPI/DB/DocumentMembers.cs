@@ -14,8 +14,8 @@ namespace Autodesk.Revit.DB
         private static readonly Dictionary<string, Document> Files = new Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
         private Transaction _transaction;
 
-        /// <summary>Stand-in: settable; a new document has its internal location.</summary>
-        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation { Name = "Internal" };
+        /// <summary>A new document's internal location.</summary>
+        public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation { Name = "Internal" };
 
         public Settings Settings => new Settings(this);
 

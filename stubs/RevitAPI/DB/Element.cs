@@ -52,7 +52,6 @@ namespace Autodesk.Revit.DB
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => true;
     }
 
     public class Group : Element
@@ -75,8 +74,6 @@ namespace Autodesk.Revit.DB
 
         public FamilySymbol Symbol { get; }
         internal Transform Transform { get; }
-
-        public Transform GetTransform() => Transform;
 
         public override ElementId GetTypeId() => Symbol.Id;
 

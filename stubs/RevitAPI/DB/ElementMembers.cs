@@ -11,8 +11,8 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> _parameters = new List<Parameter>();
         private Location _location;
 
-        /// <summary>The element's level; stand-in: settable.</summary>
-        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>The element's level; the stand-in's elements have none.</summary>
+        public ElementId LevelId { get; } = ElementId.InvalidElementId;
 
         /// <summary>Stand-in: settable, to place the element.</summary>
         public virtual Location Location

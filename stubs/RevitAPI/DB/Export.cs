@@ -87,7 +87,6 @@ namespace Autodesk.Revit.DB
         public Color Color { get; }
         /// <summary>0 (opaque) to 1.</summary>
         public double Transparency { get; }
-        public int Glossiness => 0;
         public Visual.Asset GetAppearance() => _appearance;
     }
 
@@ -138,7 +137,7 @@ namespace Autodesk.Revit.DB
         public IList<UV> GetUVs() => new List<UV>();
     }
 
-    public class CustomExporter : IDisposable
+    public class CustomExporter
     {
         private readonly Document _document;
         private readonly IExportContext _context;
@@ -206,7 +205,5 @@ namespace Autodesk.Revit.DB
                 { Walk(nested); }
             }
         }
-
-        public void Dispose() { }
     }
 }

@@ -36,18 +36,12 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
-        public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
     }
 
     public class Transform
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
-
         private Transform(XYZ origin, XYZ x, XYZ y, XYZ z) { Origin = origin; BasisX = x; BasisY = y; BasisZ = z; }
 
         public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
@@ -64,9 +58,9 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ Origin { get; set; }
-        public XYZ BasisX { get; set; }
-        public XYZ BasisY { get; set; }
-        public XYZ BasisZ { get; set; }
+        public XYZ BasisX { get; }
+        public XYZ BasisY { get; }
+        public XYZ BasisZ { get; }
 
         public bool IsIdentity => IsTranslation && Origin.IsAlmostEqualTo(XYZ.Zero);
         public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
@@ -79,8 +73,6 @@ namespace Autodesk.Revit.DB
         {
             return new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
         }
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
         public Transform Inverse
         {
@@ -130,16 +122,14 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices { get; }
         public int NumTriangles => _indices.Count / 3;
         public ElementId MaterialElementId { get; }
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(this, _indices[index * 3], _indices[index * 3 + 1], _indices[index * 3 + 2]);
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(_indices[index * 3], _indices[index * 3 + 1], _indices[index * 3 + 2]);
     }
 
     public class MeshTriangle
     {
-        private readonly Mesh _mesh;
         private readonly int[] _indices;
-        internal MeshTriangle(Mesh mesh, int a, int b, int c) { _mesh = mesh; _indices = new[] { a, b, c }; }
+        internal MeshTriangle(int a, int b, int c) { _indices = new[] { a, b, c }; }
         public int get_Index(int i) => _indices[i];
-        public XYZ get_Vertex(int i) => _mesh.Vertices[_indices[i]];
     }
 
     /// <summary>The geometry of a symbol placed with a transform.</summary>

@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: Revit gives elements their locations.</summary>
         public LocationPoint(XYZ point) { Point = point; }
 
-        public XYZ Point { get; set; }
+        public XYZ Point { get; private set; }
 
         protected override bool MoveBy(XYZ translation) { Point = Point + translation; return true; }
     }

@@ -112,7 +112,6 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public Element Element { get; }
         public StorageType StorageType { get; }
-        public bool HasValue => _value != null;
 
         public string AsString() => _value as string;
         public double AsDouble() => _value is double d ? d : 0;

@@ -37,10 +37,9 @@ namespace Autodesk.Revit.DB
 
     public class BoundarySegment
     {
-        /// <summary>Stand-in only: a piece of boundary along curve, made by the element elementId.</summary>
-        public BoundarySegment(Curve curve, ElementId elementId) { _curve = curve; ElementId = elementId; }
+        /// <summary>Stand-in only: a piece of boundary along curve.</summary>
+        public BoundarySegment(Curve curve) { _curve = curve; }
         private readonly Curve _curve;
-        public ElementId ElementId { get; }
         public Curve GetCurve() => _curve;
     }
 

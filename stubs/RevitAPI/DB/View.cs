@@ -3,7 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public partial class View : Element
     {
-        public bool IsTemplate { get; set; }
+        /// <summary>The stand-in's views are no templates.</summary>
+        public bool IsTemplate { get; }
     }
 
     public partial class View3D : View { }

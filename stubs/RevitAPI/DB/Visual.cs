@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.Visual): Revit is the host and is not on these machines.
-// An appearance asset holds named properties; a property may have assets connected to it.
+// An appearance asset holds named properties; the stand-in connects no assets (such as bitmaps) to them.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -7,17 +7,11 @@ namespace Autodesk.Revit.DB.Visual
 {
     public class AssetProperty
     {
-        private readonly List<AssetProperty> _connected = new List<AssetProperty>();
-
         protected AssetProperty(string name) { Name = name; }
 
         public string Name { get; }
-        public int NumberOfConnectedProperties => _connected.Count;
-        public AssetProperty GetConnectedProperty(int index) => _connected[index];
-        public Asset GetSingleConnectedAsset() => _connected.OfType<Asset>().FirstOrDefault();
-
-        /// <summary>Stand-in only: connects an asset (such as a bitmap) to this property.</summary>
-        public void AddConnectedAsset(Asset asset) { _connected.Add(asset); }
+        public int NumberOfConnectedProperties => 0;
+        public Asset GetSingleConnectedAsset() => null;
     }
 
     public class AssetProperties : AssetProperty
@@ -26,9 +20,6 @@ namespace Autodesk.Revit.DB.Visual
 
         protected AssetProperties(string name) : base(name) { }
 
-        public int Size => _properties.Count;
-        public AssetProperty Get(int index) => _properties[index];
-        public AssetProperty this[int index] => _properties[index];
         public AssetProperty FindByName(string name) => _properties.FirstOrDefault(p => p.Name == name);
 
         /// <summary>Stand-in only.</summary>
@@ -44,31 +35,31 @@ namespace Autodesk.Revit.DB.Visual
     public class AssetPropertyDouble : AssetProperty
     {
         public AssetPropertyDouble(string name, double value) : base(name) { Value = value; }
-        public double Value { get; set; }
+        public double Value { get; }
     }
 
     public class AssetPropertyDistance : AssetProperty
     {
         public AssetPropertyDistance(string name, double value) : base(name) { Value = value; }
-        public double Value { get; set; }
+        public double Value { get; }
     }
 
     public class AssetPropertyInteger : AssetProperty
     {
         public AssetPropertyInteger(string name, int value) : base(name) { Value = value; }
-        public int Value { get; set; }
+        public int Value { get; }
     }
 
     public class AssetPropertyBoolean : AssetProperty
     {
         public AssetPropertyBoolean(string name, bool value) : base(name) { Value = value; }
-        public bool Value { get; set; }
+        public bool Value { get; }
     }
 
     public class AssetPropertyString : AssetProperty
     {
         public AssetPropertyString(string name, string value) : base(name) { Value = value; }
-        public string Value { get; set; }
+        public string Value { get; }
     }
 
     public class AssetPropertyDoubleArray4d : AssetProperty

@@ -36,7 +36,7 @@ namespace Autodesk.Revit
             if (id == null) { throw new Exceptions.ArgumentNullException(nameof(id)); }
             if (clientData != Authorization) { throw new Exceptions.ArgumentException("The client data does not authorize the UI-less use of Revit."); }
             if (Application != null) { throw new Exceptions.InvalidOperationException("The product is already initialized."); }
-            Application = new Application { Language = _language };
+            Application = new Application();
             Autodesk.Revit.DB.LabelUtils.Language = _language;
         }
 
@@ -61,8 +61,6 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class Application : IDisposable
     {
         private bool _disposed;
-
-        public LanguageType Language { get; internal set; } = LanguageType.English_USA;
 
         /// <summary>
         /// Opens the document the stand-in holds for the path (saved under it); throws as Revit

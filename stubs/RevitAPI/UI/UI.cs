@@ -1,6 +1,5 @@
 // Stand-in for Revit's API (Autodesk.Revit.UI, RevitAPIUI.dll): Revit is the host and is not on these machines.
 using System;
-using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
@@ -19,8 +18,7 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public UIApplication(ApplicationServices.Application application) { Application = application; }
-        public ApplicationServices.Application Application { get; }
+        public UIApplication(ApplicationServices.Application application) { }
         /// <summary>Stand-in: the document the user has open, if any (settable here in place of Revit's UI).</summary>
         public UIDocument ActiveUIDocument { get; set; }
     }
@@ -29,7 +27,6 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
-        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
     }
 
     public class TaskDialog
@@ -53,21 +50,15 @@ namespace Autodesk.Revit.UI.Selection
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementSet : System.Collections.IEnumerable
-    {
-        private readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Element Insert(Element e) { _items.Add(e); return e; }
-        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    /// <summary>The elements a command is handed; no caller reads them.</summary>
+    public class ElementSet { }
 }
 
 namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        public string VersionNumber { get; set; } = "2020";
+        public string VersionNumber { get; } = "2020";
     }
 }
 
@@ -79,14 +70,12 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
