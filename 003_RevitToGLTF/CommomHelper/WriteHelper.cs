@@ -6,8 +6,9 @@ using System.Linq;
 namespace CommomHelper
 {
     /// <summary>
-    /// The program's text files, all in its own folder (the one this assembly ships in, also inside Revit): runLog.txt (the log), args.txt (models
-    /// handed over by a launcher) and RevitPaths.txt (Revit install folders).
+    /// The program's text files, all in its own folder (the one this assembly ships in, also inside
+    /// Revit): runLog.txt (the log), args.txt (models handed over by a launcher) and RevitPaths.txt
+    /// (Revit install folders).
     /// </summary>
     public static class WriteHelper
     {

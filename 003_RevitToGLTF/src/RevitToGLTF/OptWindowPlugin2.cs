@@ -1413,7 +1413,6 @@ namespace RevitToGLTF
                                 Formatting = Formatting.Indented,
                                 NullValueHandling = NullValueHandling.Ignore
                             });
-                // Built from tb_rvtFilePath, which was set above only in single mode.
                 var outPath = Path.Combine(Path.GetDirectoryName(rvtMain.Rvtfile), Path.GetFileNameWithoutExtension(rvtMain.Rvtfile) + "-familyTree.json");
                 if (File.Exists(outPath)) File.Delete(outPath);
                 File.WriteAllText(outPath, familyTree);
