@@ -42,6 +42,7 @@ public class ProgramTests
         Assert.Equal("1200", jc.properties["宽度"]);
         Assert.Equal(new XYZ(1, 2, 0).ToString(), jc.properties["ElementPoint"]);
         Assert.Equal(d1.Id.IntegerValue.ToString(), RevitHelper.Convert2GLTFProperties(drawer, true, view).hostId);
+        Assert.Null(RevitHelper.Convert2GLTFProperties(AddRoom(doc, "Hall", 0, 0), true, view).familyName);
 
         var gltf = Path.Combine(TestModel.NewFolder(), "model.gltf");
         RevitHelper.ExportElemPropertiesJson(gltf, new List<JsonComponents> { jc });
@@ -95,6 +96,27 @@ public class ProgramTests
         Assert.Equal("房间", (string)room["properties"]["Category"]);
         Assert.Equal(new double[] { 0, 0, 0, 10, 0, 0, 10, 0, 0, 10, 8, 0 }, room["Boundary"].Take(12).Select(v => (double)v));
         Assert.Equal(24, room["Boundary"].Count());
+
+        // The same box moved 100 ft along X, as its transform places it: now "Far" is inside it.
+        using (var t = new Transaction(doc, "box"))
+        {
+            t.Start();
+            view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(-1, -1, -1), Max = new XYZ(20, 20, 20), Transform = Transform.CreateTranslation(new XYZ(100, 0, 0)) });
+            t.Commit();
+        }
+        RevitHelper.ExportRoomJson(doc, gltf, view);
+        Assert.Equal("Far", (string)ReadJson(rooms).Single()["objects"]["components"][0]["name"]);
+    }
+
+    [Fact]
+    public void ModelElements_WithLinks_TakeTheLinkedDocumentsElements()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var linkDoc = new Document("Link", "/models/Link.rvt");
+        var linked = TestModel.AddElement(linkDoc, BuiltInCategory.OST_Walls, "Walls", "Linked wall", TestModel.Box(new XYZ(0, 0, 0), new XYZ(1, 1, 1), ElementId.InvalidElementId));
+        doc.Add(new RevitLinkInstance(linkDoc) { Category = new Category(BuiltInCategory.OST_RvtLinks, "RVT 链接") });
+        Assert.Contains(linked, RevitHelper.GetModelElementInDocument(doc, view, true));
+        Assert.Contains(linked, RevitHelper.FilterType(doc, typeof(Element), view, true));
     }
 
     [Fact]
@@ -114,7 +136,7 @@ public class ProgramTests
         Assert.Equal(new[] { "10.0000", "20.0000", "0.0000", "30.00°" }, reader.GetProjectLocation(doc));
 
         var savePath = Path.Combine(TestModel.NewFolder(), "Sliced.rvt");
-        var chosen = new[] { levels[0], levels[2] }.Select(l => new RevitToSbmx.LevelDatum { RvtLevel = l }).ToList();
+        var chosen = new[] { levels[0], null, levels[2] }.Select(l => new RevitToSbmx.LevelDatum { RvtLevel = l }).ToList();
         Assert.True(reader.LevelBox(doc, savePath, chosen));
         var boxes = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Where(v => v.Name.Contains("迅维视图"))
             .ToDictionary(v => v.Name, v => v.GetSectionBox().Min + "-" + v.GetSectionBox().Max);
@@ -123,6 +145,14 @@ public class ProgramTests
         Assert.Equal(new Dictionary<string, string> { ["L0以下迅维视图"] = Box(-2, 1), ["L0迅维视图"] = Box(-1, 3), ["L2迅维视图"] = Box(1, 4) }, boxes);
         Assert.Equal(savePath, doc.PathName);
         Assert.False(doc.IsModifiable);
+    }
+
+    [Fact]
+    public void Reader_ViewDatums_TakeTheGivenViewsOnly()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        doc.Add(new View3D { Name = "Other" });
+        Assert.Equal(new View[] { view }, new RevitToSbmx.RvtReader().Init3DViewDatums(doc, new[] { view }).Keys);
     }
 
     [Fact]

@@ -151,10 +151,10 @@ namespace RevitToGLTF
             var catName = e.Category?.Name;
             typeProperty.name = e.Name;
             typeProperty.uuid = e.UniqueId;
-            // get_Parameter returns null when the element has no family parameter, which throws
-            // here.
+            // get_Parameter returns null when the element has no family parameter (a room, a
+            // model line), which leaves familyName null.
             typeProperty.familyName = e.get_Parameter(BuiltInParameter.ELEM_FAMILY_PARAM)
-                .AsValueString();
+                ?.AsValueString();
             typeProperty.typeName = name;
             typeProperty.typeId = e.GetTypeId().IntegerValue;
             typeProperty.revitId = e.Id.ToString();
@@ -472,8 +472,8 @@ namespace RevitToGLTF
 
             docElements.AddRange(ElementJudgment.GetModelElementInDocument(revitDocument, viewToExport));
 
-            // Linked documents are searched with the host view's id, and their own links are not
-            // followed because coordinateWithLink is not passed on.
+            // Linked documents are searched whole, as the host view is not theirs, and their own
+            // links are not followed because coordinateWithLink is not passed on.
             if (coordinateWithLink)
             {
                 //link
@@ -485,7 +485,7 @@ namespace RevitToGLTF
                         Document linkdoc = link.GetLinkDocument();
                         if (linkdoc != null)
                         {
-                            IEnumerable<Element> linkelements = GetModelElementInDocument(linkdoc, viewToExport);
+                            IEnumerable<Element> linkelements = GetModelElementInDocument(linkdoc);
                             docElements.AddRange(linkelements);
                         }
                     }
@@ -522,8 +522,8 @@ namespace RevitToGLTF
                         if (linkdoc != null)
                         {
                             // Passes true, so links nested inside linked documents are searched as
-                            // well.
-                            var linkeles = FilterType(linkdoc, filterType, viewToExport, true);
+                            // well, each whole: the host view is not theirs.
+                            var linkeles = FilterType(linkdoc, filterType, null, true);
                             retList.AddRange(linkeles);
                         }
                     }
@@ -563,8 +563,9 @@ namespace RevitToGLTF
                 return false;
 
             bool ret = true;
-            // Bounds are inclusive, so a point on a box face counts as inside; the box transform
-            // is not applied, so the point and box must share coordinates.
+            // Bounds are inclusive, so a point on a box face counts as inside; the model point is
+            // first taken into the box's own coordinates, those of Min and Max.
+            xyz = box.Transform.Inverse.OfPoint(xyz);
             bool x = xyz.X <= box.Max.X && xyz.X >= box.Min.X;
             bool y = xyz.Y <= box.Max.Y && xyz.Y >= box.Min.Y;
             bool z = xyz.Z <= box.Max.Z && xyz.Z >= box.Min.Z;

@@ -362,7 +362,7 @@ namespace RevitToSbmx
         /// <returns></returns>
         private Level FindUpLevel(IEnumerable<Level> levels, Level level)
         {
-            var box = levels.Where(l => l.Elevation > level.Elevation).OrderBy(l => l.Elevation).FirstOrDefault();
+            var box = levels.Where(l => l != null && l.Elevation > level.Elevation).OrderBy(l => l.Elevation).FirstOrDefault();
             return box;
         }
 
@@ -473,7 +473,7 @@ namespace RevitToSbmx
         internal Dictionary<View, List<Element>> Init3DViewDatums(Document revitdoc, IEnumerable<View3D> allView3ds = null)
         {
             Dictionary<View, List<Element>> dicView = new Dictionary<View, List<Element>>();
-            var view3dList = Get3DViews(revitdoc);
+            var view3dList = allView3ds ?? Get3DViews(revitdoc);
 
             foreach (var view3d in view3dList)
             {

@@ -17,10 +17,12 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// The elements visible in the view. The stand-in has no per-view visibility: every element
-        /// with a category that is neither a type nor a view is visible in every view.
+        /// with a category that is neither a type nor a view is visible in every view. As in Revit,
+        /// viewId must be a view of this document.
         /// </summary>
         public FilteredElementCollector(Document document, ElementId viewId)
         {
+            if (!(document.GetElement(viewId) is View)) { throw new Exceptions.ArgumentException("viewId is not a view."); }
             _elements = document.Elements.Where(e => e.Category != null && !(e is ElementType) && !(e is View));
         }
 

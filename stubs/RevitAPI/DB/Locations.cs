@@ -48,5 +48,7 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
+        /// <summary>Maps the box's own coordinates (those of Min and Max) to the model's.</summary>
+        public Transform Transform { get; set; } = Transform.Identity;
     }
 }

@@ -73,13 +73,13 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ GetSectionBox()
         {
             var box = _sectionBox ?? ModelBox();
-            return box == null ? null : new BoundingBoxXYZ { Min = box.Min, Max = box.Max };
+            return box == null ? null : new BoundingBoxXYZ { Min = box.Min, Max = box.Max, Transform = box.Transform };
         }
 
         public void SetSectionBox(BoundingBoxXYZ boundingBox)
         {
             Document?.CheckModifiable();
-            _sectionBox = new BoundingBoxXYZ { Min = boundingBox.Min, Max = boundingBox.Max };
+            _sectionBox = new BoundingBoxXYZ { Min = boundingBox.Min, Max = boundingBox.Max, Transform = boundingBox.Transform };
         }
 
         private BoundingBoxXYZ ModelBox()
