@@ -237,9 +237,8 @@ namespace RevitToGLTF
         #region 点击控件事件
         public void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            // Stays null when the texture-scale box is empty. StartConvert still parses that box
-            // with double.Parse, so an empty box throws there and the exception is logged per
-            // view.
+            // Stays null when the texture-scale box is empty. StartConvert then exports with the
+            // box's default scale, 1.
             Nullable<double> imgScale = null;
             if (string.IsNullOrEmpty(tb_OutFilePath.Text.Trim()))
             {
@@ -315,7 +314,7 @@ namespace RevitToGLTF
             // previewPaths is rebuilt on every run. StartConvert fills it with zip paths, and
             // ShowModelView later optimizes and previews only those paths.
             previewPaths = new List<string>();
-            StartConvert(
+            bool converted = StartConvert(
                 Path.Combine(appDirectory + @"\temp", Guid.NewGuid().ToString())
                 );
             // Restores the size saved before conversion, in case conversion code resized the
@@ -341,7 +340,7 @@ namespace RevitToGLTF
             var dr = watch0.Elapsed;
             this.UpdataUI("导出完成!!", null, 0, 1);
             WriteHelper.Log($"总用时: {dr.TotalMinutes}分钟", "info");
-            new UMsgBox().Show($"成功！");
+            new UMsgBox().Show(converted ? "成功！" : "有视图导出失败，详见runLog.txt。");
         }
 
         public void RVTflie_Click(object sender, RoutedEventArgs e)
@@ -626,7 +625,7 @@ namespace RevitToGLTF
 
         public void btnReadSbmzbox_Click(object sender, RoutedEventArgs e)
         {
-            if (RvtMains[0].ViewElementTreeNodes.Count == 0)
+            if (RvtMains.Count == 0 || RvtMains[0].ViewElementTreeNodes.Count == 0)
             {
                 new UMsgBox().Show("无构件树，请先加载带构件实例的rvt文件。");
                 return;
@@ -674,11 +673,11 @@ namespace RevitToGLTF
 
                         using (StreamReader reader = new StreamReader(data))
                         {
-                            // The view name is taken from the first '-' in the full selected path
-                            // onward, extension included. That matches the "<output>-<view>" names
-                            // StartConvert gives each package. A matching view becomes the only
-                            // one to export.
-                            var sbViewName = fileName.Substring(fileName.IndexOf('-'));
+                            // The view name is taken from after the first '-' in the file's name
+                            // (the whole name when it has none), extension included. That matches
+                            // the "<output>-<view>" names StartConvert gives each package. A
+                            // matching view becomes the only one to export.
+                            var sbViewName = Path.GetFileName(fileName).Substring(Path.GetFileName(fileName).IndexOf('-') + 1);
                             var sbView = RvtMains[0].AllViewElements.Keys.FirstOrDefault(v => sbViewName.Contains(v.Name));
                             if (sbView != null)
                             {
@@ -893,10 +892,12 @@ namespace RevitToGLTF
         /// <summary>
         /// Exports every checked view of every loaded file to its own temp folder. Each result is
         /// zipped, optionally run through cmd.bat, and its temp paths are recorded for ClearTmp.
-        /// Any failure is logged, and the loop moves on to the next view.
+        /// Any failure is logged, and the loop moves on to the next view; false is returned when a
+        /// view failed.
         /// </summary>
-        private void StartConvert(string appTmpFolder0)
+        private bool StartConvert(string appTmpFolder0)
         {
+            bool converted = true;
             // Copies the picker's checked items into each RvtMain's ViewsToExport before the loop
             // reads them.
             updateViewToExport();
@@ -938,7 +939,7 @@ namespace RevitToGLTF
                             ExportRoom = cb_exportRoomJson.IsChecked.Value,
                             ExportExtras = cb_exportExtras.IsChecked.Value,
                             ModelLevelOfDetail = (int)Math.Ceiling(LODListBox.Value),
-                            ImageScale = double.Parse(this.TxetureSale.Text),
+                            ImageScale = string.IsNullOrEmpty(this.TxetureSale.Text.Trim()) ? 1 : double.Parse(this.TxetureSale.Text),
                             Longitude = double.Parse(tb_longtitute.Text),
                             Latitude = double.Parse(tb_latitute.Text),
                             Altitude = double.Parse(tb_gaocheng.Text),
@@ -1039,9 +1040,11 @@ namespace RevitToGLTF
                     catch (Exception ex)
                     {
                         WriteHelper.Log(ex.Message + ex.StackTrace, "error");
+                        converted = false;
                     }
                 }
             }
+            return converted;
         }
 
         /// <summary>

@@ -235,7 +235,7 @@ namespace RevitToGLTF
             // location numbers, detail level, and then the category tree when per-category export
             // is on. The first check that fails shows a message and stops. StartConvert later
             // parses the same text boxes again, so they must still hold valid numbers at that
-            // point.
+            // point (an empty texture scale exports with the box's default, 1).
             double? ImageScale = null;
             if (string.IsNullOrEmpty(tb_OutFilePath.Text.Trim()))
             {
@@ -294,7 +294,7 @@ namespace RevitToGLTF
             previewPaths = new List<string>();
             // Every export gets its own GUID folder under appDirectory\temp. The cache-delete icon
             // removes this whole tree.
-            StartConvert(Path.Combine(appDirectory + "\\temp", Guid.NewGuid().ToString()));
+            bool converted = StartConvert(Path.Combine(appDirectory + "\\temp", Guid.NewGuid().ToString()));
 
             // Width and height are set back after the conversion, so the form keeps the size it
             // had before the export.
@@ -312,7 +312,7 @@ namespace RevitToGLTF
             TimeSpan ts2 = stopWatch.Elapsed;
             UpdataUI("导出完成!!", null, 0, 1);
             Log($@"总用时: {ts2.TotalMinutes}分钟", "info");
-            new CommomHelper.UMsgBox().Show("成功！");
+            new CommomHelper.UMsgBox().Show(converted ? "成功！" : "有视图导出失败，详见runLog.txt。");
         }
 
         /// <summary>
@@ -667,7 +667,8 @@ namespace RevitToGLTF
                         using (StreamReader reader = new StreamReader(stream))
                         {
                             //按照SBMZ里视图名查找。
-                            string sbViewName = path.Substring(path.IndexOf('-'));
+                            // It is the text after the file name's first '-' (all of it when it has none).
+                            string sbViewName = Path.GetFileName(path).Substring(Path.GetFileName(path).IndexOf('-') + 1);
                             // The first view whose name appears anywhere in that text wins. When
                             // one view name is contained in another, the match depends on
                             // dictionary order.
@@ -868,10 +869,11 @@ namespace RevitToGLTF
         /// Converts every checked view of every loaded file. For each view, the steps are: build a
         /// clean temp folder, write glTF into it, zip the folder, optionally run cmd.bat to turn
         /// the zip into sbmz, and record the temp paths for ClearTmp. A failure in one view is
-        /// logged and the loop moves on to the next view.
+        /// logged and the loop moves on to the next view; false is returned when a view failed.
         /// </summary>
-        private void StartConvert(string appTmpFolder0)
+        private bool StartConvert(string appTmpFolder0)
         {
+            bool converted = true;
             //更新视图选择
             updateViewToExport();
 
@@ -923,7 +925,7 @@ namespace RevitToGLTF
                             ExportRoom = (bool)cb_exportRoomJson.IsChecked,
                             ExportExtras = (bool)cb_exportExtras.IsChecked,
                             ModelLevelOfDetail = (int)Math.Ceiling(LODListBox.Value),
-                            ImageScale = double.Parse(TxetureSale.Text),
+                            ImageScale = string.IsNullOrEmpty(TxetureSale.Text.Trim()) ? 1 : double.Parse(TxetureSale.Text),
                             Longitude = double.Parse(tb_longtitute.Text),
                             Latitude = double.Parse(tb_latitute.Text),
                             Altitude = double.Parse(tb_gaocheng.Text),
@@ -1024,9 +1026,11 @@ namespace RevitToGLTF
                     catch (Exception e)
                     {
                         Log(e.Message+e.StackTrace, "error");
+                        converted = false;
                     }
                 }
             }
+            return converted;
         }
 
         private void ShowModelView(bool showModelView)

@@ -58,8 +58,8 @@ namespace RevitToSbmx
         private void dataGrid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // The checkbox cells ignore hit tests, so a row click toggles it here. Clicks off a
-            // row do nothing.
-            ViewDatum thisIb = this.CategoryListBox.SelectedItem as ViewDatum;
+            // row (blank space, a header) hit no row's data and do nothing.
+            ViewDatum thisIb = (e.OriginalSource as FrameworkElement)?.DataContext as ViewDatum;
             if (thisIb != null) thisIb.IsChecked = !thisIb.IsChecked;
         }
 
