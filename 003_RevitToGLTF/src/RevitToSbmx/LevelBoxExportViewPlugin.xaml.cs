@@ -68,8 +68,8 @@ namespace RevitToSbmx
         private void dataGrid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // The checkbox cells ignore hit tests, so a click anywhere on the row toggles it.
-            // Clicks off a row leave SelectedItem null and do nothing.
-            LevelDatum thisIb = this.CategoryListBox.SelectedItem as LevelDatum;
+            // Clicks off a row (blank space, a header) hit no row's data and do nothing.
+            LevelDatum thisIb = (e.OriginalSource as FrameworkElement)?.DataContext as LevelDatum;
             if (thisIb != null) thisIb.IsChecked = !thisIb.IsChecked;
         }
 
