@@ -86,10 +86,12 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 return;
             }
 
-            // These are built but never passed to CopyAll, so for a .gltf output this method
-            // leaves the result in the temporary folder.
+            // For a .gltf output the temporary folder, with its buffers and textures, is copied
+            // next to OutputFilePath; the toolkit has already written its .glb there.
             DirectoryInfo sourceDirectory = new DirectoryInfo(Settings.TemporaryFolder);
             DirectoryInfo destinationDirectory = new DirectoryInfo(Settings.OutputDirectoryPath);
+            if (!Settings.ExportAsGlb)
+                CopyAll(sourceDirectory, destinationDirectory);
         }
 
         /// <summary>
@@ -189,7 +191,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
         /// <summary>
         /// After a pass into the temporary folder: builds the .glb through the toolkit for Draco or LOD,
-        /// copies a .gltf result with its folder next to OutputFilePath, then removes the temporary folder.
+        /// else packs a .glb output, copies a .gltf result with its folder next to OutputFilePath, then
+        /// removes the temporary folder.
         /// </summary>
         internal void WriteOutput(Document doc, View3D view, List<string> elementIds)
         {
@@ -216,6 +219,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
                         Settings.ApplyDracoCompression, middleLodFileName, lowLodFileName);
                 }
             }
+            else if (Settings.ExportAsGlb)
+                glTFLoader.Interface.Pack(Settings.TemporaryGltfFilePath, Settings.OutputFilePath);
 
             // For .gltf the whole temporary folder, including textures and any LOD temp output, is
             // copied next to OutputFilePath.
@@ -292,6 +297,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
                 DirectoryInfo sourceDirectory = new DirectoryInfo(Settings.TemporaryFolder);
                 DirectoryInfo destinationDirectory = new DirectoryInfo(Settings.OutputDirectoryPath);
+
+                CopyAll(sourceDirectory, destinationDirectory);
             }
         }
 

@@ -32,8 +32,7 @@ public class Part2GltfExporterTests
 
         new GltfExporter(settings).Export(doc, view);
 
-        // A .gltf result is left in the public TemporaryFolder; a .glb is packed to the output path.
-        var gltf = Read(settings.OutputFilePath.EndsWith(".glb") ? settings.OutputFilePath : Path.Combine(settings.TemporaryFolder, fileName));
+        var gltf = Read(settings.OutputFilePath);
         Assert.Equal(3, MeshNodeNames(gltf).Count);
         Assert.All(gltf["meshes"], m => Assert.Equal(36, (int)gltf["accessors"][(int)m["primitives"][0]["indices"]]["count"]));
         Assert.Equal(new[] { "Concrete", "Wood" }, gltf["materials"].Select(m => (string)m["name"]));
@@ -52,15 +51,16 @@ public class Part2GltfExporterTests
     }
 
     [Theory]
-    [InlineData(3, true)]
-    [InlineData(4, false)]
-    [InlineData(5, true)]
-    public void ExportOfChosenElements_WritesOnlyTheirNodes(int variant, bool inOutputFolder)
+    [InlineData(3, "chosen.gltf")]
+    [InlineData(3, "chosen.glb")]
+    [InlineData(4, "chosen.gltf")]
+    [InlineData(5, "chosen.gltf")]
+    public void ExportOfChosenElements_WritesOnlyTheirNodes(int variant, string fileName)
     {
         var doc = TestModel.WallsAndFloor(out var view);
         var steel = TestModel.AddMaterial(doc, "Steel", 90, 90, 100);
         var chosen = TestModel.AddElement(doc, BuiltInCategory.OST_Walls, "Walls", "Wall 3", TestModel.Box(new XYZ(0, 9, 0), new XYZ(10, 10, 3), steel.Id));
-        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "chosen.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), fileName)) { MeshGrouping = GroupMeshes.ByMaterial };
         var exporter = new GltfExporter(settings);
         var ids = new List<ElementId> { chosen.Id };
 
@@ -68,11 +68,10 @@ public class Part2GltfExporterTests
         else if (variant == 4) { exporter.Export4(doc, view, ids); }
         else { exporter.Export5(doc, view, ids, copyFiles: true); }
 
-        var folder = inOutputFolder ? settings.OutputDirectoryPath : settings.TemporaryFolder;
-        var gltf = Read(Path.Combine(folder, "chosen.gltf"));
+        var gltf = Read(settings.OutputFilePath);
         Assert.Equal(new[] { chosen.Id.IntegerValue.ToString() }, MeshNodeNames(gltf));
         Assert.Equal("Steel", (string)gltf["materials"].Single()["name"]);
-        Assert.True(File.Exists(Path.Combine(folder, (string)gltf["buffers"][0]["uri"])));
+        Assert.True(fileName.EndsWith(".glb") || File.Exists(Path.Combine(settings.OutputDirectoryPath, (string)gltf["buffers"][0]["uri"])));
     }
 
     [Fact]
