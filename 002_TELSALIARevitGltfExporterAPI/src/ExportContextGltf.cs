@@ -322,9 +322,9 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 vertices[i + 1] = (float)transPoints[i / 3].Y;
                 vertices[i + 2] = (float)transPoints[i / 3].Z;
             }
-            // Indices are stored as ushort, so counts above 65535 wrap; the vertex limit check
-            // further down compares this truncated value.
-            ushort verticesNumber = (ushort)transPoints.Count;
+            // Kept whole, so the vertex limit check further down stops a polymesh that 16-bit
+            // indices can't address.
+            int verticesNumber = transPoints.Count;
 
             // Indices
             IList<PolymeshFacet> facets = node.GetFacets();

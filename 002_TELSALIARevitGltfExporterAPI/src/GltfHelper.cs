@@ -82,7 +82,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
       return min;
     }
 
-    public void AddPolymesh(string groupName, string materialName, ushort[] indices, ushort verticesNumber, float[] vertices, float[] normals, float[] uvs)
+    public void AddPolymesh(string groupName, string materialName, ushort[] indices, int verticesNumber, float[] vertices, float[] normals, float[] uvs)
     {
       if (!Meshes.ContainsKey(groupName))
       {
@@ -277,16 +277,16 @@ namespace TELSALIA.Revit.GltfExporterAPI
     {
       // Check primitives with given material index
       var index = _materialIndeces.LastIndexOf(materialIndex);
+      // Check simple condition for undividible vertex number
+      if (numberOfVerticesToAdd + 1 > Settings.MeshVerticesCountLimit)
+      {
+        throw new System.InvalidOperationException("Can't export the element, because it has too many vertices.");
+      }
       // Create a new primitive if no primitives with given material
-      if (index == -1)
+      else if (index == -1)
       {
         _materialIndeces.Add(materialIndex);
         index = _materialIndeces.Count - 1;
-      }
-      // Check simple condition for undividible vertex number
-      else if (numberOfVerticesToAdd + 1 > Settings.MeshVerticesCountLimit)
-      {
-        throw new System.InvalidOperationException("Can't export the element, because it has too many vertices.");
       }
       // Check primitive mesh vertices count
       else if (PrimitiveVerticesCount(index) + numberOfVerticesToAdd + 1 > Settings.MeshVerticesCountLimit)

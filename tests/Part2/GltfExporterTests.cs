@@ -74,6 +74,20 @@ public class Part2GltfExporterTests
         Assert.True(fileName.EndsWith(".glb") || File.Exists(Path.Combine(settings.OutputDirectoryPath, (string)gltf["buffers"][0]["uri"])));
     }
 
+    /// <summary>A polymesh of more vertices than 16-bit indices reach stops the export instead of wrapping its indices.</summary>
+    [Theory]
+    [InlineData(GroupMeshes.ByElement, typeof(Exception))]
+    [InlineData(GroupMeshes.ByMaterial, typeof(InvalidOperationException))]
+    public void Export_RejectsAPolymeshPastTheVertexLimit(GroupMeshes grouping, Type error)
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var points = Enumerable.Range(0, 70000).Select(i => new XYZ(i, i % 2, 0)).ToList();
+        TestModel.AddElement(doc, BuiltInCategory.OST_Floors, "Floors", "Site", new Mesh(points, new[] { 0, 1, 69999 }, new ElementId(100000)));
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "site.gltf")) { MeshGrouping = grouping };
+
+        Assert.Throws(error, () => new GltfExporter(settings).Export(doc, view));
+    }
+
     [Fact]
     public void Exports_ThrowOnANullView()
     {
