@@ -101,10 +101,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
             color[3] = 1;
           }
-          // The same property is cast to an Asset to reach its connected bitmap. When the property
-          // holds a plain colour, the null-conditional chain yields a null path and no texture is
-          // added.
-          Asset layeredDiffuseBitmap = (Asset)appearanceAsset.GetConnectedProperty("layered_diffuse");
+          // The same property is read as an Asset to reach its connected bitmap. When the property
+          // holds a plain colour, that gives null, the null-conditional chain yields a null path
+          // and no texture is added.
+          Asset layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("layered_diffuse") as Asset;
           AssetPropertyString layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           string layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -119,7 +119,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           else
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("layered_diffuse");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("layered_diffuse") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != layeredDiffuseTexturePath)
@@ -132,15 +132,15 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           // The f0 value of the layer is used as the metallic factor. If the property is missing,
           // the factor stays null.
-          metallicFactor = ( float )(
+          metallicFactor = ( float? )(
             (appearanceAsset.GetConnectedProperty("layered_f0") as AssetPropertyDouble)?.Value
           );
-          roughnessFactor = ( float )(
+          roughnessFactor = ( float? )(
             (appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble)?.Value
           );
           // The roughness texture comes from "layered_d" first. If that has no bitmap, the diffuse
           // bitmap is used instead.
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("layered_d");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("layered_d") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           string layeredTextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredTextureFilePath)
@@ -149,7 +149,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           else
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("layered_diffuse");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("layered_diffuse") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             layeredTextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != layeredTextureFilePath)
@@ -159,7 +159,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           // The normal map is the bump bitmap of "layered_d", with "layered_diffuse" as the
           // fallback.
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("layered_d");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("layered_d") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Bitmap") as AssetPropertyString;
           string layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
@@ -173,7 +173,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           else
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("layered_diffuse");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("layered_diffuse") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Bitmap") as AssetPropertyString;
             layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != layeredtextureFilePath)
@@ -197,7 +197,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
             color[3] = 1;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("metal_f0");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("metal_f0") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -211,10 +211,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
             uvMatrix_Scale_Y = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleY") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
           }
           metallicFactor = 1;
-          roughnessFactor = ( float )(
+          roughnessFactor = ( float? )(
             (appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble)?.Value
           );
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("metal_d");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("metal_d") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
@@ -223,7 +223,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // A roughness texture replaces the scalar roughness, so the factor is cleared.
             roughnessFactor = null;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("metal_d");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("metal_d") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Bitmap") as AssetPropertyString;
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
@@ -247,7 +247,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
             color[3] = 1;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("opaque_albedo");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("opaque_albedo") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -259,12 +259,12 @@ namespace TELSALIA.Revit.GltfExporterAPI
             uvMatrix_Scale_Y = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleY") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
           }
           metallicFactor = 0;
-          roughnessFactor = ( float )(
+          roughnessFactor = ( float? )(
             (appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble)?.Value
           );
           // The albedo bitmap is added a second time as the roughness texture. When it exists,
           // both scalar factors are cleared so the texture alone drives them.
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("opaque_albedo");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("opaque_albedo") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
@@ -273,7 +273,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             metallicFactor = null;
             roughnessFactor = null;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("opaque_normal");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("opaque_normal") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Bitmap") as AssetPropertyString;
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
@@ -301,7 +301,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               }
             }
             // An emissive texture overrides the emissive colour, so the factor is cleared.
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("opaque_luminance");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("opaque_luminance") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string emissiveTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != emissiveTexturePath)
@@ -325,10 +325,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
             color[3] = 1 - ( float )opaqueconductorcolorDouble[3] * ( 1F - 0.25F );
           }
           metallicFactor = 0;
-          roughnessFactor = ( float )(
+          roughnessFactor = ( float? )(
             (appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble)?.Value
           );
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("transparent_normal");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("transparent_normal") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Bitmap") as AssetPropertyString;
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
@@ -356,7 +356,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           // When a ceramic has a colour texture, the outcome depends on the tint. An active tint
           // replaces the RGB. Without a tint, a translucent colour becomes white so that only
           // alpha applies. An opaque colour is dropped completely.
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("ceramic_color");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("ceramic_color") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -406,7 +406,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("ceramic_bump") as AssetPropertyInteger)
             ?.Value == 2)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("ceramic_bump_pattern");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("ceramic_bump_pattern") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string ceramicPatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != ceramicPatternTexture)
@@ -445,7 +445,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           {
             color[3] *= 0.5F;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("generic_diffuse");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("generic_diffuse") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -463,7 +463,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             genericGlossiness
           );
           roughnessFactor = 1F;
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("generic_bump_map");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("generic_bump_map") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -496,7 +496,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 emissiveFactor[u] = ( float )genericemissiveDiffuseDouble[u];
               }
             }
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("generic_self_illum_map");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("generic_self_illum_map") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string emissiveTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != emissiveTexturePath)
@@ -533,7 +533,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
             color[3] = 1;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("concrete_color");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("concrete_color") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -584,7 +584,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // Finish 4 means a custom bump pattern. Its amount is multiplied by 0.01, so 50 gives
             // a scale of 0.5.
             case 4:
-              layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("concrete_bump_pattern");
+              layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("concrete_bump_pattern") as Asset;
               layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
               string concretePatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
               if (null != concretePatternTexture)
@@ -614,7 +614,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
             color[3] = 1;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("hardwood_color_pattern");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("hardwood_color_pattern") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -670,7 +670,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("hardwood_imperfections") as AssetPropertyInteger)
             ?.Value == 2)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("hardwood_imperfection_pattern");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("hardwood_imperfection_pattern") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string woodPatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != woodPatternTexture)
@@ -701,7 +701,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               ? 0.5F
               : 1F;
           }
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("plasticvinyl_color");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("plasticvinyl_color") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -745,7 +745,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("plasticvinyl_bump") as AssetPropertyInteger)
             ?.Value == 1)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("plasticvinyl_bump_pattern");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("plasticvinyl_bump_pattern") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string plasticPatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != plasticPatternTexture)
@@ -784,7 +784,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               color = ColorUtils.ConvertRGBAColorToArray(Color.SandyBrown);
               break;
             case 6:
-              layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("glazing_transmittance_map");
+              layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("glazing_transmittance_map") as Asset;
               // Without a bitmap asset, the same property is read as a plain colour. With a
               // bitmap, the texture is used and the RGB is set to white so it is not tinted.
               if (null == layeredDiffuseBitmap)
@@ -863,7 +863,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               color = ColorUtils.ConvertRGBAColorToArray(Color.SandyBrown);
               break;
             case 6:
-              layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("solidglass_transmittance_map");
+              layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("solidglass_transmittance_map") as Asset;
               if (null == layeredDiffuseBitmap)
               {
                 if (appearanceAsset.GetConnectedProperty("solidglass_transmittance_custom_color")
@@ -909,7 +909,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("solidglass_bump_enable") as AssetPropertyInteger)
             ?.Value == 3)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("solidglass_bump_map");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("solidglass_bump_map") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string solidglassBumpTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != solidglassBumpTexture)
@@ -989,7 +989,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           // Masonry is always opaque, even when its colour property is missing.
           color[3] = 1;
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("masonrycmu_color");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("masonrycmu_color") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -1010,7 +1010,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("masonrycmu_pattern") as AssetPropertyInteger)
             ?.Value == 1)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("masonrycmu_pattern_map");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("masonrycmu_pattern_map") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string bricksPatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != bricksPatternTexture)
@@ -1057,7 +1057,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
           }
           color[3] = 1;
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("stone_color");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("stone_color") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
@@ -1077,7 +1077,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("stone_pattern") as AssetPropertyInteger)
             ?.Value == 1)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("stone_pattern_map");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("stone_pattern_map") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string stonePatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != stonePatternTexture)
@@ -1205,7 +1205,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             .GetConnectedProperty("metal_pattern") as AssetPropertyInteger)
             ?.Value == 4)
           {
-            layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("metal_pattern_map");
+            layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("metal_pattern_map") as Asset;
             layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
             string metalPatternTexture = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != metalPatternTexture)
@@ -1244,7 +1244,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
           }
           color[3] = 1;
-          layeredDiffuseBitmap = ( Asset )appearanceAsset.GetConnectedProperty("metallicpaint_base_color");
+          layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("metallicpaint_base_color") as Asset;
           layeredDiffuseTexture = layeredDiffuseBitmap?.GetConnectedProperty("unifiedbitmap_Bitmap") as AssetPropertyString;
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Visual;
 using Newtonsoft.Json.Linq;
 using TELSALIA.Revit.GltfExporterAPI;
 using Xunit;
@@ -86,6 +87,27 @@ public class Part2GltfExporterTests
         var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "site.gltf")) { MeshGrouping = grouping };
 
         Assert.Throws(error, () => new GltfExporter(settings).Export(doc, view));
+    }
+
+    /// <summary>Prism appearances with a plain colour and no roughness (nor f0): the colour is kept and no roughness is written.</summary>
+    [Theory]
+    [InlineData("PrismLayeredSchema", "layered_diffuse")]
+    [InlineData("PrismMetalSchema", "metal_f0")]
+    [InlineData("PrismOpaqueSchema", "opaque_albedo")]
+    [InlineData("PrismTransparentSchema", "transparent_color")]
+    public void Export_PrismAppearanceWithoutRoughness(string schema, string colour)
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var asset = new Asset(schema);
+        asset.Add(new AssetPropertyDoubleArray4d(colour, 0.2, 0.4, 0.6, 0));
+        ((Material)doc.GetElement(new ElementId(100000))).AppearanceAssetId = doc.Add(new AppearanceAssetElement(asset)).Id; // Concrete
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        var pbr = Read(settings.OutputFilePath)["materials"].Single(m => (string)m["name"] == "Concrete")["pbrMetallicRoughness"];
+        Assert.Equal(new[] { 0.2, 0.4, 0.6, 1 }, pbr["baseColorFactor"].Select(v => Math.Round((double)v, 5)));
+        Assert.Null(pbr["roughnessFactor"]);
     }
 
     [Fact]
