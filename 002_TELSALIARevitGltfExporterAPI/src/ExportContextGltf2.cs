@@ -77,7 +77,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
             // Buffer views are added only now, in a fixed order: positions, then normals and
             // texcoords if non-empty, then indices. Accessors built in ResetMesh refer to views by
-            // counting in this same order.
+            // their place in this order with all four present; a view left out closes the gap.
             foreach (Schema.Buffer b in _gltf.Buffers)
             {
                 _gltf.BufferViews.Add(b.PositionsBuffer);
@@ -86,6 +86,13 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 if (b.TexcoordsBuffer.byteLength > 0)
                     _gltf.BufferViews.Add(b.TexcoordsBuffer);
                 _gltf.BufferViews.Add(b.IndecesBuffer);
+            }
+            foreach (Accessor a in _gltf.Accessors)
+            {
+                if (a.bufferView > 2 && _currentBuffer.TexcoordsBuffer.byteLength == 0)
+                    a.bufferView--;
+                if (a.bufferView > 1 && _currentBuffer.NormalsBuffer.byteLength == 0)
+                    a.bufferView--;
             }
 
             // Any existing bin file is deleted and then rewritten, so a repeated export never
@@ -438,13 +445,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 foreach (KeyValuePair<int, AccessorIndeces> item in _currentMesh.IndecesByMaterial)
                 {
                     int bufferViewCounter = 0;
-                    // The view index assumes a fixed count per buffer: positions and indices, plus
-                    // one each for normals and materials when they are on.
-                    int accessorsPerBuffer = 2;
-                    if (Settings.ExportNormals)
-                        accessorsPerBuffer += 1;
-                    if (Settings.ExportMaterials)
-                        accessorsPerBuffer += 1;
+                    // Each view index is its place among positions, normals, texcoords and indices,
+                    // counted whether or not this primitive has normals or texcoords; Finish closes
+                    // the gaps of views it leaves out.
+                    int accessorsPerBuffer = 4;
                     Dictionary<string, int> attributes = new Dictionary<string, int>();
 
                     AccessorFloat accessorFloat = _currentMesh.VertecesByMaterial[item.Key];
@@ -464,10 +468,11 @@ namespace TELSALIA.Revit.GltfExporterAPI
                     _currentBuffer.PositionsBuffer.buffer = _currentBufferIndex;
                     attributes.Add("POSITION", verticesAccessorIndex);
 
+                    ++bufferViewCounter;
                     if (_currentMesh.NormalsByMaterial.TryGetValue(item.Key, out var normalsAccessorFloat))
                     {
                         Accessor normalsAccessor = new Accessor(
-                            _currentBufferIndex * accessorsPerBuffer + ++bufferViewCounter,
+                            _currentBufferIndex * accessorsPerBuffer + bufferViewCounter,
                             _currentBuffer.NormalsBuffer.byteLength,
                             ComponentType.FLOAT,
                             normalsAccessorFloat.GetComponents().Count / 3,
@@ -479,13 +484,14 @@ namespace TELSALIA.Revit.GltfExporterAPI
                         attributes.Add("NORMAL", normalsAccessorIndex);
                     }
 
+                    ++bufferViewCounter;
                     if (_currentMesh.UvsByMaterial.TryGetValue(item.Key, out var uvsAccessorFloat))
                     {
                         int uvComponentsCount = uvsAccessorFloat.GetComponents().Count;
                         if (uvComponentsCount > 0)
                         {
                             Accessor uvsAccessor = new Accessor(
-                                _currentBufferIndex * accessorsPerBuffer + ++bufferViewCounter,
+                                _currentBufferIndex * accessorsPerBuffer + bufferViewCounter,
                                 _currentBuffer.TexcoordsBuffer.byteLength,
                                 ComponentType.FLOAT,
                                 uvComponentsCount / 2,

@@ -75,6 +75,22 @@ public class Part2GltfExporterTests
         Assert.True(fileName.EndsWith(".glb") || File.Exists(Path.Combine(settings.OutputDirectoryPath, (string)gltf["buffers"][0]["uri"])));
     }
 
+    /// <summary>A wall without texture coordinates beside one with them: each primitive's indices still come from the index view.</summary>
+    [Fact]
+    public void Export_PointsEveryIndexAccessorAtTheIndexView()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var points = new[] { new XYZ(0, 9, 0), new XYZ(10, 9, 0), new XYZ(0, 10, 0) };
+        TestModel.AddElement(doc, BuiltInCategory.OST_Walls, "Walls", "Wall 3", new Mesh(points, new[] { 0, 1, 2 }, new ElementId(100000), points.Select(p => new UV(p.X, p.Y)).ToList()));
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        var gltf = Read(settings.OutputFilePath);
+        Assert.Single(gltf["meshes"], m => m["primitives"][0]["attributes"]["TEXCOORD_0"] != null);
+        Assert.All(gltf["meshes"].SelectMany(m => m["primitives"]), p => Assert.Equal(34963, (int)gltf["bufferViews"][(int)gltf["accessors"][(int)p["indices"]]["bufferView"]]["target"]));
+    }
+
     /// <summary>A polymesh of more vertices than 16-bit indices reach stops the export instead of wrapping its indices.</summary>
     [Theory]
     [InlineData(GroupMeshes.ByElement, typeof(Exception))]

@@ -103,11 +103,13 @@ namespace Autodesk.Revit.DB
         private readonly List<XYZ> _points;
         private readonly List<PolymeshFacet> _facets = new List<PolymeshFacet>();
         private readonly List<XYZ> _normals = new List<XYZ>();
+        private readonly List<UV> _uvs;
 
         /// <summary>The mesh's triangles; one normal when the mesh is planar, else one per facet.</summary>
         internal PolymeshTopology(Mesh mesh)
         {
             _points = new List<XYZ>(mesh.Vertices);
+            _uvs = new List<UV>(mesh.UVs);
             for (int i = 0; i < mesh.NumTriangles; i++)
             {
                 var t = mesh.get_Triangle(i);
@@ -127,14 +129,14 @@ namespace Autodesk.Revit.DB
         public int NumberOfPoints => _points.Count;
         public int NumberOfFacets => _facets.Count;
         public int NumberOfNormals => _normals.Count;
-        public int NumberOfUVs => 0;
+        public int NumberOfUVs => _uvs.Count;
         public DistributionOfNormals DistributionOfNormals { get; }
 
         public IList<XYZ> GetPoints() => new List<XYZ>(_points);
         public IList<PolymeshFacet> GetFacets() => new List<PolymeshFacet>(_facets);
         public IList<XYZ> GetNormals() => new List<XYZ>(_normals);
         public XYZ GetNormal(int index) => _normals[index];
-        public IList<UV> GetUVs() => new List<UV>();
+        public IList<UV> GetUVs() => new List<UV>(_uvs);
     }
 
     public class CustomExporter

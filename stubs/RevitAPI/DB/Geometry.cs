@@ -36,6 +36,7 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
+        public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
     }
@@ -111,15 +112,17 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<int> _indices;
 
-        /// <summary>Stand-in only: vertices and three indices per triangle.</summary>
-        public Mesh(IList<XYZ> vertices, IList<int> triangleIndices, ElementId materialElementId)
+        /// <summary>Stand-in only: vertices and three indices per triangle, and a UV per vertex if any.</summary>
+        public Mesh(IList<XYZ> vertices, IList<int> triangleIndices, ElementId materialElementId, IList<UV> uvs = null)
         {
             Vertices = new List<XYZ>(vertices);
+            UVs = new List<UV>(uvs ?? new UV[0]);
             _indices = new List<int>(triangleIndices);
             MaterialElementId = materialElementId ?? ElementId.InvalidElementId;
         }
 
         public IList<XYZ> Vertices { get; }
+        internal IList<UV> UVs { get; }
         public int NumTriangles => _indices.Count / 3;
         public ElementId MaterialElementId { get; }
         public MeshTriangle get_Triangle(int index) => new MeshTriangle(_indices[index * 3], _indices[index * 3 + 1], _indices[index * 3 + 2]);
