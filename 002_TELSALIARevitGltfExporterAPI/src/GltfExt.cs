@@ -60,11 +60,13 @@ namespace TELSALIA.Revit.GltfExporterAPI
     /// <param name="rootNodeIndex">Nodes index.</param>
     public static void AddNodes(this Gltf gltf, Nodes nodes, int rootNodeIndex)
     {
-      // With nothing to add, the root node is removed instead of left empty; every later node
-      // shifts down by one, so child indices pointing past the root are decremented to stay valid.
+      // With nothing to add, the root node is removed instead of left empty, and so is its entry in
+      // the scenes; every later node shifts down by one, so child indices pointing past the root
+      // are decremented to stay valid.
       if (nodes.Count == 0)
       {
         gltf.Nodes.RemoveAt(rootNodeIndex);
+        gltf.Scenes.ForEach(scene => scene.nodes.Remove(rootNodeIndex));
         for (int i = rootNodeIndex; i < gltf.Nodes.Count; i++)
         {
           for (int ii = 0; ii < gltf.Nodes[i].children.Count; ii++)
@@ -288,9 +290,11 @@ namespace TELSALIA.Revit.GltfExporterAPI
           if (f.Materials.Any())
           {
             // Materials are matched by name to the primitive's material key; a key with no
-            // material gives -1, which the next line cannot index.
+            // material leaves the primitive without one.
             materialIndex = f.Materials.FindIndex(mat => mat.name == primitive.Key);
-            if (f.Materials[materialIndex.Value].HasAnyTexture)
+            if (materialIndex == -1)
+              materialIndex = null;
+            if (materialIndex != null && f.Materials[materialIndex.Value].HasAnyTexture)
             {
               byteOffset = helper.TexcoordBuffer.Count;
               helper.TexcoordBuffer.AddRange(primitiveTemp.GetUvsAsBytes(out count));

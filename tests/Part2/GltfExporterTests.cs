@@ -105,6 +105,19 @@ public class Part2GltfExporterTests
         Assert.Throws(error, () => new GltfExporter(settings).Export(doc, view));
     }
 
+    [Fact]
+    public void ExportOfAnEmptyView_ListsNoMissingNodeInItsScene()
+    {
+        var doc = new Document("Empty", "/models/Empty.rvt");
+        var view = doc.Add(new View3D { Name = "{3D}" });
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "empty.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        var gltf = Read(settings.OutputFilePath);
+        Assert.All(gltf["scenes"].SelectMany(s => s["nodes"] ?? new JArray()), n => Assert.InRange((int)n, 0, (gltf["nodes"]?.Count() ?? 0) - 1));
+    }
+
     /// <summary>Prism appearances with a plain colour and no roughness (nor f0): the colour is kept and no roughness is written.</summary>
     [Theory]
     [InlineData("PrismLayeredSchema", "layered_diffuse")]
