@@ -77,8 +77,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
             get { return defaultTexturesFolder; }
             set
             {
-                // Throws for a folder that does not exist, so ShallowCopy also throws if the
-                // current value's folder is missing.
+                // Throws for a folder that does not exist; ShallowCopy copies the field instead,
+                // so a missing built-in folder does not stop the LOD copies.
                 if (!Directory.Exists(value)) throw new ArgumentException("Folder does not exists.", nameof(DefaultTexturesFolder));
                 defaultTexturesFolder = value;
             }
@@ -226,18 +226,19 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// </summary>
         GltfExportSettings ShallowCopy(int lod, string path)
         {
-            // ApplyMicrosoftLodExtension is assigned before LevelOfDetail in this initializer, so
-            // the copied level is raised to at least 3.
+            // The level and the textures folder go to their fields: the LevelOfDetail setter would
+            // raise a lower level to the LOD floor of 3, and the DefaultTexturesFolder setter throws
+            // for the built-in folder where it is missing.
             return new GltfExportSettings(path)
             {
                 ApplyDracoCompression = this.ApplyDracoCompression,
                 ApplyMicrosoftLodExtension = this.ApplyMicrosoftLodExtension,
-                DefaultTexturesFolder = this.DefaultTexturesFolder,
+                defaultTexturesFolder = this.DefaultTexturesFolder,
                 ExportMaterials = this.ExportMaterials,
                 ExportMaterialsAsDoublesided = this.ExportMaterialsAsDoublesided,
                 ExportNormals = this.ExportNormals,
                 JsonFormatting = this.JsonFormatting,
-                LevelOfDetail = lod,
+                levelOfDetail = lod,
                 MeshGrouping = this.MeshGrouping,
                 MeshVerticesCountLimit = this.MeshVerticesCountLimit
             };

@@ -51,6 +51,18 @@ public class Part2GltfExporterTests
         Assert.Contains("KHR_draco_mesh_compression", Read(settings.OutputFilePath)["extensionsUsed"].Select(e => (string)e));
     }
 
+    [Fact]
+    public void Export_WithLod_AddsTheLowerLevels()
+    {
+        TestModel.UseConverterStandIn();
+        var doc = TestModel.WallsAndFloor(out var view);
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { ApplyMicrosoftLodExtension = true };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        Assert.Contains("MSFT_lod", Read(settings.OutputFilePath)["extensionsUsed"].Select(e => (string)e));
+    }
+
     [Theory]
     [InlineData(3, "chosen.gltf")]
     [InlineData(3, "chosen.glb")]
