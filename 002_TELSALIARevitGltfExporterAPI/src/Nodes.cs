@@ -263,6 +263,17 @@ namespace TELSALIA.Revit.GltfExporterAPI
         _nodeGroupIndeces[key]--;
       }
 
+      // Root indices are shifted the same way so they keep pointing at group nodes; this comes
+      // before the parent's removal below, which shifts them again.
+      RootsIndeces.Remove(index);
+      for (int i2 = 0; i2 < RootsIndeces.Count; i2++)
+      {
+        if (RootsIndeces[i2] > index)
+        {
+          RootsIndeces[i2]--;
+        }
+      }
+
       // removing parents of empty node as well
       if (node.Parent?.IsEmpty ?? false)
       {
@@ -271,16 +282,6 @@ namespace TELSALIA.Revit.GltfExporterAPI
         // transform.
         Transform parentTransform = RemoveNode(_nodes.FindIndex(n => { return n.NameCombined == node.Parent.NameCombined; }));
         transform = transform.Multiply(parentTransform);
-      }
-
-      // Root indices are shifted the same way so they keep pointing at group nodes.
-      RootsIndeces.Remove(index);
-      for (int i2 = 0; i2 < RootsIndeces.Count; i2++)
-      {
-        if (RootsIndeces[i2] > index)
-        {
-          RootsIndeces[i2]--;
-        }
       }
       return transform;
     }

@@ -87,6 +87,27 @@ public class Part2GltfExporterTests
         Assert.True(fileName.EndsWith(".glb") || File.Exists(Path.Combine(settings.OutputDirectoryPath, (string)gltf["buffers"][0]["uri"])));
     }
 
+    /// <summary>A group whose member, the only floor, was exported before it and before a table: every element stays in the scene.</summary>
+    [Fact]
+    public void Export_KeepsEveryElementInTheSceneWhenAGroupTakesAnEarlierMember()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var floor = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements().Single(e => e.Name == "Floor");
+        TestModel.AddElement(doc, BuiltInCategory.OST_Furniture, "Furniture", "Table", TestModel.Box(new XYZ(2, 2, 0), new XYZ(3, 3, 1), null));
+        var group = doc.Add(new Group { Name = "Group", Category = new Category(BuiltInCategory.OST_IOSModelGroups, "Model Groups") });
+        group.MemberIds.Add(floor.Id);
+        group.Geometry.Add(TestModel.Box(new XYZ(4, 2, 0), new XYZ(5, 3, 1), null));
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        var gltf = Read(settings.OutputFilePath);
+        var reached = new List<string>();
+        void Walk(int i) { if (gltf["nodes"][i]["mesh"] != null) { reached.Add((string)gltf["nodes"][i]["name"]); } foreach (var c in gltf["nodes"][i]["children"] ?? new JArray()) { Walk((int)c); } }
+        foreach (var n in gltf["scenes"][0]["nodes"]) { Walk((int)n); }
+        Assert.Equal(MeshNodeNames(gltf).OrderBy(n => n), reached.OrderBy(n => n));
+    }
+
     /// <summary>A wall without texture coordinates beside one with them: each primitive's indices still come from the index view.</summary>
     [Fact]
     public void Export_PointsEveryIndexAccessorAtTheIndexView()
