@@ -277,6 +277,11 @@ namespace TELSALIA.Revit.GltfExporterAPI
         {
             _previousMethodCalled = nameof(OnPolymesh);
 
+            // Revit sends no material callback while the material stays the same, so a polymesh
+            // after ResetMesh, such as one after an instance, starts the new mesh itself.
+            if (_currentMesh == null)
+                _currentMesh = new MeshTemp(Settings);
+
             // The material index sent here is -1 when materials are off. ResetMesh turns -1 into
             // no material.
             _currentMesh.PreparePrimitive(_currentMaterialIndex, node.NumberOfPoints);
