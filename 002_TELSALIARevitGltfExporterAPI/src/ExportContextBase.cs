@@ -15,7 +15,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         public string GetElementName(ElementId elementId, bool inLink)
         {
             var elem = _doc.GetElement(elementId);
-            var name = elem.Category?.Name ?? "Other ";
+            var name = (elem.Category?.Name ?? "Other") + " ";
             // Elements inside a link use the UniqueId, since integer ids from a linked document
             // can repeat ids of the host document.
             if (inLink)

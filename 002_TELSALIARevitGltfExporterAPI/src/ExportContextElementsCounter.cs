@@ -40,8 +40,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
             if (_elementHasGeometry)
             {
                 var elem = _doc.GetElement(elementId);
-                // Unlike ExportContextBase, the space goes after the category name, so both labels
-                // read "Other " plus an id.
+                // As in ExportContextBase, a space follows the category name, so both labels read
+                // the category, a space and an id.
                 var name = (elem.Category?.Name ?? "Other") + " ";
                 if (_inLink)
                     Elements.Add(name + elem.UniqueId);

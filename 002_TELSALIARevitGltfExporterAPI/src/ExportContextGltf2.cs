@@ -360,7 +360,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
                     normalsComponents.Add(xyz.Z.ToFloat());
                 }
 
-                _currentMesh.AddNormals(_currentMaterialIndex, normalsComponents);
+                if (normalsComponents.Count > 0)
+                    _currentMesh.AddNormals(_currentMaterialIndex, normalsComponents);
             }
 
             if (Settings.ExportMaterials && node.NumberOfUVs > 0)
@@ -412,7 +413,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         //https://forums.autodesk.com/t5/revit-api-forum/how-to-export-rpcs-render-3d-as-linked-revit-families/m-p/8713550/highlight/true
         public void OnRPC(RPCNode node)
         {
-            (_doc.GetElement(_currentElementId).get_Geometry(new Options { View = _doc.ActiveView }).FirstOrDefault() as GeometryInstance).GetInstanceGeometry();
+            (_doc.GetElement(_currentElementId).get_Geometry(new Options { View = _doc.ActiveView }).FirstOrDefault() as GeometryInstance)?.GetInstanceGeometry();
             node.GetAsset();
         }
 

@@ -180,19 +180,18 @@ namespace TELSALIA.Revit.GltfExporterAPI
             if (!FolderUtils.HasWritePermission(OutputDirectoryPath))
                 throw new ArgumentException("Can't write to " + OutputFilePath + " directory.");
 
+            // Compared ignoring case, so ".GLTF" or ".Glb" are accepted. This check runs before
+            // the temp folder is created, so a rejected extension leaves no folder behind.
+            var outputFileExtension = Path.GetExtension(OutputFilePath);
+            if (!outputFileExtension.Equals(".gltf", StringComparison.OrdinalIgnoreCase) && !outputFileExtension.Equals(".glb", StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException(outputFileExtension + " extension is not allowed. Use .gltf or .glb.");
+
             // A new GUID per instance gives each export, including each LOD copy, its own
             // temporary folder.
             var tempFolderPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             if (Directory.Exists(tempFolderPath))
                 Directory.Delete(tempFolderPath, true);
             TemporaryFolder = Directory.CreateDirectory(tempFolderPath).FullName;
-
-            // Compared with case-sensitive Equals, so ".GLTF" or ".Glb" are rejected. This check
-            // runs after the temp folder is created, so a rejected extension leaves that folder
-            // behind.
-            var outputFileExtension = Path.GetExtension(OutputFilePath);
-            if (!outputFileExtension.Equals(".gltf") && !outputFileExtension.Equals(".glb"))
-                throw new ArgumentException(outputFileExtension + " extension is not allowed. Use .gltf or .glb.");
         }
 
         /// <summary>
@@ -246,9 +245,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
         internal bool ExportAsGlb
         {
-            // Case-sensitive like the constructor check, so only an exact ".glb" selects GLB
-            // packing.
-            get { return (Path.GetExtension(OutputFilePath).Equals(".glb")); }
+            // Ignores case like the constructor check, so ".GLB" also selects GLB packing.
+            get { return (Path.GetExtension(OutputFilePath).Equals(".glb", StringComparison.OrdinalIgnoreCase)); }
         }
 
         /// <summary>

@@ -388,7 +388,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
       // Create accessor if none exists in current primitive index
       if (!UvsByMaterial.ContainsKey(_currentPrimitiveIndex))
       {
-        AccessorFloat accessorFloat = new AccessorFloat(Schema.AccessorType.VEC3);
+        AccessorFloat accessorFloat = new AccessorFloat(Schema.AccessorType.VEC2);
         UvsByMaterial.Add(_currentPrimitiveIndex, accessorFloat);
       }
       // Add Uv to data
