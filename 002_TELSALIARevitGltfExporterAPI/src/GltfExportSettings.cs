@@ -77,8 +77,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
             get { return defaultTexturesFolder; }
             set
             {
-                // Throws for a folder that does not exist, so ShallowCopy also throws if the
-                // current value's folder is missing.
+                // Throws for a folder that does not exist; ShallowCopy copies the field instead,
+                // so a missing built-in folder does not stop the LOD copies.
                 if (!Directory.Exists(value)) throw new ArgumentException("Folder does not exists.", nameof(DefaultTexturesFolder));
                 defaultTexturesFolder = value;
             }
@@ -180,19 +180,18 @@ namespace TELSALIA.Revit.GltfExporterAPI
             if (!FolderUtils.HasWritePermission(OutputDirectoryPath))
                 throw new ArgumentException("Can't write to " + OutputFilePath + " directory.");
 
+            // Compared ignoring case, so ".GLTF" or ".Glb" are accepted. This check runs before
+            // the temp folder is created, so a rejected extension leaves no folder behind.
+            var outputFileExtension = Path.GetExtension(OutputFilePath);
+            if (!outputFileExtension.Equals(".gltf", StringComparison.OrdinalIgnoreCase) && !outputFileExtension.Equals(".glb", StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException(outputFileExtension + " extension is not allowed. Use .gltf or .glb.");
+
             // A new GUID per instance gives each export, including each LOD copy, its own
             // temporary folder.
             var tempFolderPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             if (Directory.Exists(tempFolderPath))
                 Directory.Delete(tempFolderPath, true);
             TemporaryFolder = Directory.CreateDirectory(tempFolderPath).FullName;
-
-            // Compared with case-sensitive Equals, so ".GLTF" or ".Glb" are rejected. This check
-            // runs after the temp folder is created, so a rejected extension leaves that folder
-            // behind.
-            var outputFileExtension = Path.GetExtension(OutputFilePath);
-            if (!outputFileExtension.Equals(".gltf") && !outputFileExtension.Equals(".glb"))
-                throw new ArgumentException(outputFileExtension + " extension is not allowed. Use .gltf or .glb.");
         }
 
         /// <summary>
@@ -226,18 +225,19 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// </summary>
         GltfExportSettings ShallowCopy(int lod, string path)
         {
-            // ApplyMicrosoftLodExtension is assigned before LevelOfDetail in this initializer, so
-            // the copied level is raised to at least 3.
+            // The level and the textures folder go to their fields: the LevelOfDetail setter would
+            // raise a lower level to the LOD floor of 3, and the DefaultTexturesFolder setter throws
+            // for the built-in folder where it is missing.
             return new GltfExportSettings(path)
             {
                 ApplyDracoCompression = this.ApplyDracoCompression,
                 ApplyMicrosoftLodExtension = this.ApplyMicrosoftLodExtension,
-                DefaultTexturesFolder = this.DefaultTexturesFolder,
+                defaultTexturesFolder = this.DefaultTexturesFolder,
                 ExportMaterials = this.ExportMaterials,
                 ExportMaterialsAsDoublesided = this.ExportMaterialsAsDoublesided,
                 ExportNormals = this.ExportNormals,
                 JsonFormatting = this.JsonFormatting,
-                LevelOfDetail = lod,
+                levelOfDetail = lod,
                 MeshGrouping = this.MeshGrouping,
                 MeshVerticesCountLimit = this.MeshVerticesCountLimit
             };
@@ -245,9 +245,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
         internal bool ExportAsGlb
         {
-            // Case-sensitive like the constructor check, so only an exact ".glb" selects GLB
-            // packing.
-            get { return (Path.GetExtension(OutputFilePath).Equals(".glb")); }
+            // Ignores case like the constructor check, so ".GLB" also selects GLB packing.
+            get { return (Path.GetExtension(OutputFilePath).Equals(".glb", StringComparison.OrdinalIgnoreCase)); }
         }
 
         /// <summary>
