@@ -180,6 +180,22 @@ public class ProgramTests
     }
 
     [Fact]
+    public async Task RendarenModelTool_RequestsSentAtOnceFromSeveralThreads_AllGetTheirReplies()
+    {
+        var tool = await Within(new RendarenModelTool().Start());
+        string folder = TestModel.NewFolder();
+        var missing = Enumerable.Range(0, 100).Select(i => new RendarenModelTool.OptimizeParam { Input = Path.Combine(folder, i + ".zip"), Output = Path.Combine(folder, "out" + i) }).ToArray();
+        for (int round = 0; round < 3; round++)
+        {
+            var go = new System.Threading.ManualResetEventSlim();
+            var calls = Enumerable.Range(0, 16).Select(_ => Task.Factory.StartNew(() => { go.Wait(); return tool.Optimize(missing); }, TaskCreationOptions.LongRunning).Unwrap()).ToList();
+            go.Set();
+            Assert.All(await Within(Task.WhenAll(calls)), r => Assert.Equal(100, r.Length));
+        }
+        tool.Dispose();
+    }
+
+    [Fact]
     public async Task RendarenModelToolPlugins_WhenTheToolFailsTheItem_AwaitEnds_AndThereIsNoPreview()
     {
         var tool = await Within(new RendarenModelToolPlugins().Start());
@@ -191,29 +207,33 @@ public class ProgramTests
         tool.Dispose();
     }
 
+    /// <summary>Stops the tool's process (SIGSTOP), so that a request sent to it stays unanswered.</summary>
+    private static void Pause(Process tool)
+    {
+        using (var kill = Process.Start("kill", "-STOP " + tool.Id)) { kill.WaitForExit(); }
+    }
+
     [Fact]
-    public void RendarenModelTool_WhenTheToolIsGone_AwaitLogsItsErrorAtErrorLevel()
+    public async Task PreviewClients_WhenTheToolDiesWithARequestPending_ItAndAwaitFail_AndAwaitLogsItsErrorAtErrorLevel()
     {
         File.Delete(RunLog);
-        // Await's timer polls on for good, so it runs in a domain of its own whose unloading stops it.
-        // (Under Mono, System.Text.Json first loaded in that domain can't be bound here afterwards: load it here first.)
-        _ = new System.Text.Json.Utf8JsonReader(new byte[0]).TokenType;
-        var domain = AppDomain.CreateDomain("gone tool", null, AppDomain.CurrentDomain.SetupInformation);
-        try { domain.DoCallBack(AwaitOnAGoneTool); }
-        finally { AppDomain.Unload(domain); }
+        var tool = await Within(new RendarenModelTool().Start());
+        Pause(tool._process);
+        var pending = tool.Progress();
+        tool._process.Kill();
+        await Assert.ThrowsAsync<IOException>(() => Within(pending));
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => Within(tool.Await()));
         Assert.Contains(File.ReadLines(RunLog), l => l.Contains(" [error] Await(): "));
+
+        var plugins = await Within(new RendarenModelToolPlugins().Start());
+        Pause(plugins._process);
+        var pluginsPending = plugins.Progress();
+        plugins._process.Kill();
+        await Assert.ThrowsAsync<IOException>(() => Within(pluginsPending));
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => Within(plugins.Await()));
     }
 
     private static string RunLog => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runLog.txt");
-
-    private static void AwaitOnAGoneTool()
-    {
-        var tool = new RendarenModelTool().Start().Result;
-        tool._process.Kill();
-        tool._process.WaitForExit();
-        _ = tool.Await();
-        for (int i = 0; i < 100 && !(File.Exists(RunLog) && File.ReadAllText(RunLog).Contains("Await()")); i++) { System.Threading.Thread.Sleep(100); }
-    }
 
     /// <summary>Runs cmd.bat's program, beside the program, with the arguments the export gives cmd.bat.</summary>
     private static void RunCmdBat(string zip, string sbmz, bool draco)

@@ -160,7 +160,7 @@ public class RendarenModelTool : IDisposable
 
     /// <summary>
     /// Requests waiting for a reply, keyed by their seq number. The reader loop removes an entry
-    /// when the matching response arrives.
+    /// when the matching response arrives; those left when the reader ends fail.
     /// </summary>
     private readonly ConcurrentDictionary<int, TaskCompletionSource<Message>> _dict = new();
     
@@ -185,7 +185,16 @@ public class RendarenModelTool : IDisposable
         process.StartInfo.UseShellExecute = true;
         process.StartInfo.CreateNoWindow = true;
         process.StartInfo.UseShellExecute = false;
-        process.Start();
+        // A helper that can't start leaves no listener open behind it.
+        try
+        {
+            process.Start();
+        }
+        catch
+        {
+            server.Stop();
+            throw;
+        }
         // Only the first incoming connection is accepted. It is taken to be the helper, and all
         // later traffic uses this one client.
         var client = await server.AcceptTcpClientAsync();
@@ -234,6 +243,11 @@ public class RendarenModelTool : IDisposable
                     Console.WriteLine("- " + line);
                 }
             }
+        }).ContinueWith(_ =>
+        {
+            // The connection is closed: no reply will come for the requests still waiting.
+            foreach (var seq in _dict.Keys)
+                if (_dict.TryRemove(seq, out var pending)) pending.TrySetException(new IOException("Connection closed"));
         });
         return this;
     }
@@ -313,9 +327,12 @@ public class RendarenModelTool : IDisposable
 
         var reqJson = JsonSerializer.Serialize(req);
         // The protocol is one JSON message per line, so WriteLine supplies the frame delimiter and
-        // Flush pushes it out right away.
-        _writer.WriteLine(reqJson);
-        _writer.Flush();
+        // Flush pushes it out right away. The lock keeps lines sent from several threads whole.
+        lock (_writer)
+        {
+            _writer.WriteLine(reqJson);
+            _writer.Flush();
+        }
         return tcs.Task;
     }
 
@@ -337,8 +354,8 @@ public class RendarenModelTool : IDisposable
     }
 
     /// <summary>
-    /// Polls progress every 250 ms and completes with true once the helper reports done. The
-    /// returned task completes only at that point.
+    /// Polls progress every 250 ms and completes with true once the helper reports done, or fails
+    /// with the error of a failed poll. The timer is disposed either way.
     /// </summary>
     public async Task<bool> Await()
     {
@@ -351,12 +368,14 @@ public class RendarenModelTool : IDisposable
                 var res = await Progress();
                 // A null progress result counts as not done, so polling continues.
                 if (!(res?.Done ?? false)) return;
-                timer.Stop();
+                timer.Dispose();
                 tcs.TrySetResult(true);
             }
             catch (Exception e)
             {
                 WriteHelper.Log("Await(): " + e.Message, "error");
+                timer.Dispose();
+                tcs.TrySetException(e);
             }
             
         };

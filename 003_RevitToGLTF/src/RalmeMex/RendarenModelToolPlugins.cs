@@ -153,7 +153,9 @@ namespace RalmeMex
             process.StartInfo.UseShellExecute = true;
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;
-            process.Start();
+            // A tool that can't start leaves no listener open behind it.
+            try { process.Start(); }
+            catch { server.Stop(); throw; }
             // This completes only once the started tool connects back to the listener.
             var client = await server.AcceptTcpClientAsync();
             var stream = client.GetStream();
@@ -196,6 +198,11 @@ namespace RalmeMex
                         Console.WriteLine($"- {line}");
                     }
                 }
+            }).ContinueWith(_ =>
+            {
+                // The connection is closed, so the requests still waiting get no reply: they fail.
+                foreach (var seq in _dict.Keys)
+                    if (_dict.TryRemove(seq, out var pending)) pending.TrySetException(new IOException("Connection closed"));
             });
             return this;
         }
@@ -232,10 +239,14 @@ namespace RalmeMex
             }
 
             var line = JsonConvert.SerializeObject(message);
-            _writer.WriteLine(line);
-            // Flushing sends the line at once; without it the request could sit in the buffer
-            // while the caller waits.
-            _writer.Flush();
+            // The lock keeps lines sent from several threads (Await's timer, the caller) whole.
+            lock (_writer)
+            {
+                _writer.WriteLine(line);
+                // Flushing sends the line at once; without it the request could sit in the buffer
+                // while the caller waits.
+                _writer.Flush();
+            }
 
             return req.Task;
         }
@@ -254,7 +265,8 @@ namespace RalmeMex
         }
 
         /// <summary>
-        /// Polls progress every 250 ms and completes with true only once the tool reports Done.
+        /// Polls progress every 250 ms and completes with true only once the tool reports Done, or
+        /// fails with the error of a failed poll; either way the timer is disposed.
         /// </summary>
         public async Task<Boolean> Await()
         {
@@ -268,13 +280,15 @@ namespace RalmeMex
                     var res = await Progress();
                     if (res?.Done ?? false)
                     {
-                        timer.Stop();
+                        timer.Dispose();
                         tcs.TrySetResult(true);
                     }
                 }
                 catch (Exception e)
                 {
                     WriteHelper.Log("Await(): " + e.Message, "error");
+                    timer.Dispose();
+                    tcs.TrySetException(e);
                 }
             };
             timer.Start();
@@ -324,6 +338,7 @@ namespace RalmeMex
             {
                 Console.WriteLine(ex);
             }
+            _process?.Dispose();
             GC.SuppressFinalize(this);
         }
 
