@@ -193,7 +193,7 @@ namespace RevitToGLTF
             if (File.Exists(gltfPath))
             {
                 string readValue = "";
-                StreamReader sr = new StreamReader(gltfPath);
+                using StreamReader sr = new StreamReader(gltfPath);
                 while (sr.Peek() != -1)
                 {
                     readValue += sr.ReadLine();
@@ -207,7 +207,7 @@ namespace RevitToGLTF
         public Gltf ReadInfo(string filename)
         {
             Gltf fileInfo = null;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            using FileStream fs = new FileStream(filename, FileMode.Open);
             BinaryReader r = new BinaryReader(fs);
             try
             {
@@ -217,7 +217,7 @@ namespace RevitToGLTF
                     i += r.ReadString();
                 }
             }
-            catch (Exception)
+            catch (EndOfStreamException)
             {
                 System.Console.WriteLine("\n\n读取结束！");
             }
@@ -237,7 +237,7 @@ namespace RevitToGLTF
             {
                 IFormatter formatter = new BinaryFormatter();
                 formatter.Serialize(ms, obj);
-                return ms.GetBuffer();
+                return ms.ToArray();
             }
         }
 

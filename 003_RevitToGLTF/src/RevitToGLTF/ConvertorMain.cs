@@ -244,6 +244,12 @@ namespace RevitToGLTF
                 catch (Exception e)
                 {
                     WriteHelper.Log(e.Message, "error");
+                    // The group's instances go to the remaining-model export instead, and out of
+                    // the symbol JSON.
+                    var failedIds = group.SelectMany(s => s.SameGeoIds).ToList();
+                    instancesToExport.RemoveAll(s => failedIds.Contains(s.Instance.Id.IntegerValue.ToString()));
+                    jcs.RemoveAll(j => failedIds.Contains(j.revitId));
+                    SymbolsData.RemoveAll(s => group.Contains(s));
                     continue;
                 }
             }
@@ -319,6 +325,8 @@ namespace RevitToGLTF
                                 b.Height
                                 );
                     b.Dispose();
+                    g1.Dispose();
+                    img.Dispose();
                     string saveDir = Path.GetDirectoryName(savePath);
                     // The PreviewImage folder is created the first time a preview is saved.
                     if (!Directory.Exists(saveDir))

@@ -1454,7 +1454,7 @@ namespace RevitToGLTF
                 watch0.Start();
                 try
                 {
-                    Process m_Process = new Process();
+                    using Process m_Process = new Process();
                     m_Process.StartInfo.WorkingDirectory = Path.GetDirectoryName(batPath);
                     m_Process.StartInfo.FileName = batPath;
                     m_Process.StartInfo.Arguments = args;

@@ -1449,7 +1449,7 @@ namespace RevitToGLTF
             stopWatch.Start();
             try
             {
-                System.Diagnostics.Process proc = new System.Diagnostics.Process();
+                using System.Diagnostics.Process proc = new System.Diagnostics.Process();
                 proc.StartInfo.WorkingDirectory = Path.GetDirectoryName(batPath);
                 proc.StartInfo.FileName = batPath;
                 proc.StartInfo.Arguments = args;

@@ -93,9 +93,9 @@ namespace RevitToGLTF
                     foreach (string s in key.GetSubKeyNames())
                     {
                         if (!rg.IsMatch(s)) continue;
-                        RegistryKey temp = key.OpenSubKey(s, false);
+                        using RegistryKey temp = key.OpenSubKey(s, false);
                         if (temp == null) continue;
-                        RegistryKey rk = temp.OpenSubKey("REVIT-05:0804", false);
+                        using RegistryKey rk = temp.OpenSubKey("REVIT-05:0804", false);
                         if (rk == null) continue;
                         // A missing InstallationLocation value reads as empty and that version is
                         // skipped.
@@ -163,9 +163,8 @@ namespace RevitToGLTF
                 new UMsgBox().Show(e.Message);
                 throw;
             }
-            // When nothing is found, the requesting assembly is returned rather than null, so a
-            // miss never fails inside this handler.
-            return args.RequestingAssembly;
+            // When nothing is found, null tells the runtime that this handler has no such assembly.
+            return null;
         }
         /// <summary>
         /// 退出程序

@@ -36,9 +36,9 @@ namespace RevitToGLTF.glTFUtil
     public class glTFVersion
     {
         /// <summary>
-        /// This is the executing assembly's version, not the glTF specification version.
+        /// The glTF specification version the file follows.
         /// </summary>
-        public string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        public string version = "2.0";
     }
     public class glTFScene
     {
