@@ -19,6 +19,7 @@ namespace Autodesk.Revit.DB
         OST_SharedBasePoint = -2001272,
         OST_Truss = -2001336,
         OST_IOSModelGroups = -2000095,
+        OST_Entourage = -2001370,
     }
 
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }

@@ -103,11 +103,13 @@ namespace Autodesk.Revit.DB
         private readonly List<XYZ> _points;
         private readonly List<PolymeshFacet> _facets = new List<PolymeshFacet>();
         private readonly List<XYZ> _normals = new List<XYZ>();
+        private readonly List<UV> _uvs;
 
         /// <summary>The mesh's triangles; one normal when the mesh is planar, else one per facet.</summary>
         internal PolymeshTopology(Mesh mesh)
         {
             _points = new List<XYZ>(mesh.Vertices);
+            _uvs = new List<UV>(mesh.Uvs);
             for (int i = 0; i < mesh.NumTriangles; i++)
             {
                 var t = mesh.get_Triangle(i);
@@ -127,14 +129,14 @@ namespace Autodesk.Revit.DB
         public int NumberOfPoints => _points.Count;
         public int NumberOfFacets => _facets.Count;
         public int NumberOfNormals => _normals.Count;
-        public int NumberOfUVs => 0;
+        public int NumberOfUVs => _uvs.Count;
         public DistributionOfNormals DistributionOfNormals { get; }
 
         public IList<XYZ> GetPoints() => new List<XYZ>(_points);
         public IList<PolymeshFacet> GetFacets() => new List<PolymeshFacet>(_facets);
         public IList<XYZ> GetNormals() => new List<XYZ>(_normals);
         public XYZ GetNormal(int index) => _normals[index];
-        public IList<UV> GetUVs() => new List<UV>();
+        public IList<UV> GetUVs() => new List<UV>(_uvs);
     }
 
     public class CustomExporter
@@ -154,7 +156,8 @@ namespace Autodesk.Revit.DB
         /// <summary>
         /// Walks the model elements with geometry (not types, views or materials) in id order:
         /// Start, OnViewBegin, then per element OnElementBegin, its instances, materials and
-        /// polymeshes, OnElementEnd (also after a Skip), then OnViewEnd and Finish.
+        /// polymeshes (an entourage's RPC content instead, for a photo-render context), OnElementEnd
+        /// (also after a Skip), then OnViewEnd and Finish.
         /// </summary>
         public void Export(View view)
         {
@@ -175,7 +178,11 @@ namespace Autodesk.Revit.DB
                     try
                     {
                         if (_context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
-                        { Walk(geometry); }
+                        {
+                            if (element.Category.Id.IntegerValue == (int)BuiltInCategory.OST_Entourage && _context is IPhotoRenderContext)
+                            { _context.OnRPC(new RPCNode()); }
+                            else { Walk(geometry); }
+                        }
                         _context.OnElementEnd(element.Id);
                     }
                     catch (Exception) when (!ShouldStopOnError) { }

@@ -36,6 +36,7 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
+        public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
     }
@@ -120,6 +121,8 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<XYZ> Vertices { get; }
+        /// <summary>Stand-in only: texture coordinates, one per vertex; none unless added.</summary>
+        public IList<UV> Uvs { get; } = new List<UV>();
         public int NumTriangles => _indices.Count / 3;
         public ElementId MaterialElementId { get; }
         public MeshTriangle get_Triangle(int index) => new MeshTriangle(_indices[index * 3], _indices[index * 3 + 1], _indices[index * 3 + 2]);
