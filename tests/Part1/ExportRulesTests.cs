@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using GltfPluginsData.GltfExporterAPI;
+using GltfPluginsData.Shared;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -13,6 +14,14 @@ public class ExportRulesTests
     public void Settings_RejectOtherExtensions()
     {
         Assert.Throws<ArgumentException>(() => new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "model.obj")));
+    }
+
+    [Fact]
+    public void HasWritePermission_TakesAFileInAWritableFolder()
+    {
+        var file = Path.Combine(TestModel.NewFolder(), "model.glb");
+        File.WriteAllText(file, "");
+        Assert.True(FolderUtils.HasWritePermission(file));
     }
 
     [Fact]
@@ -71,5 +80,22 @@ public class ExportRulesTests
         var pbr = JObject.Parse(File.ReadAllText(path))["materials"].Single(m => (string)m["name"] == "Concrete")["pbrMetallicRoughness"];
         Assert.Equal(new[] { 0.2, 0.4, 0.6, 0.7 }, pbr["baseColorFactor"].Select(v => Math.Round((double)v, 5)));
         Assert.Equal((0.0, 0.3), ((double)pbr["metallicFactor"], Math.Round((double)pbr["roughnessFactor"], 5)));
+    }
+
+    [Theory]
+    [InlineData("PrismTransparentSchema")]
+    [InlineData("PrismLayeredSchema")]
+    [InlineData("PrismMetalSchema")]
+    [InlineData("PrismOpaqueSchema")]
+    public void PrismAppearanceWithoutItsDoubles_LeavesTheirFactorsOut(string schema)
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        ((Material)doc.GetElement(new ElementId(100000))).AppearanceAssetId = doc.Add(new AppearanceAssetElement(new Asset(schema))).Id; // Concrete
+        var path = Path.Combine(TestModel.NewFolder(), "prism.gltf");
+
+        new GltfExporter(new GltfExportSettings(path)).Export(doc, view);
+
+        var pbr = JObject.Parse(File.ReadAllText(path))["materials"].Single(m => (string)m["name"] == "Concrete")["pbrMetallicRoughness"];
+        Assert.Null(pbr["roughnessFactor"]);
     }
 }

@@ -47,7 +47,7 @@ public class GlbExportTests
     public void Lod_AddsTwoLowerLevelsUnderMsftLod_AndLeavesNoLodFiles()
     {
         var folder = TestModel.NewFolder();
-        var settings = new GltfExportSettings(Path.Combine(folder, "house.glb")) { DefaultTexturesFolder = folder, ApplyMicrosoftLodExtension = true };
+        var settings = new GltfExportSettings(Path.Combine(folder, "house.glb")) { ApplyMicrosoftLodExtension = true };
         var tempBefore = Directory.GetDirectories(Path.GetTempPath());
 
         var gltf = Export(settings, out _);
@@ -69,19 +69,15 @@ public class GlbExportTests
             d => File.Exists(Path.Combine(d, "LOD1.gltf")) || File.Exists(Path.Combine(d, "LOD2.gltf")));
     }
 
-    /// <summary>A missing default textures folder fails the first LOD pass; a file named LOD2 fails only the second.</summary>
+    /// <summary>A file named LOD1 fails the first LOD pass; a file named LOD2 fails only the second.</summary>
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void LodPassFailing_TurnsTheExtensionOff_AndStillWritesTheMainFile(bool onlySecondFails)
+    [InlineData("LOD1")]
+    [InlineData("LOD2")]
+    public void LodPassFailing_TurnsTheExtensionOff_AndStillWritesTheMainFile(string blockingFile)
     {
         var folder = TestModel.NewFolder();
         var settings = new GltfExportSettings(Path.Combine(folder, "house.glb")) { ApplyMicrosoftLodExtension = true };
-        if (onlySecondFails)
-        {
-            settings.DefaultTexturesFolder = folder;
-            File.WriteAllText(Path.Combine(folder, "LOD2"), "");
-        }
+        File.WriteAllText(Path.Combine(folder, blockingFile), "");
 
         var gltf = Export(settings, out _);
 

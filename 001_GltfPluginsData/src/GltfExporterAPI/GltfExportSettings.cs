@@ -15,9 +15,8 @@ namespace GltfPluginsData.GltfExporterAPI
         #region Non-public properties
         internal bool ExportAsGlb
         {
-            // Case-sensitive comparison, so an output path ending in ".GLB" counts as glTF here.
-            // The constructor would already have rejected it.
-            get { return Path.GetExtension(OutputFilePath).Equals(".glb"); }
+            // Case-insensitive, as in the constructor, so ".GLB" counts as GLB too.
+            get { return Path.GetExtension(OutputFilePath).Equals(".glb", StringComparison.OrdinalIgnoreCase); }
         }
 
         internal HashSet<int> IgnoredCategories { get; } = new HashSet<int>()
@@ -185,10 +184,11 @@ namespace GltfPluginsData.GltfExporterAPI
             TemporaryFolder = Directory.CreateDirectory(temporaryFolder).FullName;
 
             string extension = Path.GetExtension(OutputFilePath);
-            // Checked after the temporary folder has been created, so a rejected extension leaves
-            // that empty folder behind.
-            if (!extension.Equals(".gltf") && !extension.Equals(".glb"))
+            // Checked after the temporary folder has been created, so a rejected extension removes
+            // that empty folder again.
+            if (!extension.Equals(".gltf", StringComparison.OrdinalIgnoreCase) && !extension.Equals(".glb", StringComparison.OrdinalIgnoreCase))
             {
+                Directory.Delete(TemporaryFolder);
                 throw new ArgumentException(extension +
                     " extension is not allowed. Use .gltf or .glb.");
             }
@@ -211,12 +211,13 @@ namespace GltfPluginsData.GltfExporterAPI
         private GltfExportSettings ShallowCopy(int lod, string path)
         {
             // Copying ApplyMicrosoftLodExtension lifts the copy's level to at least 3, so low
-            // levels such as 1 or 2 still end up as 3.
+            // levels such as 1 or 2 still end up as 3. The textures folder is copied past the
+            // setter's check, so a built-in default that is missing here does not throw.
             return new GltfExportSettings(path)
             {
                 ApplyDracoCompression = ApplyDracoCompression,
                 ApplyMicrosoftLodExtension = ApplyMicrosoftLodExtension,
-                DefaultTexturesFolder = DefaultTexturesFolder,
+                defaultTexturesFolder = DefaultTexturesFolder,
                 ExportMaterials = ExportMaterials,
                 ExportMaterialsAsDoublesided = ExportMaterialsAsDoublesided,
                 ExportNormals = ExportNormals,

@@ -104,7 +104,7 @@ namespace GltfPluginsData.GltfExporterAPI {
                     // Transparent Prism materials are always exported as non-metallic.
                     metallicFactor = 0;
                     AssetPropertyDouble? surfaceRoughnessPD = appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble;
-                    roughnessFactor = (float)(surfaceRoughnessPD?.Value);
+                    roughnessFactor = (float?)(surfaceRoughnessPD?.Value);
                     textureAsset = null;
                     string normalsFileName = CopyTextureToExportFolder(null);
                     if(normalsFileName != null) {
@@ -254,11 +254,11 @@ namespace GltfPluginsData.GltfExporterAPI {
 
                     AssetPropertyDouble? plastic_bsdf_f0 = appearanceAsset.GetConnectedProperty("layered_f0") as AssetPropertyDouble;
                     // The layered f0 value is used directly as metalness.
-                    metallicFactor = (float)(plastic_bsdf_f0?.Value);
+                    metallicFactor = (float?)(plastic_bsdf_f0?.Value);
 
                     AssetPropertyDouble? plastic_SurfaceRoughness = appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble;
                     // Roughness comes straight from the surface roughness value, expected in 0..1.
-                    roughnessFactor = (float)(plastic_SurfaceRoughness?.Value);
+                    roughnessFactor = (float?)(plastic_SurfaceRoughness?.Value);
 
                     string plastic_reflection_WorldFileName = CopyTextureToExportFolder(null);
                     if(plastic_reflection_WorldFileName != null) {
@@ -320,7 +320,7 @@ namespace GltfPluginsData.GltfExporterAPI {
                     // Prism metals are always fully metallic. Only roughness depends on the asset.
                     metallicFactor = 1.0f;
                     AssetPropertyDouble? prismMetal_SurfaceRoughness = appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble;
-                    roughnessFactor = (float)(prismMetal_SurfaceRoughness?.Value);
+                    roughnessFactor = (float?)(prismMetal_SurfaceRoughness?.Value);
 
                     string prismMetal_RoughnessFileName = CopyTextureToExportFolder(null);
                     if(prismMetal_RoughnessFileName != null) {
@@ -370,7 +370,7 @@ namespace GltfPluginsData.GltfExporterAPI {
                     // the texture decides.
                     metallicFactor = 0.0f;
                     AssetPropertyDouble? prismOpaque_SurfaceRoughness = appearanceAsset.GetConnectedProperty("surface_roughness") as AssetPropertyDouble;
-                    roughnessFactor = (float)(prismOpaque_SurfaceRoughness?.Value);
+                    roughnessFactor = (float?)(prismOpaque_SurfaceRoughness?.Value);
 
                     string prismOpaque_RoughnessFileName = CopyTextureToExportFolder(null);
                     if(prismOpaque_RoughnessFileName != null) {

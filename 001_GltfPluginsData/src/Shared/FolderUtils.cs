@@ -27,7 +27,7 @@ public static class FolderUtils
     {
         try
         {
-            _ = System.IO.Path.GetDirectoryName(path);
+            if (System.IO.File.Exists(path)) { path = System.IO.Path.GetDirectoryName(path); }
             string tempPath = System.IO.Path.Combine(path, @"Access Test Directory");
             System.IO.Directory.CreateDirectory(tempPath);
             System.IO.Directory.Delete(tempPath);
