@@ -26,14 +26,15 @@ namespace GltfPluginsData.GltfExporterAPI;
     public void AddIndecesOfPolymesh(List<ushort> indeces)
     {
         // Max value + 1 = number of added vertices to which polymesh's indices should be added.
+        // Past 65535 vertices the sums no longer fit an unsigned short and throw.
         ushort numberOfAdded = 0;
         if (_components.Count > 0)
         {
-            numberOfAdded = (ushort)(_components.Max() + 1);
+            numberOfAdded = checked((ushort)(_components.Max() + 1));
         }
         for (int i = 0; i < indeces.Count; i++)
         {
-            indeces[i] += numberOfAdded;
+            indeces[i] = checked((ushort)(indeces[i] + numberOfAdded));
         }
         _components.AddRange(indeces);
     }

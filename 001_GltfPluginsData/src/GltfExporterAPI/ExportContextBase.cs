@@ -21,7 +21,7 @@ namespace GltfPluginsData.GltfExporterAPI;
     public string GetElementName(ElementId elementId, bool inLink)
     {
         Element element = _doc.GetElement(elementId);
-        var categoryName = element.Category?.Name ?? "Other ";
+        var categoryName = (element.Category?.Name ?? "Other") + " ";
         return inLink ? categoryName + element.UniqueId : categoryName + elementId.IntegerValue;
     }
 }

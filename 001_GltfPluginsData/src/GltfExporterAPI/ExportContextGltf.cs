@@ -350,8 +350,8 @@ namespace GltfPluginsData.GltfExporterAPI
                 positionBuffer[i + 2] = (float)points[i / 3].Z;
             }
             // The vertex count is cast to ushort, matching the ushort index buffer below; a count
-            // above 65535 wraps around, so the vertex limit setting has to stay below that.
-            var vertexCount = (ushort)points.Count;
+            // above 65535 throws, as the index buffer could not address it.
+            var vertexCount = checked((ushort)points.Count);
 
             // Faces (triangles)
             var faces = node.GetFacets();

@@ -108,8 +108,8 @@ namespace GltfPluginsData.GltfExporterAPI
 
     /// <summary>
     /// Buffer views are added in the order positions, normals, texcoords, indices, with empty
-    /// normal or texcoord views left out; accessor bufferView indices in ResetMesh assume this
-    /// order.
+    /// normal or texcoord views left out; ResetMesh places accessors among the views the settings
+    /// export, so each is then moved to its view's place in this list.
     /// </summary>
     public void Finish()
     {
@@ -128,6 +128,12 @@ namespace GltfPluginsData.GltfExporterAPI
         }
         _gltf.BufferViews.Add(buffer.IndecesBuffer);
       }
+
+      var exportedViews = new List<BufferView> { _currentBuffer.PositionsBuffer };
+      if (Settings.ExportNormals) { exportedViews.Add(_currentBuffer.NormalsBuffer); }
+      if (Settings.ExportMaterials) { exportedViews.Add(_currentBuffer.TexcoordsBuffer); }
+      exportedViews.Add(_currentBuffer.IndecesBuffer);
+      _gltf.Accessors.ForEach(a => a.bufferView = _gltf.BufferViews.IndexOf(exportedViews[a.bufferView]));
 
       // Any existing .bin file is deleted first so the written bytes fully replace it.
       foreach (Schema.Buffer buffer in _gltf.Buffers)
@@ -276,8 +282,8 @@ namespace GltfPluginsData.GltfExporterAPI
     }
 
     /// <summary>
-    /// The mesh is created lazily at the first material, so an element with no material callback
-    /// never gets a MeshTemp and OnPolymesh relies on one existing.
+    /// The mesh is created lazily at the first material, or at a polymesh that comes after a reset
+    /// with no new material callback.
     /// </summary>
     public void OnMaterial(MaterialNode node)
     {
@@ -313,6 +319,10 @@ namespace GltfPluginsData.GltfExporterAPI
     public void OnPolymesh(PolymeshTopology node)
     {
         _previousMethodCalled = "OnPolymesh";
+        if (_currentMesh == null)
+        {
+            _currentMesh = new MeshTemp(Settings);
+        }
 
         // Primitives are keyed by material index, so polymeshes that share a material are gathered
         // into one primitive.
@@ -441,7 +451,7 @@ namespace GltfPluginsData.GltfExporterAPI
     public void OnRPC(RPCNode node)
     {
       var elementSymbol = _doc.GetElement(_currentElementId).get_Geometry(new Options { View = _doc.ActiveView })?.FirstOrDefault() as GeometryInstance;
-      var test = elementSymbol.GetInstanceGeometry();
+      var test = elementSymbol?.GetInstanceGeometry();
 
       var asset = node.GetAsset();
     }
@@ -484,8 +494,8 @@ namespace GltfPluginsData.GltfExporterAPI
           {
             var bufferViewPosition = 0;
 
-            // Views per buffer are counted from settings, while Finish leaves out empty normal and
-            // texcoord views, so these indices only line up when every exported view is present.
+            // Views are placed as the settings export them (positions, normals, texcoords,
+            // indices), whatever this primitive has; Finish moves them past any left-out view.
             var numberOfBuffers = 2;    // 2 = position + indeces
 
             if (Settings.ExportNormals) { numberOfBuffers++; }
@@ -523,7 +533,7 @@ namespace GltfPluginsData.GltfExporterAPI
               var numberOfUvs = uvs.GetComponents().Count;
               if (numberOfUvs > 0)
               {
-                bufferViewPosition += 1;
+                bufferViewPosition = numberOfBuffers - 2;
                 var accessorTexcoord = new Accessor(_currentBufferIndex * numberOfBuffers + bufferViewPosition, _currentBuffer.TexcoordsBuffer.byteLength, ComponentType.FLOAT, numberOfUvs / 2, AccessorType.VEC2);
                 var accessorTexcoordIndex = _gltf.AddAccessor(accessorTexcoord);
                 _currentBuffer.TexcoordsBuffer.AddBytes(uvs);
@@ -536,7 +546,7 @@ namespace GltfPluginsData.GltfExporterAPI
             // Indeces
             AccessorIndeces indeces = keyValuePair.Value;
             // Indices are UNSIGNED_SHORT, so each primitive can address at most 65536 vertices.
-            var accessorIndeces = new Accessor(_currentBufferIndex * numberOfBuffers + bufferViewPosition + 1, _currentBuffer.IndecesBuffer.byteLength, ComponentType.UNSIGNED_SHORT, indeces.GetComponents().Count, AccessorType.SCALAR);
+            var accessorIndeces = new Accessor(_currentBufferIndex * numberOfBuffers + numberOfBuffers - 1, _currentBuffer.IndecesBuffer.byteLength, ComponentType.UNSIGNED_SHORT, indeces.GetComponents().Count, AccessorType.SCALAR);
             var accessorIndecesIndex = _gltf.AddAccessor(accessorIndeces);
             _currentBuffer.IndecesBuffer.AddBytes(indeces);
             _currentBuffer.IndecesBuffer.buffer = _currentBufferIndex;

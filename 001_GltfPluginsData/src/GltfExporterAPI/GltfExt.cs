@@ -43,11 +43,12 @@ namespace GltfPluginsData.GltfExporterAPI
 
         public static void AddNodes(this Gltf gltf, Nodes nodes, int rootNodeIndex)
         {
-            // With no nodes, the empty root is removed and every later child index is shifted down
-            // by one. Scene node lists are not adjusted.
+            // With no nodes, the empty root is removed, also from the scenes, and every later child
+            // index is shifted down by one.
             if (nodes.Count == 0) 
             {
                 gltf.Nodes.RemoveAt(rootNodeIndex);
+                gltf.Scenes.ForEach(s => s.nodes.Remove(rootNodeIndex));
                 for (int i = rootNodeIndex; i < gltf.Nodes.Count; i++)
                 {
                     for (int j = 0; j < gltf.Nodes[i].children.Count; j++)
@@ -260,14 +261,15 @@ namespace GltfPluginsData.GltfExporterAPI
 
                     int? materialIndex = null;
 
-                    // FindIndex returns -1 when no material name matches, and indexing with -1
-                    // then throws.
+                    // FindIndex returns -1 when no material name matches; such a primitive gets no
+                    // material.
                     if (gltf.Materials.Any())
                     {
                         materialIndex = gltf.Materials.FindIndex(
                             mat => mat.name == primitive.Key);
+                        if (materialIndex == -1) { materialIndex = null; }
 
-                        if (gltf.Materials[materialIndex.Value].HasAnyTexture)
+                        if (materialIndex.HasValue && gltf.Materials[materialIndex.Value].HasAnyTexture)
                         {
                             writenCount = helper.TexcoordBuffer.Count;
                             helper.TexcoordBuffer.AddRange(primitiveValue.GetUvsAsBytes(out size));

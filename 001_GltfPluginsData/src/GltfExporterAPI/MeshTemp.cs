@@ -103,9 +103,8 @@ namespace GltfPluginsData.GltfExporterAPI
                 AccessorIndeces indecesAccessor = new AccessorIndeces();
                 IndecesByMaterial.Add(_currentPrimitiveIndex, indecesAccessor);
             }
-            // The cast to ushort keeps only the low 16 bits, so indices above 65535 would wrap
-            // around; the vertex limit is what keeps them in range.
-            IndecesByMaterial[_currentPrimitiveIndex].AddIndecesOfPolymesh(indeces.Select(i => (ushort)i).ToList());
+            // Indices above 65535 do not fit an unsigned short, so the checked cast throws for them.
+            IndecesByMaterial[_currentPrimitiveIndex].AddIndecesOfPolymesh(indeces.Select(i => checked((ushort)i)).ToList());
         }
 
         public void AddVerteces(int materialIndex, List<float> verteces)
@@ -138,7 +137,7 @@ namespace GltfPluginsData.GltfExporterAPI
         {
             if (!UvsByMaterial.ContainsKey(_currentPrimitiveIndex))
             {
-                AccessorFloat uvsAccessor = new AccessorFloat(AccessorType.VEC3);
+                AccessorFloat uvsAccessor = new AccessorFloat(AccessorType.VEC2);
                 UvsByMaterial.Add(_currentPrimitiveIndex, uvsAccessor);
             }
             foreach (float uv in uvs)

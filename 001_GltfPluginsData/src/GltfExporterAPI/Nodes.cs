@@ -268,15 +268,7 @@ namespace GltfPluginsData.GltfExporterAPI
                 _nodeGroupIndeces[key]--;
             }
 
-            var parentNode = node.Parent;
-
-            // if parent group is empty, remove it as well
-            if (parentNode != null && parentNode.IsEmpty)
-            {
-                var tr = RemoveNode(_nodes.FindIndex(n => object.ReferenceEquals(n.NameCombined, node.Parent.NameCombined)));
-                transform = transform.Multiply(tr);
-            }
-
+            // Roots are adjusted before an emptied parent is removed, which shifts them again.
             RootsIndeces.Remove(index);
             for (int i = 0; i < this.RootsIndeces.Count; i++)
             {
@@ -284,6 +276,15 @@ namespace GltfPluginsData.GltfExporterAPI
                 {
                     this.RootsIndeces[i]--;
                 }
+            }
+
+            var parentNode = node.Parent;
+
+            // if parent group is empty, remove it as well
+            if (parentNode != null && parentNode.IsEmpty)
+            {
+                var tr = RemoveNode(_nodes.FindIndex(n => object.ReferenceEquals(n.NameCombined, node.Parent.NameCombined)));
+                transform = transform.Multiply(tr);
             }
 
             return transform;

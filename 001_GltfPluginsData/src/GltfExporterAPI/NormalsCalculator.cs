@@ -44,10 +44,9 @@ namespace GltfPluginsData.GltfExporterAPI
                 }
                 if (numberOfPresences != 0)
                 {
-                   // The sum of unit normals is divided by a count, not normalised, so the result
-                   // can be shorter than 1: two perpendicular unit normals give a length of about
-                   // 0.707.
-                   verticesNormals[vertexInd] = avgNormalizedNormal / numberOfPresences;
+                   // The mean of unit normals can be shorter than 1 (two perpendicular ones give
+                   // about 0.707), so it is normalised.
+                   verticesNormals[vertexInd] = (avgNormalizedNormal / numberOfPresences).Normalize();
                 }
                 else
                 {

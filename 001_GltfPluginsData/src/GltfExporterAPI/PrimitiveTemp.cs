@@ -29,15 +29,15 @@ namespace GltfPluginsData.GltfExporterAPI
             ushort increment = 0;
             if (Indices.Count > 0)
             {
-                // Example: stored max index 5 and incoming indices 0,1,2 become 6,7,8. The sum
-                // wraps silently above 65535.
-                increment = (ushort)(this.Indices.Max() + 1);
+                // Example: stored max index 5 and incoming indices 0,1,2 become 6,7,8. A sum
+                // above 65535 throws.
+                increment = checked((ushort)(this.Indices.Max() + 1));
             }
 
             for (int i = 0; i < indices.Length; i++)
             {
                 // Changes the caller's indices array in place.
-                indices[i] += increment;
+                indices[i] = checked((ushort)(indices[i] + increment));
             }
 
             Indices.AddRange(indices);
