@@ -114,7 +114,9 @@ public class Part2GltfExporterTests
     {
         var doc = TestModel.WallsAndFloor(out var view);
         var points = new[] { new XYZ(0, 9, 0), new XYZ(10, 9, 0), new XYZ(0, 10, 0) };
-        TestModel.AddElement(doc, BuiltInCategory.OST_Walls, "Walls", "Wall 3", new Mesh(points, new[] { 0, 1, 2 }, new ElementId(100000), points.Select(p => new UV(p.X, p.Y)).ToList()));
+        var triangle = new Mesh(points, new[] { 0, 1, 2 }, new ElementId(100000));
+        foreach (var p in points) { triangle.Uvs.Add(new UV(p.X, p.Y)); }
+        TestModel.AddElement(doc, BuiltInCategory.OST_Walls, "Walls", "Wall 3", triangle);
         var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
 
         new GltfExporter(settings).Export(doc, view);

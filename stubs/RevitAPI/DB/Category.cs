@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
         OST_Truss = -2001336,
         OST_IOSModelGroups = -2000095,
         OST_RvtLinks = -2001352,
+        OST_Entourage = -2001370,
     }
 
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }

@@ -109,7 +109,7 @@ namespace Autodesk.Revit.DB
         internal PolymeshTopology(Mesh mesh)
         {
             _points = new List<XYZ>(mesh.Vertices);
-            _uvs = new List<UV>(mesh.UVs);
+            _uvs = new List<UV>(mesh.Uvs);
             for (int i = 0; i < mesh.NumTriangles; i++)
             {
                 var t = mesh.get_Triangle(i);
@@ -156,7 +156,8 @@ namespace Autodesk.Revit.DB
         /// <summary>
         /// Walks the model elements with geometry (not types, views or materials) in id order:
         /// Start, OnViewBegin, then per element OnElementBegin, its instances, materials and
-        /// polymeshes, OnElementEnd (also after a Skip), then OnViewEnd and Finish.
+        /// polymeshes (an entourage's RPC content instead, for a photo-render context), OnElementEnd
+        /// (also after a Skip), then OnViewEnd and Finish.
         /// </summary>
         public void Export(View view)
         {
@@ -177,7 +178,11 @@ namespace Autodesk.Revit.DB
                     try
                     {
                         if (_context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
-                        { Walk(geometry); }
+                        {
+                            if (element.Category.Id.IntegerValue == (int)BuiltInCategory.OST_Entourage && _context is IPhotoRenderContext)
+                            { _context.OnRPC(new RPCNode()); }
+                            else { Walk(geometry); }
+                        }
                         _context.OnElementEnd(element.Id);
                     }
                     catch (Exception) when (!ShouldStopOnError) { }
