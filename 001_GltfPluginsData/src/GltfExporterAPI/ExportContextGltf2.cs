@@ -379,7 +379,7 @@ namespace GltfPluginsData.GltfExporterAPI
                 case DistributionOfNormals.OnEachFacet:
                     // Per-facet normals are turned into vertex normals. Index values are narrowed
                     // to ushort here. If the calculation throws, the normals list stays empty and
-                    // an empty NORMAL set is stored.
+                    // no NORMAL set is stored.
                     try
                     {
                         normals = new NormalsCalculator(node.NumberOfPoints).CalculateVertexNormals(
@@ -408,7 +408,10 @@ namespace GltfPluginsData.GltfExporterAPI
                 normalsArrayList.Add(normal.Z.ToFloat());
             }
 
-            _currentMesh.AddNormals(_currentMaterialIndex, normalsArrayList);
+            if (normalsArrayList.Count > 0)
+            {
+                _currentMesh.AddNormals(_currentMaterialIndex, normalsArrayList);
+            }
         }
 
         // Reads _gltf.Materials[_currentMaterialIndex], which needs a valid index, so materials

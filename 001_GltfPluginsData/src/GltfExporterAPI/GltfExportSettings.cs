@@ -210,9 +210,9 @@ namespace GltfPluginsData.GltfExporterAPI
 
         private GltfExportSettings ShallowCopy(int lod, string path)
         {
-            // Copying ApplyMicrosoftLodExtension lifts the copy's level to at least 3, so low
-            // levels such as 1 or 2 still end up as 3. The textures folder is copied past the
-            // setter's check, so a built-in default that is missing here does not throw.
+            // The level and the textures folder go to their fields: the LevelOfDetail setter would
+            // lift a lower level such as 1 or 2 back to the LOD floor of 3, and the textures
+            // folder's check would throw for a built-in default that is missing here.
             return new GltfExportSettings(path)
             {
                 ApplyDracoCompression = ApplyDracoCompression,
@@ -222,7 +222,7 @@ namespace GltfPluginsData.GltfExporterAPI
                 ExportMaterialsAsDoublesided = ExportMaterialsAsDoublesided,
                 ExportNormals = ExportNormals,
                 JsonFormatting = JsonFormatting,
-                LevelOfDetail = lod,
+                levelOfDetail = lod,
                 MeshGrouping = MeshGrouping,
                 MeshVerticesCountLimit = MeshVerticesCountLimit
             };
