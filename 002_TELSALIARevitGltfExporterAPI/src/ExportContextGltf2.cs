@@ -413,8 +413,19 @@ namespace TELSALIA.Revit.GltfExporterAPI
         //https://forums.autodesk.com/t5/revit-api-forum/how-to-export-rpcs-render-3d-as-linked-revit-families/m-p/8713550/highlight/true
         public void OnRPC(RPCNode node)
         {
-            (_doc.GetElement(_currentElementId).get_Geometry(new Options { View = _doc.ActiveView }).FirstOrDefault() as GeometryInstance)?.GetInstanceGeometry();
+            GeometryElement geometry = (_doc.GetElement(_currentElementId).get_Geometry(new Options { View = _doc.ActiveView }).FirstOrDefault() as GeometryInstance)?.GetInstanceGeometry();
             node.GetAsset();
+
+            // Revit sends render content here instead of polymeshes, so the instance's meshes go
+            // into the current mesh with no material, their points mapped as in OnPolymesh.
+            foreach (Autodesk.Revit.DB.Mesh rpcMesh in geometry?.OfType<Autodesk.Revit.DB.Mesh>() ?? Enumerable.Empty<Autodesk.Revit.DB.Mesh>())
+            {
+                if (_currentMesh == null)
+                    _currentMesh = new MeshTemp(Settings);
+                _currentMesh.PreparePrimitive(-1, rpcMesh.Vertices.Count);
+                _currentMesh.AddIndeces(-1, Enumerable.Range(0, rpcMesh.NumTriangles * 3).Select(i => (int) rpcMesh.get_Triangle(i / 3).get_Index(i % 3)).ToList());
+                _currentMesh.AddVerteces(-1, rpcMesh.Vertices.Select(p => _applyHiddenTransform ? _hiddenInstanceTransform.Inverse.OfPoint(p) : p).SelectMany(p => new[] { p.X.ToFloat(), p.Y.ToFloat(), p.Z.ToFloat() }).ToList());
+            }
         }
 
         #region =Other Methods=

@@ -76,12 +76,20 @@ public class GltfExportTests
         Assert.Equal(new[] { "Walls", "Floors", "Generic Models", "Model Groups" }, root["children"].Select(i => (string)gltf["nodes"][(int)i]["name"]));
     }
 
+    /// <summary>An entourage's content comes as RPC, not polymeshes: a placed one's instance geometry is written, one without an instance gives none.</summary>
     [Fact]
-    public void Export_OfAnEntourageWhoseGeometryIsNoInstance_WritesTheRest()
+    public void Export_OfEntourages_WritesAPlacedOnesGeometry_AndTheRest()
     {
         var doc = TestModel.WallsAndFloor(out var view);
         TestModel.AddElement(doc, BuiltInCategory.OST_Entourage, "Entourage", "Tree", TestModel.Box(new XYZ(2, 2, 0), new XYZ(3, 3, 4), new ElementId(100000)));
-        Assert.Equal(3, Export(doc, view)["nodes"].Count(n => n["mesh"] != null));
+        var tree = doc.Add(new FamilySymbol { Name = "Tree" });
+        tree.Geometry.Add(TestModel.Box(XYZ.Zero, new XYZ(1, 1, 4), ElementId.InvalidElementId));
+        doc.Add(new FamilyInstance(tree, Transform.CreateTranslation(new XYZ(5, 2, 0))) { Category = new Category(BuiltInCategory.OST_Entourage, "Entourage") });
+
+        var gltf = Export(doc, view);
+
+        Assert.Equal(4, gltf["nodes"].Count(n => n["mesh"] != null));
+        Assert.Equal(new[] { 6.0, 3, 4 }, gltf["accessors"][(int)gltf["meshes"][3]["primitives"][0]["attributes"]["POSITION"]]["max"].Select(v => (double)v));
     }
 
     [Fact]

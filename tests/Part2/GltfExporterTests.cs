@@ -108,6 +108,23 @@ public class Part2GltfExporterTests
         Assert.Equal(MeshNodeNames(gltf).OrderBy(n => n), reached.OrderBy(n => n));
     }
 
+    /// <summary>An entourage's content comes as RPC, not polymeshes: its placed instance's geometry is written.</summary>
+    [Fact]
+    public void Export_WritesAPlacedEntouragesGeometry()
+    {
+        var doc = TestModel.WallsAndFloor(out var view);
+        var tree = doc.Add(new FamilySymbol { Name = "Tree" });
+        tree.Geometry.Add(TestModel.Box(XYZ.Zero, new XYZ(1, 1, 4), ElementId.InvalidElementId));
+        var placed = doc.Add(new FamilyInstance(tree, Transform.CreateTranslation(new XYZ(2, 2, 0))) { Category = new Category(BuiltInCategory.OST_Entourage, "Entourage") });
+        var settings = new GltfExportSettings(Path.Combine(TestModel.NewFolder(), "house.gltf")) { MeshGrouping = GroupMeshes.ByMaterial };
+
+        new GltfExporter(settings).Export(doc, view);
+
+        var gltf = Read(settings.OutputFilePath);
+        var mesh = gltf["meshes"][(int)gltf["nodes"].Single(n => (string)n["name"] == placed.Id.IntegerValue.ToString())["mesh"]];
+        Assert.Equal(new[] { 3.0, 3, 4 }, gltf["accessors"][(int)mesh["primitives"][0]["attributes"]["POSITION"]]["max"].Select(v => (double)v));
+    }
+
     /// <summary>A wall without texture coordinates beside one with them: each primitive's indices still come from the index view.</summary>
     [Fact]
     public void Export_PointsEveryIndexAccessorAtTheIndexView()

@@ -457,6 +457,19 @@ namespace GltfPluginsData.GltfExporterAPI
       var test = elementSymbol?.GetInstanceGeometry();
 
       var asset = node.GetAsset();
+
+      // Revit sends render content here instead of polymeshes, so the instance's meshes go into
+      // the current mesh with no material, their points mapped as in OnPolymesh.
+      foreach (var rpcMesh in test?.OfType<Autodesk.Revit.DB.Mesh>() ?? Enumerable.Empty<Autodesk.Revit.DB.Mesh>())
+      {
+        if (_currentMesh == null)
+        {
+          _currentMesh = new MeshTemp(Settings);
+        }
+        _currentMesh.PreparePrimitive(-1, rpcMesh.Vertices.Count);
+        _currentMesh.AddIndeces(-1, Enumerable.Range(0, rpcMesh.NumTriangles * 3).Select(i => (int)rpcMesh.get_Triangle(i / 3).get_Index(i % 3)).ToList());
+        _currentMesh.AddVerteces(-1, rpcMesh.Vertices.Select(p => _applyHiddenTransform ? _hiddenInstanceTransform.Inverse.OfPoint(p) : p).SelectMany(p => new[] { p.X.ToFloat(), p.Y.ToFloat(), p.Z.ToFloat() }).ToList());
+      }
     }
 
     #endregion
