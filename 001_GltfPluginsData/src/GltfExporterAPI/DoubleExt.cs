@@ -6,8 +6,7 @@ namespace GltfPluginsData.GltfExporterAPI;
 {
     public static float ToFloat(this double d)
     {
-        float f = (float)Math.Round(d, 6);
-        return f;
+        return (float)Math.Round(d, 6);
     }
 
     public static float DistanceToFloat(this double d, bool convertToMeters)
@@ -17,13 +16,11 @@ namespace GltfPluginsData.GltfExporterAPI;
         {
             d *= 0.3048;
         }
-        float f = d.ToFloat();
-        return f;
+        return d.ToFloat();
     }
 
     public static float RadiansToFloatDegree(this double d)
     {
-        float f = (float)Math.Round(d * (180 / Math.PI), 9);
-        return f;
+        return (float)Math.Round(d * (180 / Math.PI), 9);
     }
 }

@@ -88,9 +88,7 @@ namespace GltfPluginsData.GltfExporterAPI
 
     public bool IsCanceled()
     {
-      var canceled = false;
-
-      return canceled;
+      return false;
     }
 
     /// <summary>

@@ -32,9 +32,7 @@ namespace GltfPluginsData.GltfExporterAPI
 
     public bool IsCanceled()
     {
-      var canceled = false;
-
-      return canceled;
+      return false;
     }
 
     public bool Start()

@@ -79,17 +79,15 @@ namespace GltfPluginsData.GltfExporterAPI
         /// </summary>
         public int GetMaterialIndex(int primitiveIndex)
         {
-            int materialIndex = _materialIndeces[primitiveIndex];
-            return materialIndex;
+            return _materialIndeces[primitiveIndex];
         }
 
         private int PrimitiveVerticesCount(int primitiveIndex)
         {
             // Returns 0 for a primitive that was prepared but has no vertices written yet.
-            int count = !VertecesByMaterial.ContainsKey(primitiveIndex) 
+            return !VertecesByMaterial.ContainsKey(primitiveIndex) 
                 ? 0 
                 : VertecesByMaterial[primitiveIndex].NumberOfValues;
-            return count;
         }
 
         /// <summary>
@@ -154,8 +152,7 @@ namespace GltfPluginsData.GltfExporterAPI
         {
 
             MeshTemp item = obj as MeshTemp;
-            bool result = 
-                item != null 
+            return item != null 
                 && item.IndecesByMaterial.Count == IndecesByMaterial.Count 
                 && item.IndecesByMaterial.Values.SequenceEqual(IndecesByMaterial.Values)
                 && item.IndecesByMaterial.Keys.SequenceEqual(IndecesByMaterial.Keys)
@@ -165,7 +162,6 @@ namespace GltfPluginsData.GltfExporterAPI
                 && item.UvsByMaterial.Count == UvsByMaterial.Count
                 && item.UvsByMaterial.Values.SequenceEqual(UvsByMaterial.Values)
                 && item.UvsByMaterial.Keys.SequenceEqual(UvsByMaterial.Keys);
-            return result;
         }
 
         /// <summary>
@@ -174,13 +170,12 @@ namespace GltfPluginsData.GltfExporterAPI
         /// </summary>
         public override int GetHashCode()
         {
-            var hashCode = 272649438;
-            hashCode = 272649438 + IndecesByMaterial.Count;
+            var hashCode = 272649438 + IndecesByMaterial.Count;
             foreach (var keyValuePair in IndecesByMaterial)
             {
                 hashCode = hashCode * -1521134295 + keyValuePair.Key.GetHashCode() + keyValuePair.Value.GetHashCode();
             }
-                hashCode += VertecesByMaterial.Count;
+            hashCode += VertecesByMaterial.Count;
             foreach (var keyValuePair in VertecesByMaterial)
             {
                 hashCode = hashCode * -1521134295 + keyValuePair.Key.GetHashCode() + keyValuePair.Value.GetHashCode();

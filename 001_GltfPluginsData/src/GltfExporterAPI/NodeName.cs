@@ -65,17 +65,14 @@ namespace GltfPluginsData.GltfExporterAPI
             }
             // Removes the trailing space added after the last part.
             name.Remove(name.Length - 1, 1);
-            string totalName = name.ToString();
-            return totalName;
+            return name.ToString();
         }
 
         public override bool Equals(object obj)
         {
             NodeName item = obj as NodeName;
-            bool result = 
-                item != null 
+            return item != null 
                 && nameParts.SequenceEqual(item.nameParts);
-            return result;
         }
 
         /// <summary>
@@ -84,8 +81,7 @@ namespace GltfPluginsData.GltfExporterAPI
         /// </summary>
         public override int GetHashCode()
         {
-            var hashCode = 1507131300;
-            hashCode = 1507131300 + nameParts.Count;
+            var hashCode = 1507131300 + nameParts.Count;
             foreach (string s in nameParts)
             {
                 hashCode += s.GetHashCode();

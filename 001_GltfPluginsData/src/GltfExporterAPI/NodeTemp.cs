@@ -18,8 +18,7 @@ namespace GltfPluginsData.GltfExporterAPI
             get
             {
                 // A node with neither a mesh nor children adds nothing to the exported tree.
-                bool result = !MeshIndex.HasValue && Children.Count == 0 ? true : false;
-                return result;
+                return !MeshIndex.HasValue && Children.Count == 0;
             }
         }
 
@@ -43,14 +42,13 @@ namespace GltfPluginsData.GltfExporterAPI
         /// </summary>
         public static NodeTemp Copy(NodeTemp node)
         {
-            var temp = new NodeTemp(new NodeName(node.NameCombined.Category, node.NameCombined.Id))
+            return new NodeTemp(new NodeName(node.NameCombined.Category, node.NameCombined.Id))
             {
                 Children = node.Children,
                 MeshIndex = node.MeshIndex,
                 Transform = node.Transform,
                 isInstance = node.isInstance
             };
-            return temp;
         }
     }
 }

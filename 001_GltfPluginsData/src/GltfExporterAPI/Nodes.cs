@@ -306,8 +306,7 @@ namespace GltfPluginsData.GltfExporterAPI
         {
             get
             {
-                var count = _nodes.Count;
-                return count;
+                return _nodes.Count;
             }
         }
         #endregion
@@ -315,14 +314,12 @@ namespace GltfPluginsData.GltfExporterAPI
         #region Enumeration support
         public IEnumerator<NodeTemp> GetEnumerator()
         {
-            var enumerator = _nodes.GetEnumerator();
-            return enumerator;
+            return _nodes.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            var enumerator = this.GetEnumerator();
-            return enumerator;
+            return this.GetEnumerator();
         }
         #endregion
     }

@@ -25,25 +25,22 @@ namespace GltfPluginsData.GltfExporterAPI
         // As in https://github.com/KhronosGroup/glTF/blob/master/specification/2.0/figures/column-vectors.png :
         private static float[] WriteMatrix(Autodesk.Revit.DB.Transform tr)
         {
-            var result = new float[]
+            return new float[]
             {
                 tr.BasisX.X.ToFloat(), tr.BasisX.Y.ToFloat(), tr.BasisX.Z.ToFloat(), 0,
                 tr.BasisY.X.ToFloat(), tr.BasisY.Y.ToFloat(), tr.BasisY.Z.ToFloat(), 0,
                 tr.BasisZ.X.ToFloat(), tr.BasisZ.Y.ToFloat(), tr.BasisZ.Z.ToFloat(), 0,
                 tr.Origin.X.ToFloat(), tr.Origin.Y.ToFloat(), tr.Origin.Z.ToFloat(), 1
             };
-
-            return result;
         }
 
         private static float[] WriteTranslation(Autodesk.Revit.DB.Transform tr)
         {
-            float[] result = {
+            return new float[] {
                 tr.Origin.X.ToFloat(),
                 tr.Origin.Y.ToFloat(),
                 tr.Origin.Z.ToFloat()
             };
-            return result;
         }
     }
 }

@@ -39,8 +39,7 @@ namespace GltfPluginsData.GltfExporterAPI.Schema
         /// </summary>
         public List<byte> GetBytes()
         {
-            var result = _bytes;
-            return result;
+            return _bytes;
         }
     }
 }
