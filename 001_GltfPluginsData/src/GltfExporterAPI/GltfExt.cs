@@ -106,8 +106,7 @@ namespace GltfPluginsData.GltfExporterAPI
 
             // Starts at 0 because the scene was just created. Every node that is not a child
             // becomes a scene root.
-            for (int i = gltf.Scenes.Last().nodes.Count - 1 + 1;
-                i < gltf.Nodes.Count; i++)
+            for (int i = gltf.Scenes.Last().nodes.Count; i < gltf.Nodes.Count; i++)
             {
                 if (!gltf.Nodes[i].IsChild)
                 { gltf.Scenes.Last().nodes.Add(i); }

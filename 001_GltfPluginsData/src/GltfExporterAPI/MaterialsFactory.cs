@@ -47,7 +47,7 @@ namespace GltfPluginsData.GltfExporterAPI {
             float[] baseColor = new float[] { node.Color.Red / 255.0f,  // r
                             node.Color.Green / 255.0f,                   // g
                             node.Color.Blue / 255.0f,                    // b
-                            (float)(1.0 - ((double)node.Transparency * 0.75)) };                       // a
+                            (float)(1.0 - (node.Transparency * 0.75)) };                       // a
 
             // Without an appearance asset there is nothing more to read, so a plain material is
             // written from the node's colour alone.
