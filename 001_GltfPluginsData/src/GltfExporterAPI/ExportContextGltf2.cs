@@ -452,13 +452,13 @@ namespace GltfPluginsData.GltfExporterAPI
     public void OnRPC(RPCNode node)
     {
       var elementSymbol = _doc.GetElement(_currentElementId).get_Geometry(new Options { View = _doc.ActiveView })?.FirstOrDefault() as GeometryInstance;
-      var test = elementSymbol?.GetInstanceGeometry();
+      var instanceGeometry = elementSymbol?.GetInstanceGeometry();
 
       var asset = node.GetAsset();
 
       // Revit sends render content here instead of polymeshes, so the instance's meshes go into
       // the current mesh with no material, their points mapped as in OnPolymesh.
-      foreach (var rpcMesh in test?.OfType<Autodesk.Revit.DB.Mesh>() ?? Enumerable.Empty<Autodesk.Revit.DB.Mesh>())
+      foreach (var rpcMesh in instanceGeometry?.OfType<Autodesk.Revit.DB.Mesh>() ?? Enumerable.Empty<Autodesk.Revit.DB.Mesh>())
       {
         if (_currentMesh == null)
         {
