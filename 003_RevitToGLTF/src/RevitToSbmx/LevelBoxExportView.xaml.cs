@@ -58,7 +58,7 @@ namespace RevitToSbmx
                 {
                     RvtLevel = (Level)pair.Key,
                     Elements = pair.Value,
-                    ElementCount = (int)pair.Value.Count,
+                    ElementCount = pair.Value.Count,
                 });
             }
 
