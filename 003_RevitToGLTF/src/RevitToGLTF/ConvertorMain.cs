@@ -393,7 +393,6 @@ namespace RevitToGLTF
         private bool IsGeoParamAllSame(Document doc,
             FamilyInstance fi1, FamilyInstance fi2, List<string> geoParamNames)
         {
-            bool bool_tmp = true;
             if (fi1.Symbol.Id.IntegerValue != fi2.Symbol.Id.IntegerValue)
             {
                 return false;
@@ -421,8 +420,7 @@ namespace RevitToGLTF
                         // order count as different.
                         if (MaterialIds1.Count > 0 && MaterialIds2.Count > 0)
                         {
-                            bool _bool_tmp = MaterialIds1.SequenceEqual(MaterialIds2);
-                            if (!_bool_tmp)
+                            if (!MaterialIds1.SequenceEqual(MaterialIds2))
                                 return false;
                         }
                         continue;
@@ -442,7 +440,7 @@ namespace RevitToGLTF
                     continue;
                 }
             }
-            return bool_tmp;
+            return true;
         }
 
         /// <summary>
@@ -452,7 +450,6 @@ namespace RevitToGLTF
         private bool IsMaterialAllSame(FamilyInstance fi1,
            FamilyInstance fi2, List<string> geoParamNames)
         {
-            bool bool_tmp = true;
             if (fi1.Symbol.Id.IntegerValue != fi2.Symbol.Id.IntegerValue)
             {
                 return false;
@@ -471,7 +468,7 @@ namespace RevitToGLTF
                     continue;
                 }
             }
-            return bool_tmp;
+            return true;
         }
 
         /// <summary>
