@@ -304,8 +304,6 @@ namespace RevitToGLTF
         }
         public static XYZ[] GetElementBoundingBox(Element e,View view)
         {
-            XYZ rotation = null;
-
             // Null when the element has no box in the view; both entries of the array are then
             // null.
             var max = e.get_BoundingBox(view)?.Max;
@@ -578,14 +576,12 @@ namespace RevitToGLTF
         {
             // Returns the first project base point found, or null when the document has none.
             var ProjectPoint = new FilteredElementCollector(revitDocument).OfCategory(BuiltInCategory.OST_ProjectBasePoint).ToList().FirstOrDefault();
-            var surveyPoint = ProjectPoint as BasePoint;
-            return surveyPoint;
+            return ProjectPoint as BasePoint;
         }
 
         public static IEnumerable<Element> GetExportElementInList(IEnumerable<Element> elements)
         {
-            IEnumerable<Element> docModelElements = ElementJudgment.GetModelElementInList(elements);
-            return docModelElements;
+            return ElementJudgment.GetModelElementInList(elements);
         }
     }
 }

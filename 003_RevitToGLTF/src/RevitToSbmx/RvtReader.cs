@@ -97,7 +97,7 @@ namespace RevitToSbmx
             {
                 if (revitdoc != null)
                 {
-                    bool close = revitdoc.Close();
+                    revitdoc.Close();
                 }
                 var revitProgram = REngine.RevitProgram;
                 // The application is disposed before the engine is closed. A document that was
@@ -133,8 +133,7 @@ namespace RevitToSbmx
                 string eastWest = UnitUtils.ConvertFromInternalUnits(ew, DisplayUnitType.DUT_METERS).ToString("F4");
                 string northSouth = UnitUtils.ConvertFromInternalUnits(ns, DisplayUnitType.DUT_METERS).ToString("F4");
                 string high = UnitUtils.ConvertFromInternalUnits(elevation, DisplayUnitType.DUT_METERS).ToString("F4");
-                string value = angle;
-                return new List<string>() { eastWest, northSouth, high, value };
+                return new List<string>() { eastWest, northSouth, high, angle };
 
             }
             return null;
@@ -272,10 +271,9 @@ namespace RevitToSbmx
             // exist inside this transaction.
             t.Commit();
             //保存文件
-            string path = savePath;
             // The document is saved under the new path, so later work in this session refers to
             // that copy.
-            revitdoc.SaveAs(path);
+            revitdoc.SaveAs(savePath);
             return true;
         }
 
@@ -290,9 +288,7 @@ namespace RevitToSbmx
         {
             //获取项目中的所有构件
             var elementList = ElementJudgment.GetModelElementInDocument(revitdoc, null);
-            Dictionary<Element, List<Element>> dicLevelTree = GroupELementsByLevel(revitdoc, elementList.ToList());
-
-            return dicLevelTree;
+            return GroupELementsByLevel(revitdoc, elementList.ToList());
         }
 
         /// <summary>
@@ -362,8 +358,7 @@ namespace RevitToSbmx
         /// <returns></returns>
         private Level FindUpLevel(IEnumerable<Level> levels, Level level)
         {
-            var box = levels.Where(l => l != null && l.Elevation > level.Elevation).OrderBy(l => l.Elevation).FirstOrDefault();
-            return box;
+            return levels.Where(l => l != null && l.Elevation > level.Elevation).OrderBy(l => l.Elevation).FirstOrDefault();
         }
 
 
@@ -504,7 +499,7 @@ namespace RevitToSbmx
             if (revitdoc == null) return new List<View3D>();
             IEnumerable<View3D> view3dList = new FilteredElementCollector(revitdoc)
                  .OfClass(typeof(View3D)).Cast<View3D>();
-            var viewNew1 = view3dList.Where(view =>
+            return view3dList.Where(view =>
             {
                 bool valid = (!view.IsTemplate);
                 // Templates and views named "分析视图" are never returned. GetViewsToExport applies
@@ -512,7 +507,6 @@ namespace RevitToSbmx
                 valid = valid && (view.Name != "分析视图");
                 return valid;
             });
-            return viewNew1;
         }
 
         /// <summary>
@@ -578,8 +572,7 @@ namespace RevitToSbmx
             IEnumerable<Element> elementListNoRepeat = lstTemp
               .GroupBy(i => i.Id)
               .Select(g => g.First());
-            var dataSource = cosAssignment.GenerateElementTree(revitdoc, elementListNoRepeat.ToList(), ref unassignedElements);
-            return dataSource;
+            return cosAssignment.GenerateElementTree(revitdoc, elementListNoRepeat.ToList(), ref unassignedElements);
         }
         /// <summary>
         /// 初始化元素的相关数据[按楼层的族实例模型树结构]
@@ -593,8 +586,7 @@ namespace RevitToSbmx
             // Only family instances placed by a point go into the per-floor tree. Line-based and
             // system elements are excluded.
             var elementList = ElementJudgment.GetModelElementInDocument(revitdoc, null).Where(s => s is FamilyInstance fs && fs.Location is LocationPoint);
-            var dataSource = cosAssignment.GenerateElementTree(revitdoc, elementList.ToList(), ref unassignedElements);
-            return dataSource;
+            return cosAssignment.GenerateElementTree(revitdoc, elementList.ToList(), ref unassignedElements);
         }
         #endregion
     }
