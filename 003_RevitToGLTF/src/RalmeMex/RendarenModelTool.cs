@@ -404,7 +404,6 @@ public class RendarenModelTool : IDisposable
     {
         var assemblyDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         // The helper executable is expected in the parent directory of this assembly's folder.
-        var currentDir = Path.Combine(assemblyDir, "../rendaren-model-tool.exe");
-        return currentDir;
+        return Path.Combine(assemblyDir, "../rendaren-model-tool.exe");
     }
 }

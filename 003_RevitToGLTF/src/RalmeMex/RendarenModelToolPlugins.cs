@@ -346,8 +346,7 @@ namespace RalmeMex
         {
             var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The tool is expected one directory above the folder that holds this assembly.
-            var target = Path.Combine(dir, @"../rendaren-model-tool.exe");
-            return target;
+            return Path.Combine(dir, @"../rendaren-model-tool.exe");
         }
 
         public Process _process;
