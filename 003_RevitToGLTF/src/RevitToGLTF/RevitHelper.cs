@@ -92,8 +92,8 @@ namespace RevitToGLTF
             // gives "model-Pipes.json".
             if (!string.IsNullOrEmpty(fileExtension))
             {
-                var RoomJsonPath = Path.Combine(Path.GetDirectoryName(filepath), Path.GetFileNameWithoutExtension(filepath) + fileExtension + ".json");
-                File.WriteAllText(RoomJsonPath, json);
+                var jsonPath = Path.Combine(Path.GetDirectoryName(filepath), Path.GetFileNameWithoutExtension(filepath) + fileExtension + ".json");
+                File.WriteAllText(jsonPath, json);
             }
             else
             {
@@ -112,8 +112,8 @@ namespace RevitToGLTF
         new JsonSerializerSettings() { Formatting = Newtonsoft.Json.Formatting.None, NullValueHandling = NullValueHandling.Ignore });
             if (!string.IsNullOrEmpty(fileExtension))
             {
-                var RoomJsonPath = Path.Combine(Path.GetDirectoryName(filepath), Path.GetFileNameWithoutExtension(filepath) + fileExtension + ".json");
-                File.WriteAllText(RoomJsonPath, json);
+                var jsonPath = Path.Combine(Path.GetDirectoryName(filepath), Path.GetFileNameWithoutExtension(filepath) + fileExtension + ".json");
+                File.WriteAllText(jsonPath, json);
             }
             else
             {
@@ -131,8 +131,8 @@ namespace RevitToGLTF
        new JsonSerializerSettings() { Formatting = Newtonsoft.Json.Formatting.None, NullValueHandling = NullValueHandling.Ignore });
             if (!string.IsNullOrEmpty(fileExtension))
             {
-                var RoomJsonPath = Path.Combine(Path.GetDirectoryName(gltfFilePath), Path.GetFileNameWithoutExtension(gltfFilePath) + fileExtension + ".json");
-                File.WriteAllText(RoomJsonPath, json);
+                var jsonPath = Path.Combine(Path.GetDirectoryName(gltfFilePath), Path.GetFileNameWithoutExtension(gltfFilePath) + fileExtension + ".json");
+                File.WriteAllText(jsonPath, json);
             }
             else
             {
@@ -277,12 +277,12 @@ namespace RevitToGLTF
         {
             // Only point-located elements give a position; curve-based elements such as walls
             // return null.
-            XYZ rotation = null;
+            XYZ point = null;
             if (e.Location is LocationPoint)
             {
-                rotation = (e.Location as LocationPoint)?.Point;
+                point = (e.Location as LocationPoint)?.Point;
             }
-            return rotation;
+            return point;
         }
         public static string GetElementRotate(Element e)
         {
