@@ -1171,7 +1171,7 @@ namespace RevitToGLTF
                         levels.OrderBy(l => l.RvtLevel.Elevation).ToList());
                 }
 
-                var appDirectory0 = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                var appTmpFolder0 = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 var gltfPath = tb_OutFilePath.Text;
                 if (!startupParam.LevelboxMode && !startupParam.ExportFamilyTreeInfo)
                 {
@@ -1184,10 +1184,10 @@ namespace RevitToGLTF
                     {
                         var filename = Path.GetFileNameWithoutExtension(gltfPath) + "-" + OneViewToExport.Name;
 
-                        var appDirectory2 = Path.Combine(appDirectory0, filename);
-                        if (Directory.Exists(appDirectory2))
-                            Directory.Delete(appDirectory2, true);
-                        var tmpFolder = Directory.CreateDirectory(appDirectory2).FullName;
+                        var appTmpFolder = Path.Combine(appTmpFolder0, filename);
+                        if (Directory.Exists(appTmpFolder))
+                            Directory.Delete(appTmpFolder, true);
+                        var tmpFolder = Directory.CreateDirectory(appTmpFolder).FullName;
                         string aPath = Path.Combine(tmpFolder, filename + ".gltf");
                         ExportGLTFSettingV3 aSet = new ExportGLTFSettingV3()
                         {

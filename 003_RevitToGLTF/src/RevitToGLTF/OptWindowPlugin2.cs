@@ -259,12 +259,12 @@ namespace RevitToGLTF
                 new CommomHelper.UMsgBox().Show("请选择要导出的视图！");
                 return;
             }
-            // The local names do not match the boxes they parse. The parsed values are not used
-            // here; this step only checks that all four are numbers.
-            if (!double.TryParse(tb_fangxiang.Text, out double dx) ||
-                !double.TryParse(tb_gaocheng.Text, out double gc) ||
-                !double.TryParse(tb_latitute.Text, out double jd)
-                || !double.TryParse(tb_longtitute.Text, out double wd))
+            // The parsed values are not used here; this step only checks that all four are
+            // numbers.
+            if (!double.TryParse(tb_fangxiang.Text, out double fangxiang) ||
+                !double.TryParse(tb_gaocheng.Text, out double gaocheng) ||
+                !double.TryParse(tb_latitute.Text, out double latitute)
+                || !double.TryParse(tb_longtitute.Text, out double longtitute))
             {
                 new CommomHelper.UMsgBox().Show("请输入正确的位置数据，且须为数字！");
                 return;
@@ -1255,15 +1255,15 @@ namespace RevitToGLTF
         {
             if (version != null)
                 _rvtVersion = (int)version;
-            bool isBelow2020 = false;
+            bool isExist = false;
             string topVersion = null;
             for (int i = 0; i < RevitInstallLocations.Count; i++)
             {
-                string fileVersion = RevitInstallLocations[i];
+                string installPath = RevitInstallLocations[i];
                 // Extracts the four-digit year after "Revit " in an install path. Entries without
                 // it, such as the placeholder, fail TryParse and are skipped.
                 Regex regex = new Regex(@"Revit (?<Year>\d{4}).");
-                string year = regex.Match(fileVersion).Groups["Year"].Value;
+                string year = regex.Match(installPath).Groups["Year"].Value;
                 bool isNp = int.TryParse(year, out int numYear);
 
 
@@ -1271,19 +1271,19 @@ namespace RevitToGLTF
                 {
                     if (numYear == _rvtVersion)
                     {
-                        isBelow2020 = true;
-                        SelectVersion = fileVersion;
-                        RevitEngine.AddEnv(fileVersion);
+                        isExist = true;
+                        SelectVersion = installPath;
+                        RevitEngine.AddEnv(installPath);
                         break;
                     }
                     else if (numYear > _rvtVersion)
                     {
-                        topVersion = fileVersion;
+                        topVersion = installPath;
                     }
                 }
             }
 
-            if (!isBelow2020)
+            if (!isExist)
             {
                 if (topVersion != null)
                 {
