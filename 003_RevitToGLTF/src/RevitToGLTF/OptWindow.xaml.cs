@@ -1020,11 +1020,11 @@ namespace RevitToGLTF
                             var batFile = Path.Combine(appDirectory, "cmd.bat");
                             // The Draco checkbox value fills both fields. The JSON is escaped so
                             // it can be passed as one quoted batch argument.
-                            var cbbb = new { A = cb_Draco.IsChecked.Value, B = cb_Draco.IsChecked.Value };
-                            string strcbbb = JsonConvert.SerializeObject(cbbb).Replace("\"", "\\\""); ;
+                            var dracoOptions = new { A = cb_Draco.IsChecked.Value, B = cb_Draco.IsChecked.Value };
+                            string dracoJson = JsonConvert.SerializeObject(dracoOptions).Replace("\"", "\\\"");
                             // The script receives three quoted arguments: the temp zip, the output
                             // path as .sbmz, and the option JSON.
-                            var param = string.Format("\"{0}\" \"{1}\" \"{2}\"", aSet.ZipTmpPath, Path.ChangeExtension(aSet.OutputPath,"sbmz"), strcbbb);
+                            var param = string.Format("\"{0}\" \"{1}\" \"{2}\"", aSet.ZipTmpPath, Path.ChangeExtension(aSet.OutputPath,"sbmz"), dracoJson);
 
 
                             UpdataUI("正在轻量化，请勿关闭软件。", null, 0, 1);

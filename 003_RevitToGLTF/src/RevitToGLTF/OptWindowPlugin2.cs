@@ -1009,9 +1009,9 @@ namespace RevitToGLTF
                             // Serializes to {"A":bool,"B":bool}, then escapes the quotes so the
                             // JSON survives being passed as one quoted batch argument. Both values
                             // carry the same Draco flag.
-                            var aaa = new { A = isDraco, B = isDraco };
-                            var aa = JsonConvert.SerializeObject(aaa).Replace(@"""", @"\""");
-                            string argsStr = $"\"{exportGltfSetting.ZipTmpPath}\" \"{Path.ChangeExtension(exportGltfSetting.OutputPath, "sbmz")}\" \"{aa}\"";
+                            var dracoOptions = new { A = isDraco, B = isDraco };
+                            var dracoJson = JsonConvert.SerializeObject(dracoOptions).Replace(@"""", @"\""");
+                            string argsStr = $"\"{exportGltfSetting.ZipTmpPath}\" \"{Path.ChangeExtension(exportGltfSetting.OutputPath, "sbmz")}\" \"{dracoJson}\"";
                             UpdataUI("正在轻量化，请勿关闭软件。", null, 0, 1);
                             RunBat(batPath, argsStr);
 

@@ -71,8 +71,8 @@ namespace RevitToSbmx
         {
             // The checkbox cells ignore hit tests, so a click anywhere on the row toggles it here
             // instead. Clicks off a row (blank space, a header) hit no row's data and do nothing.
-            LevelDatum thisIb = (e.OriginalSource as FrameworkElement)?.DataContext as LevelDatum;
-            if (thisIb != null) thisIb.IsChecked = !thisIb.IsChecked;
+            LevelDatum datum = (e.OriginalSource as FrameworkElement)?.DataContext as LevelDatum;
+            if (datum != null) datum.IsChecked = !datum.IsChecked;
         }
 
         private void CtgListBox_LoadingRow(object sender, DataGridRowEventArgs e)

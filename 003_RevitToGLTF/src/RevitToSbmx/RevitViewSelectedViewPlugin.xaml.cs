@@ -59,8 +59,8 @@ namespace RevitToSbmx
         {
             // The checkbox cells ignore hit tests, so a row click toggles it here. Clicks off a
             // row (blank space, a header) hit no row's data and do nothing.
-            ViewDatum thisIb = (e.OriginalSource as FrameworkElement)?.DataContext as ViewDatum;
-            if (thisIb != null) thisIb.IsChecked = !thisIb.IsChecked;
+            ViewDatum datum = (e.OriginalSource as FrameworkElement)?.DataContext as ViewDatum;
+            if (datum != null) datum.IsChecked = !datum.IsChecked;
         }
 
         private void CtgListBox_LoadingRow(object sender, DataGridRowEventArgs e)
