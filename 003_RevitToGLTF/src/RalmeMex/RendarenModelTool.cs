@@ -114,37 +114,37 @@ public class RendarenModelTool : IDisposable
     /// </summary>
     private class AtomicInteger
     {
-        private int initialValue;
+        private int _value;
 
         public int Value
         {
-            get { return initialValue; }
-            set { initialValue = value; }
+            get { return _value; }
+            set { _value = value; }
         }
 
         public AtomicInteger(int initialValue)
         {
-            this.initialValue = initialValue;
+            _value = initialValue;
         }
 
         public int IncrementAndGet()
         {
-            return Interlocked.Increment(ref initialValue);
+            return Interlocked.Increment(ref _value);
         }
 
         public int DecrementAndGet()
         {
-            return Interlocked.Decrement(ref initialValue);
+            return Interlocked.Decrement(ref _value);
         }
 
         public int Get()
         {
-            return Interlocked.CompareExchange(ref initialValue, 0, 0);
+            return Interlocked.CompareExchange(ref _value, 0, 0);
         }
 
         public void Set(int newValue)
         {
-            Interlocked.Exchange(ref initialValue, newValue);
+            Interlocked.Exchange(ref _value, newValue);
         }
     }
 
@@ -162,9 +162,9 @@ public class RendarenModelTool : IDisposable
     /// Requests waiting for a reply, keyed by their seq number. The reader loop removes an entry
     /// when the matching response arrives; those left when the reader ends fail.
     /// </summary>
-    private readonly ConcurrentDictionary<int, TaskCompletionSource<Message>> _dict = new();
+    private readonly ConcurrentDictionary<int, TaskCompletionSource<Message>> _pending = new();
     
-    private readonly AtomicInteger _ref = new (0);
+    private readonly AtomicInteger _seq = new (0);
 
     public RendarenModelTool()
     {
@@ -232,7 +232,7 @@ public class RendarenModelTool : IDisposable
                         Console.WriteLine("response: " + JsonSerializer.Serialize(received));
                         // TryRemove lets each seq complete at most once. A response whose seq has
                         // no waiting entry is dropped.
-                        _dict.TryRemove(received.Seq, out var newTcs);
+                        _pending.TryRemove(received.Seq, out var newTcs);
                         newTcs?.TrySetResult(received);
                     }
                 }
@@ -246,8 +246,8 @@ public class RendarenModelTool : IDisposable
         }).ContinueWith(_ =>
         {
             // The connection is closed: no reply will come for the requests still waiting.
-            foreach (var seq in _dict.Keys)
-                if (_dict.TryRemove(seq, out var pending)) pending.TrySetException(new IOException("Connection closed"));
+            foreach (var seq in _pending.Keys)
+                if (_pending.TryRemove(seq, out var pending)) pending.TrySetException(new IOException("Connection closed"));
         });
         return this;
     }
@@ -300,11 +300,11 @@ public class RendarenModelTool : IDisposable
         
         // The counter starts at 0 and is incremented before use, so the first seq is 1.
         // Interlocked keeps seq values unique when several callers send at once.
-        var seq = _ref.IncrementAndGet();
+        var seq = _seq.IncrementAndGet();
         var tcs = new TaskCompletionSource<Message>();
         // The entry is registered before the request is written. A fast reply then always finds
         // its waiting task.
-        _dict[seq] = tcs;
+        _pending[seq] = tcs;
         string newPayload = null;
         if (payload != null)
         {

@@ -34,35 +34,35 @@ namespace RalmeMex
         {
             public AtomicInteger(int initialValue)
             {
-                this.initialValue = initialValue;
+                _value = initialValue;
             }
 
-            public int Value { get => initialValue; set => initialValue = value; }
+            public int Value { get => _value; set => _value = value; }
 
             public int IncrementAndGet()
             {
-                return Interlocked.Increment(ref initialValue);
+                return Interlocked.Increment(ref _value);
             }
 
             public int DecrementAndGet()
             {
-                return Interlocked.Decrement(ref initialValue);
+                return Interlocked.Decrement(ref _value);
             }
 
             public int Get()
             {
                 // Comparing with 0 and swapping in 0 leaves the value unchanged, so this is an
                 // atomic read.
-                return Interlocked.CompareExchange(ref initialValue, 0, 0);
+                return Interlocked.CompareExchange(ref _value, 0, 0);
             }
 
 
             public void Set(int newValue)
             {
-                Interlocked.Exchange(ref initialValue, newValue);
+                Interlocked.Exchange(ref _value, newValue);
             }
 
-            private int initialValue;
+            private int _value;
         }
 
         #endregion private fields
@@ -126,8 +126,8 @@ namespace RalmeMex
             [JsonProperty("url")] public string? Url { get; set; }
         }
 
-        private readonly ConcurrentDictionary<int, TaskCompletionSource<Message>> _dict = new();
-        private readonly AtomicInteger _ref = new(0);
+        private readonly ConcurrentDictionary<int, TaskCompletionSource<Message>> _pending = new();
+        private readonly AtomicInteger _seq = new(0);
 
         public RendarenModelToolPlugins()
         {
@@ -187,7 +187,7 @@ namespace RalmeMex
                             Console.WriteLine($"response: {JsonConvert.SerializeObject(received)}");
                             // A response with an unknown or already answered Seq finds no entry
                             // and is dropped.
-                            _dict.TryRemove(received.Seq, out var taskSource);
+                            _pending.TryRemove(received.Seq, out var taskSource);
                             taskSource?.TrySetResult(received);
                         }
                     }
@@ -201,8 +201,8 @@ namespace RalmeMex
             }).ContinueWith(_ =>
             {
                 // The connection is closed, so the requests still waiting get no reply: they fail.
-                foreach (var seq in _dict.Keys)
-                    if (_dict.TryRemove(seq, out var pending)) pending.TrySetException(new IOException("Connection closed"));
+                foreach (var seq in _pending.Keys)
+                    if (_pending.TryRemove(seq, out var pending)) pending.TrySetException(new IOException("Connection closed"));
             });
             return this;
         }
@@ -212,11 +212,11 @@ namespace RalmeMex
             if (_writer == null) { return Task.FromException<Message>(new Exception("NotReady")); }
             // Sequence numbers start at 1 and increase per request, keeping each pending key
             // unique.
-            var seq = _ref.IncrementAndGet();
+            var seq = _seq.IncrementAndGet();
             var req = new TaskCompletionSource<Message>();
             // The entry is stored before the line is written, so even an immediate reply finds its
             // request.
-            _dict[seq] = req;
+            _pending[seq] = req;
 
             string? pl = null;
             if (payload != null)
