@@ -51,8 +51,8 @@ namespace RevitToSbmx
             foreach (KeyValuePair<Element, List<Element>> pair in levels)
             {
                 // The cast assumes every key is a Level; any other element type throws
-                // InvalidCastException here. The rows reuse LevelDatum from the Dia namespace
-                // file.
+                // InvalidCastException here. The rows reuse LevelDatum from
+                // LevelBoxExportView.xaml.cs.
                 LevelDatums.Add(new LevelDatum
                 {
                     RvtLevel = (Level)pair.Key,
