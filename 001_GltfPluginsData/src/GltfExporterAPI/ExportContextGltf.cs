@@ -289,11 +289,11 @@ namespace GltfPluginsData.GltfExporterAPI
             int? baseColorTextureIndex = null;
             float? metallicFactor = null;
             float? roughnessFactor = null;
-            int? emissiveTextureIndex = null;
+            int? metallicRoughnessTextureIndex = null;
             var normalTextureScale = 1f;
             int? normalTextureIndex = null;
             float[] emissiveColorFactor = null;
-            int? occlusionTextureIndex = null;
+            int? emissiveTextureIndex = null;
 
             _logger.Info("MATERIAL\t" + this._currentMaterialName + "\t" + appearance.Name);
 
@@ -310,10 +310,10 @@ namespace GltfPluginsData.GltfExporterAPI
                 baseColorTextureIndex,
                 metallicFactor,
                 roughnessFactor,
-                emissiveTextureIndex,
+                metallicRoughnessTextureIndex,
                 normalTextureIndex,
                 emissiveColorFactor,
-                occlusionTextureIndex);
+                emissiveTextureIndex);
 
             // The material added just above is the last one in the list, so Last() refers to it.
             if (this._gltfJson.Materials.Last().HasAnyTexture)
