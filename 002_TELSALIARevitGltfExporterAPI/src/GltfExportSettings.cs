@@ -254,7 +254,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// </summary>
         internal HashSet<int> IgnoredCategories { get; } = new HashSet<int>
             {
-                -2000240,
+                (int)BuiltInCategory.OST_Levels,
                 -2006020
             };
 
