@@ -212,10 +212,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// </summary>
         internal GltfExportSettings GetLowQualitySettings()
         {
-            string middlePath = Path.Combine(OutputDirectoryPath, "LOD2\\LOD2.gltf");
+            string lowPath = Path.Combine(OutputDirectoryPath, "LOD2\\LOD2.gltf");
             var lod = this.LevelOfDetail / 3;
 
-            return ShallowCopy(lod, middlePath);
+            return ShallowCopy(lod, lowPath);
         }
 
         /// <summary>

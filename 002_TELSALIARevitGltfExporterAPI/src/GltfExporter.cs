@@ -98,14 +98,14 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// Returns the LOD's temporary .gltf path, which lives in that LOD settings' own temp
         /// folder and so is not removed here.
         /// </summary>
-        private string CreateLod(GltfExportSettings settings, Document doc, View3D view, List<string> elementGuids)
+        private string CreateLod(GltfExportSettings settings, Document doc, View3D view, List<string> elementIds)
         {
             IExportContext context;
             if (settings.MeshGrouping == GroupMeshes.ByElement)
             {
                 context = new ExportContextGltf(doc, settings);
             }
-            else context = new ExportContextGltf2(doc, elementGuids, settings);
+            else context = new ExportContextGltf2(doc, elementIds, settings);
 
             new CustomExporter(doc, context) { IncludeGeometricObjects = false, ShouldStopOnError = true }.Export(view);
 
