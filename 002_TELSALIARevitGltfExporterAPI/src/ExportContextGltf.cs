@@ -260,7 +260,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             float scaleX = 1f, scaleY = 1f, scaleZ = 0f;
             int? baseColorTexture = null;
             float? metallicFactor = null, roughnessFactor = null;
-            int? occusionTexture = null;
+            int? metallicRoughnessTexture = null;
             float normalmapScale = 1f;
             int? normalTexture = null;
             float[] emissiveFactor = null;
@@ -282,7 +282,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 baseColorTexture,
                 metallicFactor,
                 roughnessFactor,
-                occusionTexture,
+                metallicRoughnessTexture,
                 normalTexture,
                 emissiveFactor,
                 emissiveTexture

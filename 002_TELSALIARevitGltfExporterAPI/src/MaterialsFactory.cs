@@ -72,14 +72,14 @@ namespace TELSALIA.Revit.GltfExporterAPI
       }
       // Each factor stays null unless a schema sets it, and a null factor is passed to AddMaterial
       // as absent. Texture scale defaults to 1 and rotation to 0, which is an identity transform.
-      int? metallicRoughnessTextureId = null;
+      int? baseColorTextureId = null;
       float? metallicFactor = null;
       float? roughnessFactor = null;
       float normalTextureScale = 1;
       float uvMatrix_Scale_X = 1;
       float uvMatrix_Scale_Y = 1;
       float uvMatrix_Scale_Angle = 0;
-      int? roughnessTextureId = null;
+      int? metallicRoughnessTextureId = null;
       int? normalTextureId = null;
       int? emissiveTextureId = null;
       float[] emissiveFactor = null;
@@ -109,7 +109,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           string layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             // The texture angle is converted from degrees to radians, so 90 becomes about 1.5708.
             // Each real-world scale is divided by 39.37008, so a missing value gives a scale of 1
             // and 78.74016 gives 2.
@@ -124,7 +124,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != layeredDiffuseTexturePath)
             {
-              metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+              baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
               uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
               uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
               uvMatrix_Scale_Y = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleY") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -145,7 +145,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           string layeredTextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredTextureFilePath)
           {
-            roughnessTextureId = GltfExt.AddTexture(gltf, layeredTextureFilePath);
+            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredTextureFilePath);
           }
           else
           {
@@ -154,7 +154,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             layeredTextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
             if (null != layeredTextureFilePath)
             {
-              roughnessTextureId = GltfExt.AddTexture(gltf, layeredTextureFilePath);
+              metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredTextureFilePath);
             }
           }
           // The normal map is the bump bitmap of "layered_d", with "layered_diffuse" as the
@@ -202,7 +202,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             // With a base texture present, the colour factor is dropped, so the texture is not
             // tinted by f0.
             color = null;
@@ -219,7 +219,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
           {
-            roughnessTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
+            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
             // A roughness texture replaces the scalar roughness, so the factor is cleared.
             roughnessFactor = null;
           }
@@ -252,7 +252,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             color = null;
             uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
             uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -269,7 +269,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredtextureFilePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredtextureFilePath)
           {
-            roughnessTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
+            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
             metallicFactor = null;
             roughnessFactor = null;
           }
@@ -361,7 +361,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             if ((appearanceAsset
               .GetConnectedProperty("common_Tint_toggle") as AssetPropertyBoolean)
               ?.Value == true)
@@ -450,7 +450,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
             uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
             uvMatrix_Scale_Y = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleY") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -538,7 +538,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             if ((appearanceAsset
               .GetConnectedProperty("common_Tint_toggle") as AssetPropertyBoolean)
               ?.Value == true)
@@ -619,7 +619,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             // With a colour texture, an active common tint multiplies the colour already chosen.
             // Without either tint, the colour factor is dropped so the texture shows unchanged.
             if ((appearanceAsset
@@ -706,7 +706,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             if ((appearanceAsset
               .GetConnectedProperty("common_Tint_toggle") as AssetPropertyBoolean)
               ?.Value == true)
@@ -805,7 +805,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
                 if (null != layeredDiffuseTexturePath)
                 {
-                  metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+                  baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
                   color[0] = color[1] = color[2] = 1F;
                   uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
                   uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -882,7 +882,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
                 layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
                 if (null != layeredDiffuseTexturePath)
                 {
-                  metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+                  baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
                   color[0] = color[1] = color[2] = 1F;
                   uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
                   uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -921,7 +921,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               )?.Value * 0.001F ?? 1;
               // The UV transform of the bump map is applied only when there is no base texture.
               // This prevents it from overwriting the transform of the base colour texture.
-              if (null == metallicRoughnessTextureId)
+              if (null == baseColorTextureId)
               {
                 uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
                 uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -994,7 +994,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             color = null;
             uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
             uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -1019,7 +1019,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               normalTextureScale = ( float? )(
                 appearanceAsset.GetConnectedProperty("masonrycmu_pattern_height") as AssetPropertyDouble
               )?.Value * 0.01F ?? 1;
-              if (null == metallicRoughnessTextureId)
+              if (null == baseColorTextureId)
               {
                 uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
                 uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -1062,7 +1062,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             color = null;
             uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
             uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -1086,7 +1086,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               normalTextureScale = ( float? )(
                 appearanceAsset.GetConnectedProperty("stone_pattern_amount") as AssetPropertyDouble
               )?.Value * 0.01F ?? 1;
-              if (null == metallicRoughnessTextureId)
+              if (null == baseColorTextureId)
               {
                 uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
                 uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -1249,7 +1249,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           layeredDiffuseTexturePath = CopyTextureToExportFolder(layeredDiffuseTexture?.Value);
           if (null != layeredDiffuseTexturePath)
           {
-            metallicRoughnessTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
+            baseColorTextureId = GltfExt.AddTexture(gltf, layeredDiffuseTexturePath);
             color = null;
             uvMatrix_Scale_Angle = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_WAngle") as AssetPropertyDouble)?.Value ?? 0) * Math.PI / 180);
             uvMatrix_Scale_X = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleX") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
@@ -1314,10 +1314,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
         materialName,
         color,
         settings.ExportMaterialsAsDoublesided,
-        metallicRoughnessTextureId,
+        baseColorTextureId,
         metallicFactor,
         roughnessFactor,
-        roughnessTextureId,
+        metallicRoughnessTextureId,
         normalTextureId,
         emissiveFactor,
         emissiveTextureId
