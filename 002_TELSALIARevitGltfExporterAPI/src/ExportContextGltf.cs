@@ -257,7 +257,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             }
 
             string appAssetIdNameString = appearanceAsset.Name;
-            float scaleX = 1f, scaleY = 1f, scaleZ = 0f;
+            float scaleX = 1f, scaleY = 1f, angle = 0f;
             int? baseColorTexture = null;
             float? metallicFactor = null, roughnessFactor = null;
             int? metallicRoughnessTexture = null;
@@ -292,7 +292,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // otherwise UvMatrix stays null and no texcoords are exported.
             if (_gltfJson.Materials.Last().HasAnyTexture)
                 _gltfJson.Materials.Last().UvMatrix = new float[] {
-                    scaleX, scaleY, scaleZ
+                    scaleX, scaleY, angle
                 };
 
             if (normalTexture.HasValue)

@@ -60,11 +60,11 @@ namespace TELSALIA.Revit.GltfExporterAPI
         {
             ExecutionOrderList.Add($"3 Link Begin {node.GetSymbolId().IntegerValue}");
             // A link may have no transform, so identity is used in that case.
-            Transform xyz = node.GetTransform() ?? Transform.Identity;
-            ExecutionOrderList.Add(xyz.BasisX.ToString());
-            ExecutionOrderList.Add(xyz.BasisY.ToString());
-            ExecutionOrderList.Add(xyz.BasisZ.ToString());
-            ExecutionOrderList.Add(xyz.Origin.ToString());
+            Transform transform = node.GetTransform() ?? Transform.Identity;
+            ExecutionOrderList.Add(transform.BasisX.ToString());
+            ExecutionOrderList.Add(transform.BasisY.ToString());
+            ExecutionOrderList.Add(transform.BasisZ.ToString());
+            ExecutionOrderList.Add(transform.Origin.ToString());
             
             return RenderNodeAction.Proceed;
         }
@@ -76,11 +76,11 @@ namespace TELSALIA.Revit.GltfExporterAPI
             _alreadyMeshed = false;
             ExecutionOrderList.Add($"3 Instance Begin {node.GetSymbolId().IntegerValue}");
             // The four lines after this record the instance transform as basis vectors and origin.
-            Transform xyz = node.GetTransform();
-            ExecutionOrderList.Add(xyz.BasisX.ToString());
-            ExecutionOrderList.Add(xyz.BasisY.ToString());
-            ExecutionOrderList.Add(xyz.BasisZ.ToString());
-            ExecutionOrderList.Add(xyz.Origin.ToString());
+            Transform transform = node.GetTransform();
+            ExecutionOrderList.Add(transform.BasisX.ToString());
+            ExecutionOrderList.Add(transform.BasisY.ToString());
+            ExecutionOrderList.Add(transform.BasisZ.ToString());
+            ExecutionOrderList.Add(transform.Origin.ToString());
 
             return RenderNodeAction.Proceed;
         }
