@@ -286,17 +286,17 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // no material.
             _currentMesh.PreparePrimitive(_currentMaterialIndex, node.NumberOfPoints);
 
-            List<int> ints = new List<int>(node.NumberOfFacets * 3);
+            List<int> indices = new List<int>(node.NumberOfFacets * 3);
             foreach (PolymeshFacet facet in node.GetFacets())
             {
-                ints.Add(facet.V1);
-                ints.Add(facet.V2);
-                ints.Add(facet.V3);
+                indices.Add(facet.V1);
+                indices.Add(facet.V2);
+                indices.Add(facet.V3);
             }
 
-            _currentMesh.AddIndeces(_currentMaterialIndex, ints);
+            _currentMesh.AddIndeces(_currentMaterialIndex, indices);
 
-            List<float> floats = new List<float>(node.NumberOfPoints * 3);
+            List<float> vertices = new List<float>(node.NumberOfPoints * 3);
             foreach (XYZ xyz in node.GetPoints())
             {
                 XYZ pt;
@@ -304,30 +304,30 @@ namespace TELSALIA.Revit.GltfExporterAPI
                     pt = _hiddenInstanceTransform.Inverse.OfPoint(xyz);
                 else
                     pt = xyz;
-                floats.Add(pt.X.ToFloat());
-                floats.Add(pt.Y.ToFloat());
-                floats.Add(pt.Z.ToFloat());
+                vertices.Add(pt.X.ToFloat());
+                vertices.Add(pt.Y.ToFloat());
+                vertices.Add(pt.Z.ToFloat());
             }
 
-            _currentMesh.AddVerteces(_currentMaterialIndex, floats);
+            _currentMesh.AddVerteces(_currentMaterialIndex, vertices);
 
 
             if (Settings.ExportNormals && node.NumberOfNormals > 0)
             {
-                IList<XYZ> xyzs = new List<XYZ>();
+                IList<XYZ> normals = new List<XYZ>();
                 switch (node.DistributionOfNormals)
                 {
                     case DistributionOfNormals.AtEachPoint:
 
-                        xyzs = node.GetNormals();
+                        normals = node.GetNormals();
                         break;
                     // Per-facet normals are turned into vertex normals. Indices are cast to
                     // ushort, so values above 65535 wrap. On any failure no normals are added.
                     case DistributionOfNormals.OnEachFacet:
                         try
                         {
-                            xyzs = new NormalsCalculator(node.NumberOfPoints).CalculateVertexNormals(
-                                ints.Select(i => (ushort) i).ToArray(),
+                            normals = new NormalsCalculator(node.NumberOfPoints).CalculateVertexNormals(
+                                indices.Select(i => (ushort) i).ToArray(),
                                 node.GetPoints().ToArray(),
                                 node.GetNormals().ToArray());
                         }
@@ -347,13 +347,13 @@ namespace TELSALIA.Revit.GltfExporterAPI
                         int numberOfVerticesPerNormal = node.NumberOfPoints / node.NumberOfNormals;
                         for (int i = 0; i < node.NumberOfPoints; i++)
                         {
-                            xyzs.Add(node.GetNormal(i / numberOfVerticesPerNormal));
+                            normals.Add(node.GetNormal(i / numberOfVerticesPerNormal));
                         }
                         break;
                 }
 
-                List<float> normalsComponents = new List<float>(xyzs.Count * 3);
-                foreach (XYZ xyz in xyzs)
+                List<float> normalsComponents = new List<float>(normals.Count * 3);
+                foreach (XYZ xyz in normals)
                 {
                     normalsComponents.Add(xyz.X.ToFloat());
                     normalsComponents.Add(xyz.Y.ToFloat());
