@@ -168,8 +168,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // Bump depth is divided by 1000, so a depth of 5 gives a normal scale of 0.005. A
             // missing depth leaves the division null, and the scale falls back to 1.
             double? bumpMapDepth = (layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Depth") as AssetPropertyDouble)?.Value;
-            float? foo = 1000;
-            normalTextureScale = ( float )(((( float? )bumpMapDepth) / foo) ?? 1);
+            normalTextureScale = (( float? )bumpMapDepth / 1000F) ?? 1;
           }
           else
           {
@@ -180,8 +179,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             {
               normalTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
               double? bumpMapDepth = (layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Depth") as AssetPropertyDouble)?.Value;
-              float? foo = 1000;
-              normalTextureScale = ( float )(((( float? )bumpMapDepth) / foo) ?? 1);
+              normalTextureScale = (( float? )bumpMapDepth / 1000F) ?? 1;
             }
           }
           break;
@@ -230,8 +228,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           {
             normalTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
             double? bumpMapDepth = (layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Depth") as AssetPropertyDouble)?.Value;
-            float? foo = 1000;
-            normalTextureScale = ( float )(((( float? )bumpMapDepth) / foo) ?? 1);
+            normalTextureScale = (( float? )bumpMapDepth / 1000F) ?? 1;
           }
           break;
         case "PrismOpaque":
@@ -282,8 +279,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // In this schema, bump depth is read as a distance property rather than a double. It
             // uses the same /1000 rule, with 1 as the fallback.
             double? bumpMapDepth = (layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Depth") as AssetPropertyDistance)?.Value;
-            float? foo = 1000;
-            normalTextureScale = ( float )(((( float? )bumpMapDepth) / foo) ?? 1);
+            normalTextureScale = (( float? )bumpMapDepth / 1000F) ?? 1;
           }
           // Emission is exported only when the emission flag is true.
           if ((appearanceAsset.GetConnectedProperty("opaque_emission") as AssetPropertyBoolean)?.Value
@@ -335,8 +331,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
           {
             normalTextureId = GltfExt.AddTexture(gltf, layeredtextureFilePath);
             double? bumpMapDepth = (layeredDiffuseBitmap?.GetConnectedProperty("bumpmap_Depth") as AssetPropertyDouble)?.Value;
-            float? foo = 1000;
-            normalTextureScale = ( float )(((( float? )bumpMapDepth) / foo) ?? 1);
+            normalTextureScale = (( float? )bumpMapDepth / 1000F) ?? 1;
           }
           break;
         // No Prism wood values are read, so the node colour is kept and no factors are set.
@@ -475,8 +470,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
               appearanceAsset.GetConnectedProperty("generic_bump_amount")
               as AssetPropertyDouble
             )?.Value;
-            float? foo = 10;
-            normalTextureScale = ( float )(((( float? )bumpMapAmount) / foo) ?? 1);
+            normalTextureScale = (bumpMapAmount / 10F) ?? 1;
           }
           double? genericemissiveLuminance = ( double?
             )(
