@@ -451,11 +451,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
             uvMatrix_Scale_Y = ( float )(((layeredDiffuseBitmap?.GetConnectedProperty("texture_RealWorldScaleY") as AssetPropertyDistance)?.Value ?? 39.37008) / 39.37008);
           }
           // Generic glossiness becomes the metallic factor, and roughness is fixed at 1.
-          double? genericGlossiness = ( double? )(
-            (appearanceAsset.GetConnectedProperty("generic_glossiness") as AssetPropertyDouble)
-          )?.Value;
           metallicFactor = ( float? )(
-            genericGlossiness
+            (appearanceAsset.GetConnectedProperty("generic_glossiness") as AssetPropertyDouble)?.Value
           );
           roughnessFactor = 1F;
           layeredDiffuseBitmap = appearanceAsset.GetConnectedProperty("generic_bump_map") as Asset;
@@ -472,11 +469,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
             )?.Value;
             normalTextureScale = (bumpMapAmount / 10F) ?? 1;
           }
-          double? genericemissiveLuminance = ( double?
-            )(
-            (appearanceAsset.GetConnectedProperty("generic_self_illum_luminance")
-            as AssetPropertyDouble)
-          )?.Value;
+          double? genericemissiveLuminance = (appearanceAsset.GetConnectedProperty("generic_self_illum_luminance") as AssetPropertyDouble)?.Value;
           // Self-illumination is exported only when the luminance is present and above zero.
           if (null != genericemissiveLuminance && genericemissiveLuminance > 0)
           {
@@ -810,11 +803,10 @@ namespace TELSALIA.Revit.GltfExporterAPI
           }
           // Glazing alpha is always 0.25, whatever the chosen colour's alpha.
           color[3] = 0.25F;
-          double? glazingReflectance = ( double? )(
-            (appearanceAsset.GetConnectedProperty("glazing_reflectance") as AssetPropertyDouble)
-          )?.Value;
           // Glazing reflectance becomes the metallic factor, and roughness is left unset.
-          metallicFactor = ( float? )(glazingReflectance);
+          metallicFactor = ( float? )(
+            (appearanceAsset.GetConnectedProperty("glazing_reflectance") as AssetPropertyDouble)?.Value
+          );
           if ((appearanceAsset
             .GetConnectedProperty("common_Tint_toggle") as AssetPropertyBoolean)
             ?.Value == true)
@@ -888,15 +880,12 @@ namespace TELSALIA.Revit.GltfExporterAPI
           // Solid glass is always given alpha 0.25. Its glossiness value is passed through
           // unchanged as roughness.
           color[3] = 0.25F;
-          double? solidglassReflectance = ( double? )(
-            (appearanceAsset.GetConnectedProperty("solidglass_reflectance") as AssetPropertyDouble)
-          )?.Value;
-          metallicFactor = ( float? )(solidglassReflectance);
-          double? solidglassGlossiness = ( double? )(
-            (appearanceAsset.GetConnectedProperty("solidglass_glossiness") as AssetPropertyDouble)
-          )
-          ?.Value;
-          roughnessFactor = ( float? )(solidglassGlossiness);
+          metallicFactor = ( float? )(
+            (appearanceAsset.GetConnectedProperty("solidglass_reflectance") as AssetPropertyDouble)?.Value
+          );
+          roughnessFactor = ( float? )(
+            (appearanceAsset.GetConnectedProperty("solidglass_glossiness") as AssetPropertyDouble)?.Value
+          );
           // A solid glass bump is used only when bump mode is 3. Its amount is multiplied by
           // 0.001.
           if ((appearanceAsset
