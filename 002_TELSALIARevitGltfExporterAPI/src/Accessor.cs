@@ -139,7 +139,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         /// Hides the base AddAttribute and skips its length check, so any number of floats can be
         /// appended.
         /// </summary>
-        public void AddAttribute(params Single[] components)
+        public new void AddAttribute(params Single[] components)
         {
             _components.AddRange(components);
         }
