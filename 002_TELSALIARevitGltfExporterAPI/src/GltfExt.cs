@@ -129,18 +129,18 @@ namespace TELSALIA.Revit.GltfExporterAPI
       return gltf.Meshes.Count - 1;
     }
 
-    public static void AddScene(this Gltf f)
+    public static void AddScene(this Gltf gltf)
     {
       Scene scene = new Scene("Scene");
-      f.Scenes.Add(scene);
+      gltf.Scenes.Add(scene);
 
       // The start index equals the new scene's node count, which is 0 for a fresh scene, so every
       // node in the file is scanned and only non-child nodes become scene roots.
-      for (int i = f.Scenes.Last().nodes.Count - 1 + 1; i < f.Nodes.Count; i++)
+      for (int i = gltf.Scenes.Last().nodes.Count - 1 + 1; i < gltf.Nodes.Count; i++)
       {
-        if (!f.Nodes[i].IsChild)
+        if (!gltf.Nodes[i].IsChild)
         {
-          f.Scenes.Last().nodes.Add(i);
+          gltf.Scenes.Last().nodes.Add(i);
         }
       }
     }
@@ -149,7 +149,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
     /// Builds one root node plus one child node per mesh, in mesh order; the root must be node 0
     /// because children are always added to Nodes[0].
     /// </summary>
-    public static void AddNodes(this Gltf f, bool scaleToMeters)
+    public static void AddNodes(this Gltf gltf, bool scaleToMeters)
     {
       Node rootNode = new Node("Root");
       rootNode.rotation = new float[4] { 0.7071068f, 0f, 0f, -0.7071068f };
@@ -157,17 +157,17 @@ namespace TELSALIA.Revit.GltfExporterAPI
       {
         rootNode.scale = new float[3] { 0.3048f, 0.3048f, 0.3048f };
       }
-      f.Nodes.Add(rootNode);
+      gltf.Nodes.Add(rootNode);
 
-      for (int i = 0; i < f.Meshes.Count; i++)
+      for (int i = 0; i < gltf.Meshes.Count; i++)
       {
         Node node = new Node(i);
         node.IsChild = true;
-        node.name = f.Meshes[i].name;
+        node.name = gltf.Meshes[i].name;
         // The name moves from the mesh to its node, so it is not stored twice.
-        f.Meshes[i].name = string.Empty;
-        f.Nodes.Add(node);
-        f.Nodes[0].children.Add(f.Nodes.Count - 1);
+        gltf.Meshes[i].name = string.Empty;
+        gltf.Nodes.Add(node);
+        gltf.Nodes[0].children.Add(gltf.Nodes.Count - 1);
       }
     }
 
@@ -175,27 +175,27 @@ namespace TELSALIA.Revit.GltfExporterAPI
     /// All buffer views are pointed at the single new buffer, whose length is the sum of their
     /// lengths; views must already be laid out back to back in the blob for this total to match.
     /// </summary>
-    public static void AddBuffer(this Gltf f, string fileName)
+    public static void AddBuffer(this Gltf gltf, string fileName)
     {
       Buffer buffer = new Buffer(fileName);
-      f.Buffers.Add(buffer);
+      gltf.Buffers.Add(buffer);
 
       int totalBufferByteLength = 0;
-      for (int i = 0; i < f.BufferViews.Count; i++)
+      for (int i = 0; i < gltf.BufferViews.Count; i++)
       {
-        f.BufferViews[i].buffer = f.Buffers.Count - 1;
+        gltf.BufferViews[i].buffer = gltf.Buffers.Count - 1;
 
-        totalBufferByteLength += f.BufferViews[i].byteLength;
+        totalBufferByteLength += gltf.BufferViews[i].byteLength;
       }
 
-      f.Buffers.Last().byteLength = totalBufferByteLength;
+      gltf.Buffers.Last().byteLength = totalBufferByteLength;
     }
 
     /// <summary>
     /// Appends each attribute buffer to the binary blob in a fixed order (positions, normals, UVs,
     /// indices), recording the blob length before each append as that view's byte offset.
     /// </summary>
-    private static void AddBufferViews(this Gltf f, GltfHelper helper)
+    private static void AddBufferViews(this Gltf gltf, GltfHelper helper)
     {
       // Positions
       BufferView positionBufferView = new BufferView(BufferTarget.ARRAY_BUFFER);
@@ -204,7 +204,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
       positionBufferView.byteOffset = helper.BinaryBlobBytes.Count;
       positionBufferView.byteLength = helper.PositionBuffer.Count;
       helper.BinaryBlobBytes.AddRange(helper.PositionBuffer);
-      f.BufferViews.Add(positionBufferView);
+      gltf.BufferViews.Add(positionBufferView);
 
       // Normals
       if (helper.NormalBuffer != null)
@@ -214,7 +214,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         normalBufferView.byteOffset = helper.BinaryBlobBytes.Count;
         normalBufferView.byteLength = helper.NormalBuffer.Count;
         helper.BinaryBlobBytes.AddRange(helper.NormalBuffer);
-        f.BufferViews.Add(normalBufferView);
+        gltf.BufferViews.Add(normalBufferView);
       }
 
       // Uvs
@@ -226,7 +226,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
         uvBufferView.byteOffset = helper.BinaryBlobBytes.Count;
         uvBufferView.byteLength = helper.TexcoordBuffer.Count;
         helper.BinaryBlobBytes.AddRange(helper.TexcoordBuffer);
-        f.BufferViews.Add(uvBufferView);
+        gltf.BufferViews.Add(uvBufferView);
       }
 
       // Indeces
@@ -234,7 +234,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
       indicesBufferView.byteOffset = helper.BinaryBlobBytes.Count;
       indicesBufferView.byteLength = helper.IndecesBuffer.Count;
       helper.BinaryBlobBytes.AddRange(helper.IndecesBuffer);
-      f.BufferViews.Add(indicesBufferView);
+      gltf.BufferViews.Add(indicesBufferView);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
     /// buffer views; the views are built last because they take the final sizes of the helper
     /// buffers.
     /// </summary>
-    public static void AddMeshes(this Gltf f, GltfHelper helper, GltfExportSettings settings)
+    public static void AddMeshes(this Gltf gltf, GltfHelper helper, GltfExportSettings settings)
     {
       foreach (var meshName in helper.Meshes)
       {
@@ -266,8 +266,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
           // Create Accessor
           Accessor verticesAccessor = new Accessor(stride, byteOffset, ComponentType.FLOAT, count, AccessorType.VEC3, max, min);
-          f.Accessors.Add(verticesAccessor);
-          attributes.Add("POSITION", f.Accessors.Count - 1);
+          gltf.Accessors.Add(verticesAccessor);
+          attributes.Add("POSITION", gltf.Accessors.Count - 1);
           #endregion
 
           // Normals - Optional
@@ -279,29 +279,29 @@ namespace TELSALIA.Revit.GltfExporterAPI
             // The first argument counts up per attribute: 0 for positions, then normals, UVs and
             // indices in the order their buffer views are added.
             Accessor normalAccessor = new Accessor(++stride, byteOffset, ComponentType.FLOAT, count, AccessorType.VEC3);
-            f.Accessors.Add(normalAccessor);
-            attributes.Add("NORMAL", f.Accessors.Count - 1);
+            gltf.Accessors.Add(normalAccessor);
+            attributes.Add("NORMAL", gltf.Accessors.Count - 1);
           }
 
           // Material
           int? materialIndex = default(int?);
           #region Uvs Accessor
           // Uvs - Optional
-          if (f.Materials.Any())
+          if (gltf.Materials.Any())
           {
             // Materials are matched by name to the primitive's material key; a key with no
             // material leaves the primitive without one.
-            materialIndex = f.Materials.FindIndex(mat => mat.name == primitive.Key);
+            materialIndex = gltf.Materials.FindIndex(mat => mat.name == primitive.Key);
             if (materialIndex == -1)
               materialIndex = null;
-            if (materialIndex != null && f.Materials[materialIndex.Value].HasAnyTexture)
+            if (materialIndex != null && gltf.Materials[materialIndex.Value].HasAnyTexture)
             {
               byteOffset = helper.TexcoordBuffer.Count;
               helper.TexcoordBuffer.AddRange(primitiveTemp.GetUvsAsBytes(out count));
 
               Accessor texcoordAccessor = new Accessor(++stride, byteOffset, ComponentType.FLOAT, count, AccessorType.VEC2);
-              f.Accessors.Add(texcoordAccessor);
-              attributes.Add("TEXCOORD_0", f.Accessors.Count - 1);
+              gltf.Accessors.Add(texcoordAccessor);
+              attributes.Add("TEXCOORD_0", gltf.Accessors.Count - 1);
             }
             else if (helper.TexcoordBuffer != null)
             {
@@ -319,8 +319,8 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
           // Indices are 16-bit, so a primitive can address at most 65536 vertices.
           Accessor indicesAccessor = new Accessor(++stride, byteOffset, ComponentType.UNSIGNED_SHORT, count, AccessorType.SCALAR);
-          f.Accessors.Add(indicesAccessor);
-          int indicesAccessorIndex = f.Accessors.Count - 1;
+          gltf.Accessors.Add(indicesAccessor);
+          int indicesAccessorIndex = gltf.Accessors.Count - 1;
           #endregion
 
           Primitive p = new Primitive(attributes, indicesAccessorIndex, materialIndex);
@@ -328,12 +328,12 @@ namespace TELSALIA.Revit.GltfExporterAPI
         }
         // The group suffix from the settings is stripped from the mesh name.
         Mesh mesh = new Mesh(meshTemp.Name.Replace(settings.MeshGroupSuffix, ""), primitives);
-        f.Meshes.Add(mesh);
+        gltf.Meshes.Add(mesh);
       }
-      AddBufferViews(f, helper);
+      AddBufferViews(gltf, helper);
     }
 
-    public static int AddMaterial(this Gltf f, string materialName, float[] rgba, bool doubleSided)
+    public static int AddMaterial(this Gltf gltf, string materialName, float[] rgba, bool doubleSided)
     {
       PbrMetallicRoughness pbr = new PbrMetallicRoughness(rgba, default(MatTexture), default(float?), default(float?), default(MatTexture));
       Material material = new Material(materialName, pbr, doubleSided, default(MatTexture), null, default(MatTexture));
@@ -343,11 +343,11 @@ namespace TELSALIA.Revit.GltfExporterAPI
       {
         material.alphaMode = AlphaMode.BLEND.ToString();
       }
-      f.Materials.Add(material);
-      return f.Materials.Count - 1;
+      gltf.Materials.Add(material);
+      return gltf.Materials.Count - 1;
     }
     
-    public static int AddMaterial(this Gltf f, string materialName, float[] rgba, bool doubleSided, int? baseTextureIndex, float? met, float? rough, int? metRoughTextureIndex, int? normalTextureIndex, float[] emissive, int? emissiveTextureIndex)
+    public static int AddMaterial(this Gltf gltf, string materialName, float[] rgba, bool doubleSided, int? baseTextureIndex, float? met, float? rough, int? metRoughTextureIndex, int? normalTextureIndex, float[] emissive, int? emissiveTextureIndex)
     {
       // Pbr
       MatTexture baseTexture = null;
@@ -379,26 +379,26 @@ namespace TELSALIA.Revit.GltfExporterAPI
         material.alphaMode = AlphaMode.BLEND.ToString();
       }
 
-      f.Materials.Add(material);
-      return f.Materials.Count - 1;
+      gltf.Materials.Add(material);
+      return gltf.Materials.Count - 1;
     }
 
-    public static int AddTexture(this Gltf f, string fileName)
+    public static int AddTexture(this Gltf gltf, string fileName)
     {
       // Images and textures are deduplicated through Contains, so the returned index is the
       // existing one when an equal texture is already listed.
       Image image = new Image("Textures/" + fileName);
-      if (!f.Images.Contains(image))
+      if (!gltf.Images.Contains(image))
       {
-        f.Images.Add(image);
+        gltf.Images.Add(image);
       }
-      Texture tex = new Texture(f.Images.IndexOf(image));
-      if (!f.Textures.Contains(tex))
+      Texture tex = new Texture(gltf.Images.IndexOf(image));
+      if (!gltf.Textures.Contains(tex))
       {
-        f.Textures.Add(tex);
+        gltf.Textures.Add(tex);
       }
 
-      return f.Textures.IndexOf(tex);
+      return gltf.Textures.IndexOf(tex);
     }
   }
 }
