@@ -136,7 +136,7 @@ namespace TELSALIA.Revit.GltfExporterAPI
 
       // The start index equals the new scene's node count, which is 0 for a fresh scene, so every
       // node in the file is scanned and only non-child nodes become scene roots.
-      for (int i = gltf.Scenes.Last().nodes.Count - 1 + 1; i < gltf.Nodes.Count; i++)
+      for (int i = gltf.Scenes.Last().nodes.Count; i < gltf.Nodes.Count; i++)
       {
         if (!gltf.Nodes[i].IsChild)
         {
